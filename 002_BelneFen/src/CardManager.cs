@@ -41,6 +41,11 @@ namespace BelneFen
 			}
 		}
 
+		/// <summary>
+		/// Widget style of a card in a hand when the panel's card_hand names no card_style.
+		/// </summary>
+		public const string CardWidgetStyle = "card_widget";
+
 		public int NumCards { get { return _CardCatalog.Count; } }
 
 		public string CardMeshName { get { return _CardMeshName; } }

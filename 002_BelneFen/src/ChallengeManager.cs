@@ -471,7 +471,7 @@ namespace BelneFen
             msgData["previousPlay"] = bPreviousPlay ? 1 : 0;
             msgData["userName"] = PlayerProfile.Instance.UserName;
             
-            GameDataServerProxy.Instance.SendServerMessage("completeChallenge_request", msgData);
+            GameDataServerProxy.Instance.SendServerMessage("completeChallenge_request", msgData, new GameDataServerProxy.ServerResponse(delegate(Message aRequest, Message aResponse) { PlayerProfile.Instance.CollectChallengeCompletionReward(aResponse); }));
 
             Logger.Trace("Sent out completeChallenge_request");
 

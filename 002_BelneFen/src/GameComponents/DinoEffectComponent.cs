@@ -2,11 +2,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using Microsoft.Xna.Framework;
 using LitJson;
-using GameDLL;
 
 using AresInterop;
 using AresInterop.NativeComponents;
-using AresInterop.GuiSystem;
 
 using BelneFen.GameComponents.Dinos;
 

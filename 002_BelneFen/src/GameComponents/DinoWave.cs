@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using AresInterop;
 using AresInterop.NativeComponents;
-using AresInterop.NativeManagers;
 using LitJson;
 using BelneFen.Panels;
 

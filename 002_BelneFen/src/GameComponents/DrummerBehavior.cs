@@ -36,11 +36,11 @@ namespace BelneFen.GameComponents
                 _DamageAdjust = (float)_CreationData["damage_adjust"];
             }
             // effect_area is required: a list of [x, y] grid offsets from this tower's cell.
-            JsonData data = _CreationData["effect_area"];
-            _EffectArea = new Point[data.Count];
-            for (int i = 0; i < data.Count; i++)
+            JsonData effectArea = _CreationData["effect_area"];
+            _EffectArea = new Point[effectArea.Count];
+            for (int i = 0; i < effectArea.Count; i++)
             {
-                _EffectArea[i] = new Point((int)data[i][0], (int)data[i][1]);
+                _EffectArea[i] = new Point((int)effectArea[i][0], (int)effectArea[i][1]);
             }
         }
 

@@ -3,7 +3,6 @@ using System.Linq;
 
 using AresInterop;
 using Microsoft.Xna.Framework;
-using AresInterop.JsonExtensions; 
 using AresInterop.NativeComponents; 
 
 namespace BelneFen.GameComponents

@@ -1261,7 +1261,7 @@ namespace BelneFen.GameComponents
                 {
                     Panels.Game.Instance.PauseGame(Panels.Game.PauseFlags.CutsceneUp);
                     string curCutscene = (string)intermediateCutscene["cutscene"];
-                    IPanel panel = FlowManager.AddPanel(curCutscene);
+                    FlowManager.AddPanel(curCutscene);
                 }
 
             }
@@ -1600,7 +1600,7 @@ namespace BelneFen.GameComponents
             for( int i = 0; i < purchasedItems.Count; ++i )
             {
                 string id = (string)purchasedItems[i];
-                CardInfo card = GameComponents.CardManager.Instance.GetCardByID(id);
+                CardInfo card = CardManager.Instance.GetCardByID(id);
                 // Cards without a tower type have nothing to preload.
                 if( card != null && card.TowerType != string.Empty )
                 {

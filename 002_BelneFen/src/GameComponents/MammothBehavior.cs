@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using AresInterop;
-using AresInterop.ComponentBases;
 using AresInterop.NativeComponents;
 using Microsoft.Xna.Framework;
-using BelneFen.Architecture;
 using BelneFen.Panels;
 namespace BelneFen.GameComponents
 {

@@ -1,13 +1,11 @@
 using System;
 
 using AresInterop;
-using AresInterop.GameCS.CodeLayer;
 using AresInterop.NativeComponents;
 
 using Microsoft.Xna.Framework;
 using VectorInt = Microsoft.Xna.Framework.Point;
 
-using BelneFen.GameComponents.InputComponents;
 using BelneFen.Panels;
 
 

@@ -174,7 +174,7 @@ namespace BelneFen.GameComponents
             var objAtLocation = LevelState.Instance.GetObjectAt(aPoint);
 
             // A tile an avatar stands on is rejected even when it is a path tile.
-            bool avatarAtLocation = Avatar.ApplyToAllAvatars((Avatar avatar) => { return avatar.GridPos == aPoint; });
+            bool avatarAtLocation = Avatar.ApplyToAllAvatars((Avatar avatar) => { return avatar.GridPos == aPoint; }, false);
 
             if (avatarAtLocation)
             {

@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using AresInterop;
 using AresInterop.NativeComponents;
-using AresInterop.GameCS.CodeLayer;
 
 using Microsoft.Xna.Framework;
 using VectorInt = Microsoft.Xna.Framework.Point;
 
-using BelneFen.GameComponents.InputComponents;
 using BelneFen.Panels;
 
 namespace BelneFen.GameComponents

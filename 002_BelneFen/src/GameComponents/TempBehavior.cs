@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;  
 using System.Linq;
-using Ares;
 using LitJson;
 using Microsoft.Xna.Framework;
 using AresInterop;
 using AresInterop.NativeComponents;
-using AresScripting;
 using BelneFen.Panels;
 
 namespace BelneFen.GameComponents

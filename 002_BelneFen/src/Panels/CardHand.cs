@@ -437,7 +437,4 @@ namespace BelneFen.Panels
         TS_DONE,
         NUM_TUT_STATES
     }
-
-    public delegate void CardClickDelegate(CardWidget card);
-    public delegate void CardTouchDelegate(CardWidget card);
 }

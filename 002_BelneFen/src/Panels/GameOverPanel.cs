@@ -1,7 +1,5 @@
 using AresInterop;
 using AresInterop.Flow;
-using AresInterop.Json;
-using BelneFen.Panels.LevelSelect;
 using LitJson;
 
 namespace BelneFen.Panels

@@ -1,5 +1,4 @@
 using AresInterop;
-using AresInterop.Api;
 using AresInterop.Flow;
 using AresInterop.NativeComponents;
 using BelneFen.GameComponents;

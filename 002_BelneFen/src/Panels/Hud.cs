@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using AresInterop;
 using BelneFen.GameComponents;
 using BelneFen.Panels.DinoStore;
-using BelneFen.Specifications;
 using LitJson;
 using Microsoft.Xna.Framework;
 using AresInterop.Flow;

@@ -1,7 +1,6 @@
 using LitJson;
 using AresInterop;
 using AresInterop.Flow;
-using AresInterop.Json;
 using BelneFen.Platforms;
 
 namespace BelneFen.Panels

@@ -242,7 +242,7 @@ namespace BelneFen.Panels
         {
             switch( keyCode )
             {
-                case ( int )KeyCode.Escape:
+                case ( int )KeyCode.KC_ESCAPE:
                 {
                     ExitOptions();
                 }

@@ -1,3 +1,4 @@
+using AresInterop;
 using AresInterop.Flow;
 
 namespace BelneFen.Panels
@@ -82,8 +83,8 @@ namespace BelneFen.Panels
                     {
                         // Coins from the level are banked and saved before leaving, so quitting
                         // mid-level keeps them.
-                        Panels.PlayerProfile.Instance.UpdateAndCollectGainedCoins(GameComponents.PlayerStateLevel.Instance.CoinsCollected);
-                        Panels.PlayerProfile.Instance.Persist();
+                        PlayerProfile.Instance.UpdateAndCollectGainedCoins(GameComponents.PlayerStateLevel.Instance.CoinsCollected);
+                        PlayerProfile.Instance.Persist();
                         
                         GameState.Instance.LeaveGame();
 
@@ -107,8 +108,8 @@ namespace BelneFen.Panels
                     {
                         // Restarting banks the coins collected so far the same way quitting does,
                         // before the level reloads.
-                        Panels.PlayerProfile.Instance.UpdateAndCollectGainedCoins(GameComponents.PlayerStateLevel.Instance.CoinsCollected);
-                        Panels.PlayerProfile.Instance.Persist();
+                        PlayerProfile.Instance.UpdateAndCollectGainedCoins(GameComponents.PlayerStateLevel.Instance.CoinsCollected);
+                        PlayerProfile.Instance.Persist();
 
                         Interop.StopAllSounds(-1);
                         Interop.PlaySoundCue("screen_transition");

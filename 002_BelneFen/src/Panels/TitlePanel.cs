@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using AresInterop;
 using AresInterop.Flow;
-using AresInterop.Json;
 using LitJson;
 using Microsoft.Xna.Framework;
 using BelneFen.Platforms;

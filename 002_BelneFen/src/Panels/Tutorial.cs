@@ -1,6 +1,5 @@
 using System;
 using Microsoft.Xna.Framework;
-using Ares;
 using LitJson;
 using AresInterop;
 using AresInterop.NativeComponents;

@@ -52,7 +52,7 @@ namespace BelneFen.Panels.Challenges
 		public void SetChallengeInfo(string asChallengeId, JsonData aData, bool abIsNew = false, bool abIsComplete = false)
 		{
 			// Each call builds a new hand; an earlier hand is replaced, not cleared.
-			_Hand = new CardHand(_Parent);
+			_Hand = new CardHand(_Parent, null);
 			_Hand.SetAttachNode(GetChildNodeName(_CardsNodeName), Vector3.Zero);
 
 			_Hand.Name = this.Name + "_card_hand";

@@ -304,7 +304,7 @@ namespace BelneFen.Panels.DinoStore
 					ref thisHeaderList,
 					ref totalItemSize,
 					ref _ScrollBar,
-					ref fullGenericNodeName
+					out fullGenericNodeName
 					);
 
 				// Each entry counts at its collapsed box height. Expansion is added later by
@@ -1193,19 +1193,19 @@ namespace BelneFen.Panels.DinoStore
 		{
 			if (GameConfig.Instance.CHEATS_ENABLED)
 			{
-				switch ((Key)keyCode)
+				switch ((KeyCode)keyCode)
 				{
-					case Key.F4:
+					case KeyCode.KC_F4:
 						PlayerProfile.Instance.UpdateAndCollectGainedCoins(shift ? 25000 : 1000);
 						UpdateAllEntries();
 						break;
-					case Key.F6:
+					case KeyCode.KC_F6:
 						ChooseNextShopkeepDialog();
 						break;
-					case Key.F5:
+					case KeyCode.KC_F5:
 						StartShoppySleep();
 						break;
-					case Key.F2:
+					case KeyCode.KC_F2:
 						for (int i = 0; i < _MasterNodeList.Count; ++i)
 						{
 							StoreButtonInfo button = _WidgetInfoDictionary[_MasterNodeList[i]["master"].Name];
@@ -1217,7 +1217,7 @@ namespace BelneFen.Panels.DinoStore
 							}
 						}
 						break;
-					case Key.F7:
+					case KeyCode.KC_F7:
 						PlayerProfile.Instance.ClearAllStoreItems();
 						UpdateAllEntries();
 						break;

@@ -1,0 +1,46 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace BelneFen.Tests
+{
+    /// <summary>
+    /// Starts the game through the host program (stubs/AresHost), as a player would, with typed
+    /// commands on standard input; each run is its own process with its own save folder.
+    /// </summary>
+    public class HostRun : IDisposable
+    {
+        public readonly string SaveFolder = Path.Combine(Path.GetTempPath(), "belnefen-" + Guid.NewGuid().ToString("N"));
+
+        public string Run(string asCommands, string asPlatform = "pc")
+        {
+            ProcessStartInfo start = new ProcessStartInfo("dotnet")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+            };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "AresHost.dll"));
+            start.ArgumentList.Add("--platform");
+            start.ArgumentList.Add(asPlatform);
+            start.ArgumentList.Add("--save");
+            start.ArgumentList.Add(SaveFolder);
+            using (Process process = Process.Start(start))
+            {
+                process.StandardInput.Write(asCommands.Replace(";", "\n") + "\nquit\n");
+                process.StandardInput.Close();
+                var error = process.StandardError.ReadToEndAsync();
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output + error.Result;
+            }
+        }
+
+        public void Dispose()
+        {
+            if (Directory.Exists(SaveFolder))
+                Directory.Delete(SaveFolder, true);
+        }
+    }
+}
