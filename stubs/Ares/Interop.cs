@@ -1,5 +1,5 @@
 // Stand-in for the Ares engine's interop calls: sound cues "play" for the length config gives
-// them (sounds/<cue>/length, else a default) and keep their state; no audio device. Game-state
+// them (sounds/<cue>/length, else one second) and keep their state; no audio device. Game-state
 // serialization goes to a file through AresPlatform.
 using System;
 using System.Collections.Generic;
@@ -49,14 +49,11 @@ namespace AresInterop
             return asCue != null && CueData(asCue) != null;
         }
 
-        /// <summary>Starts the cue and returns its handle; an unknown cue plays nothing and gives -1.</summary>
+        /// <summary>Starts the cue and returns its handle; a cue that config does not describe plays for the default length.</summary>
         public static int PlaySoundCue(string asCue)
         {
-            if (!SoundExists(asCue))
-            {
-                Logger.Warn("Sound cue not found: " + asCue);
+            if (asCue == null)
                 return -1;
-            }
             JsonData data = CueData(asCue);
             Sound sound = new Sound { Cue = asCue, Length = Json.ReadFloat(data, "length", 1.0f) };
             data.SafeGet("loop", ref sound.Loop);

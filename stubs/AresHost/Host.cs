@@ -123,6 +123,19 @@ namespace AresHost
             return FlowManagerNative.Panels.Where(p => p.Entered && !p.Hidden).ToList();
         }
 
+        /// <summary>The panels that get input, topmost first: down to the first that does not share focus.</summary>
+        static List<NativePanel> InputPanels()
+        {
+            List<NativePanel> panels = new List<NativePanel>();
+            foreach (NativePanel panel in Enumerable.Reverse(Panels()))
+            {
+                panels.Add(panel);
+                if (!panel.FocusSharing)
+                    break;
+            }
+            return panels;
+        }
+
         public void PrintScreen()
         {
             _Out.WriteLine("screen " + FlowManager.CurScreen);
@@ -137,7 +150,7 @@ namespace AresHost
         /// <summary>Presses the visible widget of that name (or "parent:child" path) on the topmost panel that has it.</summary>
         public void Press(string asWidget)
         {
-            foreach (NativePanel panel in Enumerable.Reverse(Panels()))
+            foreach (NativePanel panel in InputPanels())
             {
                 Widget widget = panel.FindWidget(asWidget);
                 if (widget == null || !widget.IsVisible || !widget.HitBoxEnabled)
@@ -166,12 +179,12 @@ namespace AresHost
                 _Out.WriteLine("Unknown key " + asName);
                 return;
             }
-            foreach (NativePanel panel in Enumerable.Reverse(Panels()))
+            foreach (NativePanel panel in InputPanels())
             {
                 if (panel.Managed.HandleKeyPress(code, false, false))
                     break;
             }
-            foreach (NativePanel panel in Enumerable.Reverse(Panels()))
+            foreach (NativePanel panel in InputPanels())
             {
                 if (panel.Managed.HandleKeyRelease(code, false, false))
                     break;
@@ -191,7 +204,7 @@ namespace AresHost
                 ToTopmost(p => p.OnTouchEnded(0, x, y));
                 return;
             }
-            foreach (NativePanel panel in Enumerable.Reverse(Panels()))
+            foreach (NativePanel panel in InputPanels())
                 panel.Managed.OnMouseMove(x - (int)last.X, y - (int)last.Y, x, y);
             ToTopmost(p => p.OnLeftMouseDown(x, y));
             ToTopmost(p => p.OnLeftMouseUp(x, y));
@@ -200,7 +213,7 @@ namespace AresHost
 
         static void ToTopmost(Func<Panel, bool> aHandler)
         {
-            foreach (NativePanel panel in Enumerable.Reverse(Panels()))
+            foreach (NativePanel panel in InputPanels())
             {
                 if (aHandler(panel.Managed))
                     return;
@@ -209,7 +222,7 @@ namespace AresHost
 
         public void Swipe(GestureDirection aDirection)
         {
-            foreach (NativePanel panel in Enumerable.Reverse(Panels()))
+            foreach (NativePanel panel in InputPanels())
                 panel.Managed.OnGesture(0, GestureType.TWO_FINGER_SWIPE, aDirection);
         }
     }
