@@ -56,7 +56,8 @@ namespace AresInterop
                 return -1;
             JsonData data = CueData(asCue);
             Sound sound = new Sound { Cue = asCue, Length = Json.ReadFloat(data, "length", 1.0f) };
-            data.SafeGet("loop", ref sound.Loop);
+            if (data != null)
+                data.SafeGet("loop", ref sound.Loop);
             s_Sounds[s_NextSound] = sound;
             PlayedCues.Add(asCue);
             Logger.Trace("Sound " + asCue + " playing as " + s_NextSound);
