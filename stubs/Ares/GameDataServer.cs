@@ -147,6 +147,9 @@ namespace AresInterop
             {
                 JsonData error = new JsonData(JsonType.Object);
                 error["response"] = refused.Message;
+                // InboxPanel.MarkMsgAsRead reads messageID from every processMail reply, errors too.
+                if (aMsg.Data.Contains("messageID"))
+                    error["messageID"] = aMsg.Data["messageID"];
                 reply = new Message(name + "_response", error);
                 reply.IsError = true;
             }
