@@ -1,6 +1,6 @@
 // Stand-in for the Ares engine's platform services: the platform comes from a host setting;
-// save and options data are files in a save folder; stats, awardments, friends and resolutions
-// are kept in memory or read from the settings file "platform.json" in the save folder. Sign-in
+// save and options data are files in a save folder; stats, awardments, friends, resolutions and
+// the display mode chosen are kept in memory or in the settings file "platform.json" there. Sign-in
 // and store services are not here: nothing is bought.
 using System;
 using System.Collections.Generic;
@@ -51,6 +51,10 @@ namespace AresInterop
                 foreach (string key in ((System.Collections.IDictionary)stats).Keys)
                     s_Stats[key] = (int)stats[key];
             }
+            JsonData resolution = Settings("resolution");
+            s_ResolutionIndex = resolution != null ? (int)resolution["index"] : 0;
+            s_FullScreen = resolution != null && (bool)resolution["full_screen"];
+            Logger.Log("Platform " + aPlatform + ", saves in " + asSaveFolder);
         }
 
         public static PlatformEnum GetCurrentPlatform() { return s_Platform; }
@@ -105,12 +109,17 @@ namespace AresInterop
         /// <summary>Stats are written to the settings file, where the next start reads them.</summary>
         public static void CommitStats()
         {
-            string text = ReadFile("platform.json");
-            JsonData settings = text != null ? JsonMapper.ToObject(text) : new JsonData(JsonType.Object);
             JsonData stats = new JsonData(JsonType.Object);
             foreach (KeyValuePair<string, int> pair in s_Stats)
                 stats[pair.Key] = pair.Value;
-            settings["stats"] = stats;
+            WriteSetting("stats", stats);
+        }
+
+        static void WriteSetting(string asKey, JsonData aValue)
+        {
+            string text = ReadFile("platform.json");
+            JsonData settings = text != null ? JsonMapper.ToObject(text) : new JsonData(JsonType.Object);
+            settings[asKey] = aValue;
             WriteFile("platform.json", settings.ToJson(true));
         }
 
@@ -131,15 +140,16 @@ namespace AresInterop
             return friends.ToArray();
         }
 
-        /// <summary>Resolutions from the settings file's "resolutions" list of [w, h], else 1280x720.</summary>
+        /// <summary>
+        /// Resolutions from the settings file's "resolutions" list of [w, h], else the display's
+        /// usual three: 1280x720, 1600x900, 1920x1080.
+        /// </summary>
         public static ResolutionInfo[] GetResolutionList()
         {
+            JsonData resolutions = Settings("resolutions") ?? JsonMapper.ToObject("[[1280, 720], [1600, 900], [1920, 1080]]");
             List<ResolutionInfo> list = new List<ResolutionInfo>();
-            JsonData resolutions = Settings("resolutions");
-            for (int i = 0; resolutions != null && i < resolutions.Count; ++i)
+            for (int i = 0; i < resolutions.Count; ++i)
                 list.Add(new ResolutionInfo(i, (int)resolutions[i][0], (int)resolutions[i][1]));
-            if (list.Count == 0)
-                list.Add(new ResolutionInfo(0, 1280, 720));
             return list.ToArray();
         }
 
@@ -155,7 +165,13 @@ namespace AresInterop
         {
             s_ResolutionIndex = aiIndex;
             s_FullScreen = abFullScreen;
-            Logger.Log("Resolution " + aiIndex + (abFullScreen ? " full screen" : " windowed"));
+            // The display mode is the platform's to keep: the next start comes up in it.
+            JsonData resolution = new JsonData(JsonType.Object);
+            resolution["index"] = aiIndex;
+            resolution["full_screen"] = abFullScreen;
+            WriteSetting("resolution", resolution);
+            ResolutionInfo info = GetResolutionIndex();
+            Logger.Log("Resolution " + info.Width + "x" + info.Height + (abFullScreen ? " full screen" : " windowed"));
         }
 
         public static void ClickLink(string asUrl)

@@ -1,7 +1,8 @@
 // Stand-in for the Ares engine's native screen manager: the bodies behind the internal calls of
 // FlowManager, Panel and MenuPanel (bound by stubs/AresBinder). Screens and panels come from
-// config ("screens" and "panels"); panels keep their widgets, node visibility and playing anims
-// here, and nothing is drawn.
+// config ("screens" and "panels"; a panel's "share_focus": false keeps input from the panels
+// under it); panels keep their widgets, node visibility and playing anims here, and nothing is
+// drawn.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -38,9 +39,13 @@ namespace AresInterop.Flow
 
         public Widget FindWidget(string asName)
         {
-            // "a:b:c" is a path of widgets, each under the one before.
+            // "a:b:c" is a path of widgets, each under the one before, unless a widget has that
+            // very name (e.g. a credits link named after its address).
+            Widget found = AllWidgets().FirstOrDefault(w => w.Name == asName);
+            if (found != null)
+                return found;
             string[] path = asName.Split(':');
-            Widget found = AllWidgets().FirstOrDefault(w => w.Name == path[0]);
+            found = AllWidgets().FirstOrDefault(w => w.Name == path[0]);
             for (int i = 1; i < path.Length && found != null; ++i)
                 found = found.FindWidget(path[i]);
             return found;
@@ -118,9 +123,21 @@ namespace AresInterop.Flow
             s_CurScreen = asName;
             foreach (string name in names)
             {
+                // A panel whose Enter went on to another screen (a loading screen) ends this one.
+                if (s_CurScreen != asName)
+                    break;
                 if (!s_Panels.Any(p => p.Name == name))
                     EnterPanel(name);
             }
+        }
+
+        /// <summary>A panel that starts its own exit leaves the screen; it exits once CanExit allows.</summary>
+        public static void StartExit(NativePanel aPanel)
+        {
+            if (!s_Panels.Remove(aPanel))
+                return;
+            aPanel.Exiting = true;
+            s_Exiting.Add(aPanel);
         }
 
         /// <summary>Exits each exiting panel whose CanExit allows it.</summary>
@@ -137,12 +154,17 @@ namespace AresInterop.Flow
             }
         }
 
+        /// <summary>The panel is built while CurScreen still names the screen it is added to.</summary>
         public static void AddPanel(string asName)
         {
             if (s_Panels.Any(p => p.Name == asName))
                 return;
+            Panel panel = CreatePanel(asName);
+            if (panel == null)
+                return;
             s_CurScreen = s_CurScreen + "+" + asName;
-            EnterPanel(asName);
+            s_Panels.Add(Native(panel));
+            panel.Enter();
         }
 
         static void EnterPanel(string asName)
@@ -172,6 +194,8 @@ namespace AresInterop.Flow
             Panel panel = (Panel)RuntimeHelpers.GetUninitializedObject(type);
             NativePanel native = Native(panel);
             native.Name = asName;
+            // "share_focus": false keeps input from the panels under it (a popup over a menu).
+            config.SafeGet("share_focus", ref native.FocusSharing);
             MenuPanel menu = panel as MenuPanel;
             JsonData widgets = null;
             if (config.SafeGet("widgets", ref widgets) && widgets.IsArray)
@@ -227,7 +251,7 @@ namespace AresInterop.Flow
                 widget.Enter();
         }
 
-        public static void BaseStartExit(Panel p) { }
+        public static void BaseStartExit(Panel p) { FlowManagerNative.StartExit(N(p)); }
 
         public static void BaseExit(Panel p)
         {
@@ -406,7 +430,10 @@ namespace AresInterop.Flow
         {
             JsonData list = Config.GetObjectFromPath(asPath);
             for (int i = 0; list != null && i < list.Count; ++i)
-                CreateEntityIdFromConfigPath(p, (string)list[i]);
+            {
+                uint id = CreateEntityIdFromConfigPath(p, (string)list[i]);
+                Logger.Trace(N(p).Name + " created entity " + id + " " + (string)list[i]);
+            }
         }
 
         public static void DestroyEntity(Panel p, uint e) { EntityManager.DestroyEntity(e); }

@@ -122,8 +122,12 @@ namespace AresInterop
             return s_Sounds.TryGetValue(aiHandle, out sound) ? Json.ReadFloat(CueData(sound.Cue), "tempo", 120.0f) : 0.0f;
         }
 
+        /// <summary>Keeps the value; a change is logged, as a mixer's level would be heard.</summary>
         public static void SetSoundBusParameter(string asBus, int aiIndex, float afValue)
         {
+            float old;
+            if (!s_BusParameters.TryGetValue(asBus + "/" + aiIndex, out old) || old != afValue)
+                Logger.Trace("Sound bus " + asBus + " " + aiIndex + " = " + afValue);
             s_BusParameters[asBus + "/" + aiIndex] = afValue;
         }
 

@@ -14,10 +14,16 @@ namespace AresInterop
             GameDataServer.Instance.Receive(aMsg);
         }
 
-        /// <summary>Requests to the page that hosts the game (browser builds); the server stand-in takes them too.</summary>
+        /// <summary>
+        /// Requests to the page that hosts the game: "open_new_page" opens its "address" through
+        /// the platform; the others go to the server stand-in.
+        /// </summary>
         public static void SendBrowserRequest(Message aMsg)
         {
-            GameDataServer.Instance.Receive(aMsg);
+            if (aMsg.MessageType == "open_new_page")
+                AresPlatform.ClickLink((string)aMsg.Data["address"]);
+            else
+                GameDataServer.Instance.Receive(aMsg);
         }
 
         public static void LogDataPoint(string asEvent, string asDetail, int aiLevel, int aiTime, int aiValue)

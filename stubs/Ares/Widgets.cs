@@ -1,6 +1,7 @@
 // Stand-in for the Ares engine's GUI widgets: built from a panel's config or a "create_widget"
 // message, they keep their text, visibility, position, enable state and node settings so the host
-// can print them. Nothing is drawn.
+// can print them; a state the widget's config lists under "states" may show or hide it. Nothing
+// is drawn.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -173,7 +174,15 @@ namespace AresInterop.Flow
         public void SetModColor(Vector4 aColor) { _ModColor = aColor; }
         public void SetModColor(string asMesh, Vector4 aColor) { _ModColor = aColor; }
         public void SetModColor(float r, float g, float b, float a) { _ModColor = new Vector4(r, g, b, a); }
-        public void SetState(string asState) { _Materials["state"] = asState; }
+        /// <summary>A state the widget's config lists under "states" may show or hide it ("visible").</summary>
+        public void SetState(string asState)
+        {
+            _Materials["state"] = asState;
+            bool visible = true;
+            JsonData state = Config.GetObjectFromPath("states/" + asState, _WidgetData);
+            if (state != null && state.SafeGet("visible", ref visible))
+                Disabled = !visible;
+        }
 
         /// <summary>The widget's anim plays on its panel as an entity animation named after the widget.</summary>
         public void PlayAnimation(string asAnim, bool abStopOthers)
@@ -184,9 +193,11 @@ namespace AresInterop.Flow
         public string GetParentNodeName() { return ParentNode; }
         public string GetChildNodeName(string asChild) { return Name + ":" + asChild; }
 
+        /// <summary>Name, text, and the nodes hidden on it (e.g. a check box's tick).</summary>
         public override string ToString()
         {
-            return Name + (_Text.Length > 0 ? " \"" + _Text + "\"" : "");
+            string hidden = string.Join(" ", _NodeVisibility.Where(n => !n.Value).Select(n => n.Key));
+            return Name + (_Text.Length > 0 ? " \"" + _Text + "\"" : "") + (hidden.Length > 0 ? " (hidden: " + hidden + ")" : "");
         }
     }
 
@@ -225,13 +236,29 @@ namespace AresInterop.Flow
 
         public void SetSliderPercent(float afPercent) { _Percent = MathHelper.Clamp(afPercent, 0.0f, 1.0f); }
 
-        /// <summary>A click on the bar sets the percent from where along its width it lands.</summary>
+        /// <summary>
+        /// A click on the bar sets the percent from where along it the click lands (left to right,
+        /// or top to bottom for a bar taller than wide); being the player's own move, it also
+        /// sends "manual_slider_update".
+        /// </summary>
         public override bool OnLeftMouseClick(int x, int y)
         {
             if (!IsMouseOver(x, y))
                 return false;
-            Percent = (x - (ScreenPosition.X - _Size.X * Scale.X / 2)) / (_Size.X * Scale.X);
+            if (_Size.Y > _Size.X)
+                Percent = (y - (ScreenPosition.Y - _Size.Y * Scale.Y / 2)) / (_Size.Y * Scale.Y);
+            else
+                Percent = (x - (ScreenPosition.X - _Size.X * Scale.X / 2)) / (_Size.X * Scale.X);
+            JsonData data = new JsonData(JsonType.Object);
+            data["slider_name"] = Name;
+            data["slider_amount"] = _Percent;
+            Switchboard.QueueMessage(new Message("manual_slider_update", data));
             return true;
+        }
+
+        public override string ToString()
+        {
+            return base.ToString() + " " + Math.Round(_Percent * 100) + "%";
         }
     }
 
