@@ -37,15 +37,45 @@ namespace AresHost
             throw new ArgumentException("Unknown platform " + asName + " (void, pc, steam, ios or nacl)");
         }
 
-        /// <summary>Boots the game as the engine did: config, platform, Init, saved state, first screen.</summary>
-        public void Start(string asDataFolder, string asSaveFolder, AresPlatform.PlatformEnum aPlatform)
+        /// <summary>
+        /// Boots the game as the engine did: config (with each "path=value" setting laid over
+        /// it), platform, Init, saved state, first screen.
+        /// </summary>
+        public void Start(string asDataFolder, string asSaveFolder, AresPlatform.PlatformEnum aPlatform, IEnumerable<string> asSettings = null)
         {
             Config.Load(asDataFolder);
+            foreach (string setting in asSettings ?? Enumerable.Empty<string>())
+                Set(setting);
             AresPlatform.Setup(aPlatform, asSaveFolder);
             BelneFen.Startup.Init();
             Interop.DeserializeGameState();
             FlowManager.GotoScreen((string)Config.Instance["first_screen"]);
             Tick(1);
+        }
+
+        /// <summary>"a/b=value": sets config key b under a; the value is JSON, else a plain string.</summary>
+        static void Set(string asSetting)
+        {
+            int equals = asSetting.IndexOf('=');
+            string[] path = asSetting.Substring(0, equals).Split('/');
+            string text = asSetting.Substring(equals + 1);
+            JsonData value;
+            try
+            {
+                value = JsonMapper.ToObject(text);
+            }
+            catch (Exception)
+            {
+                value = text;
+            }
+            JsonData node = Config.Instance;
+            for (int i = 0; i < path.Length - 1; ++i)
+            {
+                if (!node.Contains(path[i]))
+                    node[path[i]] = new JsonData(JsonType.Object);
+                node = node[path[i]];
+            }
+            node[path[path.Length - 1]] = value;
         }
 
         /// <summary>One frame: messages, panel updates, entities, sounds, then pending exits.</summary>
@@ -114,6 +144,12 @@ namespace AresHost
             }
             if (FlowManager.CurScreen != screen)
                 _Out.WriteLine("> screen: " + FlowManager.CurScreen);
+            // The game asked the platform to quit: the engine stops.
+            if (AresPlatform.ExitRequested)
+            {
+                _Out.WriteLine("> exit");
+                return false;
+            }
             return true;
         }
 

@@ -12,7 +12,8 @@ namespace BelneFen.Tests
     {
         public readonly string SaveFolder = Path.Combine(Path.GetTempPath(), "belnefen-" + Guid.NewGuid().ToString("N"));
 
-        public string Run(string asCommands, string asPlatform = "pc")
+        /// <summary>asSettings: config "path=value" settings for the host's --set.</summary>
+        public string Run(string asCommands, string asPlatform = "pc", params string[] asSettings)
         {
             ProcessStartInfo start = new ProcessStartInfo("dotnet")
             {
@@ -26,6 +27,11 @@ namespace BelneFen.Tests
             start.ArgumentList.Add(asPlatform);
             start.ArgumentList.Add("--save");
             start.ArgumentList.Add(SaveFolder);
+            foreach (string setting in asSettings)
+            {
+                start.ArgumentList.Add("--set");
+                start.ArgumentList.Add(setting);
+            }
             using (Process process = Process.Start(start))
             {
                 process.StandardInput.Write(asCommands.Replace(";", "\n") + "\nquit\n");
