@@ -32,13 +32,13 @@ namespace BelneFen
         }
 
         /// <summary>
-        /// Expects both keys written by Serialize; the game state is restored before the player
-        /// profile.
+        /// Expects both keys written by Serialize; the player profile is restored before the game
+        /// state, because reading the profile resets the game state.
         /// </summary>
         public static void Deserialize(JsonData aData)
         {
-            GameState.Instance.Deserialize(aData["game_state"]);
             PlayerProfile.Instance.ReadSaveData(aData["player_profile"]);
+            GameState.Instance.Deserialize(aData["game_state"]);
         }
     }
 }
