@@ -798,9 +798,7 @@ namespace BelneFen {
 			if (_FossilCoins < aiCost)
 				return false;
 			
-			_FossilCoins -= aiCost;
-
-			ZalravexPlatform.Instance.PersistPlayerField(PlayerField.Coins, null, -aiCost, OnPersistFailure);
+			UpdateAndCollectGainedCoins(-aiCost);
 			ObtainStoreItem(asItemName);
 			
 			return true;

@@ -308,9 +308,9 @@ namespace BelneFen.Panels
         
         public void UpdateWidgetStatus()
         {
-            // This relies on the UserState enum order: any state before LoadingSaveData counts as
-            // not logged in.
-            bool bUserNotLoggedIn = ZalravexPlatform.Instance.CurrentUserState < ZalravexPlatform.UserState.LoadingSaveData;
+            // This relies on the UserState enum order: any state before Ready counts as not logged
+            // in, so the loading text below shows for each of them.
+            bool bUserNotLoggedIn = ZalravexPlatform.Instance.CurrentUserState < ZalravexPlatform.UserState.Ready;
             _HasStarted = !bUserNotLoggedIn;
             
             // The start button stays active until the player is logged in and the show delay has

@@ -124,9 +124,9 @@ namespace BelneFen.Platforms
 		{
 			Logger.Trace("Saving Field: "+aFieldType+" Value: "+aValue.ToJson(true));
 
-			// The failure callback runs only when the proxy reports the request as an error.
+			// The failure callback runs only when the proxy reports the response as an error.
 			Action<Message, Message> checkPersistResponse = (aRequest, aResponse) =>
-			{ if (GameDataServerProxy.Instance.HandleErrorMessage(aRequest)) aOnFailure( aRequest, aResponse ); };
+			{ if (GameDataServerProxy.Instance.HandleErrorMessage(aResponse)) aOnFailure( aRequest, aResponse ); };
 
 			switch(aFieldType)
 			{
