@@ -1,7 +1,8 @@
 // Stand-in for the game data server: answers each "<name>_request" that carries a msg_id with
 // "<name>_response" and the same msg_id, queued so it arrives on a later frame. Answers come from
 // an in-memory store of players (saved fields, coins, mail) and challenges that the requests
-// change; the config's "server" node, if there is one, seeds it.
+// change; the config's "server" node, if there is one, seeds it. Requests named in the seed's
+// "unanswered" list get no reply, as when a reply is lost.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -59,10 +60,12 @@ namespace AresInterop
         readonly List<Challenge> _Challenges = new List<Challenge>();
         int _LastMailId;
         int _ChallengeReward = 10;
+        readonly List<string> _Unanswered = new List<string>();
 
-        /// <summary>Seed: user_name, coins, challenge_reward, challenges [{issuer, name, developer,
-        /// awardment_property, to: [names], data: {...}}] numbered "1", "2"... in order, and mail for
-        /// the player [{messageType, message, names, coins, challengeID}].</summary>
+        /// <summary>Seed: user_name, coins, challenge_reward, unanswered [request names], challenges
+        /// [{issuer, name, developer, awardment_property, to: [names], played_by: [names who
+        /// completed it], data: {...}}] numbered "1", "2"... in order, and mail for the player
+        /// [{messageType, message, names, coins, challengeID}].</summary>
         GameDataServer()
         {
             JsonData seed = Config.GetObjectFromPath("server");
@@ -72,6 +75,9 @@ namespace AresInterop
             _ChallengeReward = Json.ReadInt(seed, "challenge_reward", _ChallengeReward);
             GetPlayer(UserName).Coins = Json.ReadInt(seed, "coins", 0);
             JsonData list = null;
+            if (seed.SafeGet("unanswered", ref list))
+                _Unanswered.AddRange(list.Cast<JsonData>().Select(n => (string)n));
+            list = null;
             if (seed.SafeGet("challenges", ref list))
             {
                 foreach (JsonData item in list)
@@ -86,6 +92,10 @@ namespace AresInterop
                     item.SafeGet("to", ref to);
                     for (int i = 0; to != null && i < to.Count; ++i)
                         challenge.Status[(string)to[i]] = "challenged";
+                    to = null;
+                    item.SafeGet("played_by", ref to);
+                    for (int i = 0; to != null && i < to.Count; ++i)
+                        challenge.Status[(string)to[i]] = "completed";
                 }
             }
             list = null;
@@ -124,7 +134,7 @@ namespace AresInterop
         public void LogDataPoint(string asEvent, string asDetail, int aiLevel, int aiTime, int aiValue)
         {
             DataPoints.Add(asEvent + "," + asDetail + "," + aiLevel + "," + aiTime + "," + aiValue);
-            Logger.Trace("Data point " + DataPoints[DataPoints.Count - 1]);
+            Logger.Log("Data point " + DataPoints[DataPoints.Count - 1]);
         }
 
         public void Receive(Message aMsg)
@@ -138,6 +148,11 @@ namespace AresInterop
                 return;
             }
             string name = aMsg.MessageType.Replace("_request", "");
+            if (_Unanswered.Contains(name))
+            {
+                Logger.Log("Game data server: no answer to " + aMsg.MessageType);
+                return;
+            }
             Message reply;
             try
             {

@@ -7,6 +7,7 @@ namespace AresInterop.Inputs
         public enum KeyCode
         {
             KC_ESCAPE = 0x01, KC_1 = 0x02, KC_9 = 0x0A, KC_0 = 0x0B, KC_BACK = 0x0E, KC_E = 0x12,
+            KC_2 = 0x03, KC_3 = 0x04, KC_4 = 0x05, KC_5 = 0x06, KC_6 = 0x07, KC_7 = 0x08, KC_8 = 0x09,
             KC_RETURN = 0x1C, KC_A = 0x1E, KC_D = 0x20, KC_F = 0x21, KC_C = 0x2E, KC_B = 0x30,
         }
     }

@@ -12,6 +12,26 @@ namespace BelneFen.Tests
     {
         public readonly string SaveFolder = Path.Combine(Path.GetTempPath(), "belnefen-" + Guid.NewGuid().ToString("N"));
 
+        /// <summary>The data folder the runs load: the game's own until SetData makes a copy.</summary>
+        string _DataFolder = Path.Combine(AppContext.BaseDirectory, "data");
+
+        /// <summary>Writes a data file (e.g. "gameconfig.json") over a copy of the game's data, for this object's runs.</summary>
+        public void SetData(string asFile, string asJson)
+        {
+            string copy = Path.Combine(SaveFolder, "data");
+            if (_DataFolder != copy)
+            {
+                foreach (string file in Directory.GetFiles(_DataFolder, "*", SearchOption.AllDirectories))
+                {
+                    string target = Path.Combine(copy, Path.GetRelativePath(_DataFolder, file));
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    File.Copy(file, target);
+                }
+                _DataFolder = copy;
+            }
+            File.WriteAllText(Path.Combine(copy, asFile), asJson);
+        }
+
         public string Run(string asCommands, string asPlatform = "pc")
         {
             ProcessStartInfo start = new ProcessStartInfo("dotnet")
@@ -24,6 +44,8 @@ namespace BelneFen.Tests
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "AresHost.dll"));
             start.ArgumentList.Add("--platform");
             start.ArgumentList.Add(asPlatform);
+            start.ArgumentList.Add("--data");
+            start.ArgumentList.Add(_DataFolder);
             start.ArgumentList.Add("--save");
             start.ArgumentList.Add(SaveFolder);
             using (Process process = Process.Start(start))
