@@ -44,7 +44,7 @@ namespace BelneFen.Tests
                 Assert.Contains("> screen: title_screen+options_panel", output);
                 Assert.Contains("    popup_widget \"Finish the tutorial first?", run.Run("wait 1;press challenges;screen"));
                 Assert.Contains("> screen: credits_screen", output);
-                Assert.Contains("> screen: loading_challenges_screen", output);
+                Assert.Contains("GotoScreen loading_challenges_screen", output);
 
                 WriteSave(run, "save.json", ReturningPlayer);
                 Assert.Contains("GotoScreen loading_levelselect_from_title", run.Run("wait 1;press play_game"));
