@@ -30,9 +30,11 @@ namespace AresInterop
             return EntityManager.GetComponent<T>(_iId);
         }
 
+        /// <summary>Every component of the type on the entity; null when it has none, as the engine gives it.</summary>
         public T[] AsAll<T>() where T : class
         {
-            return EntityManager.Components(_iId).OfType<T>().ToArray();
+            T[] all = EntityManager.Components(_iId).OfType<T>().ToArray();
+            return all.Length > 0 ? all : null;
         }
 
         /// <summary>Delivers the message at once to each component of the entity.</summary>
@@ -288,9 +290,11 @@ namespace AresInterop
             s_Entities.Remove(aId);
         }
 
+        /// <summary>Every component of the type on any entity; null when there is none, as the engine gives it.</summary>
         public static T[] GetAllComponents<T>() where T : class
         {
-            return s_Entities.Values.ToList().SelectMany(r => r.Components.OfType<T>()).ToArray();
+            T[] all = s_Entities.Values.ToList().SelectMany(r => r.Components.OfType<T>()).ToArray();
+            return all.Length > 0 ? all : null;
         }
 
         public static bool AnyComponentsExist<T>() where T : class
@@ -339,7 +343,7 @@ namespace AresInterop
         {
             if (!aMsg.IsForEntityBroadcast)
                 return;
-            foreach (AresScriptComponent script in GetAllComponents<AresScriptComponent>())
+            foreach (AresScriptComponent script in GetAllComponents<AresScriptComponent>() ?? new AresScriptComponent[0])
                 script.HandleMessage(aMsg);
         }
 

@@ -25,6 +25,8 @@ namespace AresInterop.Flow
         public Dictionary<string, float> PlayingAnims = new Dictionary<string, float>();
         public HashSet<string> LoopingAnims = new HashSet<string>();
         public string Scene, Camera;
+        /// <summary>Entities made through this panel; they go when it exits.</summary>
+        public List<uint> Entities = new List<uint>();
 
         public IEnumerable<Widget> AllWidgets()
         {
@@ -236,6 +238,11 @@ namespace AresInterop.Flow
                 widget.Exit();
             n.Entered = false;
             n.PlayingAnims.Clear();
+            // The panel's scene goes with it, newest entity first, so the level entity that made
+            // the others is removed last.
+            foreach (uint id in n.Entities.OrderByDescending(i => i).ToList())
+                EntityManager.DestroyEntity(id);
+            n.Entities.Clear();
         }
 
         /// <summary>Widgets update, then anims advance; each that ends sends AnimationEnded to the panel.</summary>
@@ -388,25 +395,42 @@ namespace AresInterop.Flow
 
         public static uint CreateEntityIdFromType(Panel p, string asType)
         {
-            return EntityManager.CreateEntity(Config.GetObjectFromPath("entities/" + asType), asType);
+            return Own(p, EntityManager.CreateEntity(Config.GetObjectFromPath("entities/" + asType), asType));
         }
 
         public static uint CreateEntityIdFromConfigPath(Panel p, string asPath)
         {
-            return EntityManager.CreateEntity(Config.GetObjectFromPath(asPath), asPath);
+            return Own(p, EntityManager.CreateEntity(Config.GetObjectFromPath(asPath), asPath));
         }
 
         public static uint CreateAndDeserializeEntity(Panel p, string asData)
         {
-            return EntityManager.DeserializeEntity(asData);
+            return Own(p, EntityManager.DeserializeEntity(asData));
         }
 
-        /// <summary>Each entry of the config list at asPath is an entity type path.</summary>
+        static uint Own(Panel p, uint aId)
+        {
+            if (aId != 0)
+                N(p).Entities.Add(aId);
+            return aId;
+        }
+
+        /// <summary>
+        /// Each entry of the config list at asPath is an entity type under "entities/" (else a
+        /// config path), or an entity's config written in place.
+        /// </summary>
         public static void CreateEntitiesFromList(Panel p, string asPath)
         {
             JsonData list = Config.GetObjectFromPath(asPath);
             for (int i = 0; list != null && i < list.Count; ++i)
-                CreateEntityIdFromConfigPath(p, (string)list[i]);
+            {
+                if (list[i].IsObject)
+                    Own(p, EntityManager.CreateEntity(list[i], asPath + "/" + i));
+                else if (Config.GetObjectFromPath("entities/" + (string)list[i]) != null)
+                    CreateEntityIdFromType(p, (string)list[i]);
+                else
+                    CreateEntityIdFromConfigPath(p, (string)list[i]);
+            }
         }
 
         public static void DestroyEntity(Panel p, uint e) { EntityManager.DestroyEntity(e); }
@@ -428,10 +452,13 @@ namespace AresInterop.Flow
         public static Widget FindWidget(Panel p, string aWidgetName) { return N(p).FindWidget(aWidgetName); }
         public static string AddSceneNode(Panel p, string asAttachNodeName) { return asAttachNodeName; }
 
+        /// <summary>A node placed by SetNodePosition, else the scene's node from config ("scenes/<scene>/nodes"), else the origin.</summary>
         public static Vector3 GetNodeWorldPosition(Panel p, string aNodeName)
         {
+            NativePanel n = N(p);
             Vector3 pos;
-            N(p).NodePositions.TryGetValue(aNodeName ?? "", out pos);
+            if (!n.NodePositions.TryGetValue(aNodeName ?? "", out pos) && n.Scene != null && aNodeName != null)
+                Json.ReadVector3(Config.GetObjectFromPath("scenes/" + n.Scene + "/nodes"), aNodeName, ref pos);
             return pos;
         }
 

@@ -664,7 +664,7 @@ namespace AresInterop.NativeComponents
         /// <summary>Once a frame: every pair on different entities, then enter and leave events from the change.</summary>
         internal static void CheckAll()
         {
-            SimpleCollidable[] all = EntityManager.GetAllComponents<SimpleCollidable>();
+            SimpleCollidable[] all = EntityManager.GetAllComponents<SimpleCollidable>() ?? new SimpleCollidable[0];
             Shape[] shapes = all.Select(c => c.GetShape()).ToArray();
             HashSet<uint>[] touching = all.Select(c => new HashSet<uint>()).ToArray();
             for (int i = 0; i < all.Length; ++i)

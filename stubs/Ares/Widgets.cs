@@ -57,7 +57,8 @@ namespace AresInterop.Flow
             Json.ReadVector2(_WidgetData, "size", ref size);
             _Size = size;
             JsonData children = null;
-            if (_WidgetData.SafeGet("widgets", ref children) && children.IsArray)
+            // "children" is the same list as "widgets", as the widget-list messages give it.
+            if ((_WidgetData.SafeGet("widgets", ref children) || _WidgetData.SafeGet("children", ref children)) && children.IsArray)
             {
                 for (int i = 0; i < children.Count; ++i)
                     AddChild(WidgetFactory.Create(children[i], aParent));

@@ -145,6 +145,17 @@ namespace AresHost
                 foreach (Widget widget in panel.AllWidgets().Where(w => w.IsVisible))
                     _Out.WriteLine("    " + widget);
             }
+            // The scene: each entity's type and, where it has a Transform, its world position.
+            foreach (uint id in EntityManager.AllIds())
+            {
+                AresInterop.NativeComponents.Transform transform = EntityManager.GetComponent<AresInterop.NativeComponents.Transform>(id);
+                _Out.WriteLine("  entity " + id + " " + EntityManager.TypeOf(id) + (transform != null ? " at " + Format(transform.Pos) : ""));
+            }
+        }
+
+        static string Format(Microsoft.Xna.Framework.Vector3 aPos)
+        {
+            return string.Format(System.Globalization.CultureInfo.InvariantCulture, "({0:0.##}, {1:0.##}, {2:0.##})", aPos.X, aPos.Y, aPos.Z);
         }
 
         /// <summary>Presses the visible widget of that name (or "parent:child" path) on the topmost panel that has it.</summary>
