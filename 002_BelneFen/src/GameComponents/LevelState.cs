@@ -642,12 +642,11 @@ namespace BelneFen.GameComponents
             Vector3 pos = Vector3.Zero;
 
             levelOrigin.X -= (float)(scale * (_LevelBounds.X - 1) * .5f);
-            // Grid Y maps onto world Z. The offset is taken from levelOrigin.Y but applied to
-            // pos.Z, so the result does not depend on the level's world height and pos.Y stays 0.
-            levelOrigin.Y -= (float)(scale * (_LevelBounds.Y - 1) * .5f);
+            // Grid Y maps onto world Z, as in PosToGridVector2; pos.Y stays 0.
+            levelOrigin.Z -= (float)(scale * (_LevelBounds.Y - 1) * .5f);
 
             pos.X = (float)(x * scale + levelOrigin.X);
-            pos.Z = (float)(y * scale + levelOrigin.Y);
+            pos.Z = (float)(y * scale + levelOrigin.Z);
 
             return pos;
         }

@@ -26,6 +26,7 @@ namespace BelneFen.Panels
             // a loading tip mesh.
             if (level.Contains("loading_tip_mesh"))
             {
+                _sTipMesh = (string)level["loading_tip_mesh"];
                 SetScene((string)_PanelData["tip_scene"]);
                 SetCamera((string)_PanelData["tip_camera"]);
             }
