@@ -63,6 +63,8 @@ namespace AresInterop.Flow
     {
         /// <summary>World units to screen pixels of the top-down view.</summary>
         public const float PixelsPerUnit = 10.0f;
+        /// <summary>Height of the top-down camera above the ground.</summary>
+        public const float CameraHeight = 100.0f;
 
         static string s_CurScreen = "";
         static readonly List<NativePanel> s_Panels = new List<NativePanel>();
@@ -206,10 +208,22 @@ namespace AresInterop.Flow
             Logger.Trace("Unload resources of " + asName);
         }
 
+        /// <summary>
+        /// Menu panels lay out in screen pixels, other panels (the game) in world units of the
+        /// top-down view. A screen point goes to the ground under it, or, with afProjectBack, to
+        /// that distance below the camera.
+        /// </summary>
         public static Vector3 ConvertCoords(Vector3 aPos, Panel aFromPanel, Panel aToPanel, float afProjectBack)
         {
-            // Every panel shares the one top-down view, so coordinates carry over unchanged.
-            return aPos;
+            bool fromScreen = aFromPanel is MenuPanel;
+            if (fromScreen == aToPanel is MenuPanel)
+                return aPos;
+            if (!fromScreen)
+                return WorldToScreen(aPos);
+            Vector3 world = ScreenToWorld(aPos.X, aPos.Y);
+            if (afProjectBack != 0)
+                world.Y = CameraHeight - afProjectBack;
+            return world;
         }
 
         public static Vector3 ScreenToWorld(float x, float y) { return new Vector3(x / PixelsPerUnit, 0, y / PixelsPerUnit); }
@@ -385,7 +399,7 @@ namespace AresInterop.Flow
 
         public static void SetScene(Panel p, string asScene) { N(p).Scene = asScene; }
         public static void SetCamera(Panel p, string asCameraName) { N(p).Camera = asCameraName; }
-        public static Vector3 GetCameraPosition(Panel p) { return new Vector3(0, 100, 0); }
+        public static Vector3 GetCameraPosition(Panel p) { return new Vector3(0, FlowManagerNative.CameraHeight, 0); }
         public static Vector3 GetCameraDirection(Panel p) { return -Vector3.UnitY; }
 
         public static void Load(Panel p, string asToLoad) { Logger.Trace(N(p).Name + " loads " + asToLoad); }
@@ -447,7 +461,15 @@ namespace AresInterop.Flow
             return ground;
         }
 
-        public static Vector3 GetWorldPosition(Panel p, float screenX, float screenY, float camDist) { return FlowManagerNative.ScreenToWorld(screenX, screenY); }
+        /// <summary>The point under the screen point at camDist from the camera, in the panel's own space.</summary>
+        public static Vector3 GetWorldPosition(Panel p, float screenX, float screenY, float camDist)
+        {
+            if (p is MenuPanel)
+                return new Vector3(screenX, screenY, camDist);
+            Vector3 world = FlowManagerNative.ScreenToWorld(screenX, screenY);
+            world.Y = FlowManagerNative.CameraHeight - camDist;
+            return world;
+        }
         public static void RetainLoadedItems(Panel p, string aPanelName) { }
         public static Widget FindWidget(Panel p, string aWidgetName) { return N(p).FindWidget(aWidgetName); }
         public static string AddSceneNode(Panel p, string asAttachNodeName) { return asAttachNodeName; }
