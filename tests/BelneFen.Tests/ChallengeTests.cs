@@ -30,7 +30,7 @@ namespace BelneFen.Tests
                 // ann's loadout holds three cards.
                 Assert.Contains("challenge_widget1_card_hand2", output);
                 Assert.DoesNotContain("challenge_widget1_card_hand3", output);
-                Assert.Contains("> screen: loading_game_screen", output);
+                Assert.Contains("GotoScreen loading_game_screen", output);
                 Assert.Contains("\"current_level\": \"level_2\"", Saved(run));
             }
         }
