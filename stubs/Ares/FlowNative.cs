@@ -72,6 +72,7 @@ namespace AresInterop.Flow
         public const float CameraHeight = 100.0f;
 
         static string s_CurScreen = "";
+        static string s_PendingScreen;
         static readonly List<NativePanel> s_Panels = new List<NativePanel>();
         static readonly List<NativePanel> s_Exiting = new List<NativePanel>();
         static readonly ConditionalWeakTable<Panel, NativePanel> s_Natives = new ConditionalWeakTable<Panel, NativePanel>();
@@ -85,6 +86,7 @@ namespace AresInterop.Flow
             s_Panels.Clear();
             s_Exiting.Clear();
             s_CurScreen = "";
+            s_PendingScreen = null;
         }
 
         public static NativePanel Native(Panel aPanel)
@@ -99,10 +101,32 @@ namespace AresInterop.Flow
         }
 
         /// <summary>
+        /// Asks for a screen; as in the engine, the change is made once the frame or input event
+        /// being handled is over (FinishScreenChanges), so the code after the call still runs on
+        /// the old screen.
+        /// </summary>
+        public static void GotoScreen(string asName)
+        {
+            s_PendingScreen = asName;
+        }
+
+        /// <summary>The screen asked for (and one its panels ask for on entering) comes up, then exits finish.</summary>
+        public static void FinishScreenChanges()
+        {
+            while (s_PendingScreen != null)
+            {
+                string name = s_PendingScreen;
+                s_PendingScreen = null;
+                ChangeScreen(name);
+            }
+            FinishExits();
+        }
+
+        /// <summary>
         /// Panels of the old screen that the new one lacks get StartExit, then Exit once CanExit
         /// allows; panels of the new screen that are not up yet are created and entered.
         /// </summary>
-        public static void GotoScreen(string asName)
+        static void ChangeScreen(string asName)
         {
             JsonData screen = Config.GetObjectFromPath("screens/" + asName);
             if (screen == null)
@@ -127,8 +151,8 @@ namespace AresInterop.Flow
             s_CurScreen = asName;
             foreach (string name in names)
             {
-                // A panel whose Enter went on to another screen (a loading screen) ends this one.
-                if (s_CurScreen != asName)
+                // A panel whose Enter asks for another screen (a loading screen) ends this one.
+                if (s_PendingScreen != null)
                     break;
                 if (!s_Panels.Any(p => p.Name == name))
                     EnterPanel(name);

@@ -15,13 +15,12 @@ namespace AresInterop
         {
             public string Cue;
             public float Played, Length, Volume = 1.0f, FadeLeft = -1;
-            public bool Loop, StopAfterFade;
+            public bool Loop, StopAfterFade, Paused;
         }
 
         static readonly Dictionary<int, Sound> s_Sounds = new Dictionary<int, Sound>();
         static readonly Dictionary<string, float> s_BusParameters = new Dictionary<string, float>();
         static int s_NextSound = 1;
-        static bool s_SoundsPaused;
         static string s_SerializationName;
         static Func<JsonData> s_Serialize;
         static Action<JsonData> s_Deserialize;
@@ -34,7 +33,6 @@ namespace AresInterop
             s_Sounds.Clear();
             s_BusParameters.Clear();
             PlayedCues.Clear();
-            s_SoundsPaused = false;
             s_Serialize = null;
             s_Deserialize = null;
         }
@@ -77,7 +75,18 @@ namespace AresInterop
                 s_Sounds.Remove(handle);
         }
 
-        public static void PauseAllSounds(bool abPaused) { s_SoundsPaused = abPaused; }
+        /// <summary>Pauses the sounds playing now (cues started later play on), or resumes every paused one.</summary>
+        public static void PauseAllSounds(bool abPaused)
+        {
+            foreach (Sound sound in s_Sounds.Values)
+                sound.Paused = abPaused;
+        }
+
+        /// <summary>The cues playing, in the order they started; a paused one is marked so.</summary>
+        public static IEnumerable<string> PlayingCues()
+        {
+            return s_Sounds.Values.Select(s => s.Cue + (s.Paused ? " (paused)" : ""));
+        }
 
         public static void SetSoundVolume(int aiHandle, float afVolume)
         {
@@ -137,12 +146,10 @@ namespace AresInterop
             return s_BusParameters.TryGetValue(asBus + "/" + aiIndex, out value) ? value : 0.0f;
         }
 
-        /// <summary>Advances playing sounds: each ends after its length unless it loops; fades run out.</summary>
+        /// <summary>Advances playing sounds but paused ones: each ends after its length unless it loops; fades run out.</summary>
         public static void UpdateSounds(float dt)
         {
-            if (s_SoundsPaused)
-                return;
-            foreach (KeyValuePair<int, Sound> pair in s_Sounds.ToList())
+            foreach (KeyValuePair<int, Sound> pair in s_Sounds.Where(p => !p.Value.Paused).ToList())
             {
                 Sound sound = pair.Value;
                 sound.Played += dt;

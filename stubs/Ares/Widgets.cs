@@ -1,7 +1,7 @@
 // Stand-in for the Ares engine's GUI widgets: built from a panel's config or a "create_widget"
 // message, they keep their text, visibility, position, enable state and node settings so the host
-// can print them; a state the widget's config lists under "states" may show or hide it. Nothing
-// is drawn.
+// can print them; a state the widget's config lists under "states" may show or hide it and play
+// its anim. Nothing is drawn.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -175,14 +175,20 @@ namespace AresInterop.Flow
         public void SetModColor(Vector4 aColor) { _ModColor = aColor; }
         public void SetModColor(string asMesh, Vector4 aColor) { _ModColor = aColor; }
         public void SetModColor(float r, float g, float b, float a) { _ModColor = new Vector4(r, g, b, a); }
-        /// <summary>A state the widget's config lists under "states" may show or hide it ("visible").</summary>
+        /// <summary>
+        /// A state the widget's config lists under "states" may show or hide it ("visible") and
+        /// play its anim on the panel ("anim"), which then gets AnimationEnded.
+        /// </summary>
         public void SetState(string asState)
         {
             _Materials["state"] = asState;
             bool visible = true;
+            string anim = null;
             JsonData state = Config.GetObjectFromPath("states/" + asState, _WidgetData);
             if (state != null && state.SafeGet("visible", ref visible))
                 Disabled = !visible;
+            if (state != null && state.SafeGet("anim", ref anim) && _Parent != null)
+                PanelNative.PlayOgreSceneAnim(_Parent, anim, false);
         }
 
         /// <summary>The widget's anim plays on its panel as an entity animation named after the widget.</summary>

@@ -50,6 +50,7 @@ namespace AresHost
             BelneFen.Startup.Init();
             Interop.DeserializeGameState();
             FlowManager.GotoScreen((string)Config.Instance["first_screen"]);
+            FlowManagerNative.FinishScreenChanges();
             Tick(1);
         }
 
@@ -78,7 +79,7 @@ namespace AresHost
             node[path[path.Length - 1]] = value;
         }
 
-        /// <summary>One frame: messages, panel updates, entities, sounds, then pending exits.</summary>
+        /// <summary>One frame: messages, panel updates, entities, sounds, then screen changes and pending exits.</summary>
         public void Frame()
         {
             _Time += FrameTime;
@@ -90,7 +91,7 @@ namespace AresHost
             }
             EntityManager.Update(_Time, FrameTime);
             Interop.UpdateSounds(FrameTime);
-            FlowManagerNative.FinishExits();
+            FlowManagerNative.FinishScreenChanges();
         }
 
         public void Tick(int aiFrames)
@@ -121,18 +122,22 @@ namespace AresHost
                     break;
                 case "press":
                     Press(words[1]);
+                    FlowManagerNative.FinishScreenChanges();
                     Tick(1);
                     break;
                 case "key":
                     Key(words[1]);
+                    FlowManagerNative.FinishScreenChanges();
                     Tick(1);
                     break;
                 case "click":
                     Click(int.Parse(words[1]), int.Parse(words[2]));
+                    FlowManagerNative.FinishScreenChanges();
                     Tick(1);
                     break;
                 case "swipe":
                     Swipe(words[1] == "left" ? GestureDirection.SWIPE_LEFT : GestureDirection.SWIPE_RIGHT);
+                    FlowManagerNative.FinishScreenChanges();
                     Tick(1);
                     break;
                 case "save":
@@ -181,6 +186,7 @@ namespace AresHost
                 foreach (Widget widget in panel.AllWidgets().Where(w => w.IsVisible))
                     _Out.WriteLine("    " + widget);
             }
+            _Out.WriteLine("  sounds " + string.Join(", ", Interop.PlayingCues()));
             // The scene: each entity's type and, where it has a Transform, its world position.
             foreach (uint id in EntityManager.AllIds())
             {

@@ -18,6 +18,7 @@ namespace BelneFen.Tests
             Directory.Delete(folder, true);
 
             FlowManager.GotoScreen("empty");
+            FlowManagerNative.FinishScreenChanges();
 
             Assert.Equal("empty", FlowManager.CurScreen);
             Assert.Null(FlowManager.FindPanel("none"));
