@@ -419,6 +419,9 @@ namespace BelneFen.Panels
 
                 if (_CurBlock == null)
                 {
+                    if (HandleDinoClick(x, y))
+                        return true;
+
                     if (HandleResourceClick(x, y))
                     {
                         GopherVO.Instance.CheckVOEvent("avatar_gatherCoconutsVO");
