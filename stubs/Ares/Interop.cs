@@ -85,7 +85,7 @@ namespace AresInterop
         /// <summary>The cues playing, in the order they started; a paused one is marked so.</summary>
         public static IEnumerable<string> PlayingCues()
         {
-            return s_Sounds.Values.Select(s => s.Cue + (s.Paused ? " (paused)" : ""));
+            return s_Sounds.OrderBy(p => p.Key).Select(p => p.Value.Cue + (p.Value.Paused ? " (paused)" : ""));
         }
 
         public static void SetSoundVolume(int aiHandle, float afVolume)

@@ -1,0 +1,100 @@
+using System.IO;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace BelneFen.Tests
+{
+    /// <summary>
+    /// What the player sees and hears in a level: the HUD and messages (J20), pause (J21), sound
+    /// and music (J32).
+    /// </summary>
+    public class HudTests
+    {
+        /// <summary>A player who has won level 1 (dinos now drop coins) and bought the fire ball.</summary>
+        static void SaveAfterWinningLevelOne(HostRun aRun)
+        {
+            Directory.CreateDirectory(aRun.SaveFolder);
+            File.WriteAllText(Path.Combine(aRun.SaveFolder, "save.json"), @"{
+  ""progress"": ""{\""save_version\"": 1, \""world_1\"": [3, 0], \""flags\"": [\""HAS_PLAYED_INTRO_ANIM\"", \""UNLOCKED_STORE\"", \""UNLOCKED_LOADOUT\"", \""UNLOCKED_LEVEL_SELECT\"", \""CAN_GET_COINS_FROM_DINOS\""], \""seen_dinos\"": {\""raptor\"": 1}}"",
+  ""storePurchases"": ""[\""tower_rambo\"", \""tower_slingshot\"", \""POWER_FireBall\""]""
+}");
+        }
+
+        /// <summary>Level 1 again from level select, with two cards, then three, in the hand.</summary>
+        const string ReplayLevelOne = "wait 1;press levelselect;wait 1;press levelbutton-world_1-0;wait 4;press loadout_card_0;press loadout_card_1;"
+            + "press ready;screen;press loadout_card_3;press ready";
+
+        [Fact]
+        public void J20_TheHudShowsCoconutsCoinsAndMessages()
+        {
+            using (HostRun run = new HostRun())
+            {
+                SaveAfterWinningLevelOne(run);
+                // The last raptor of the first wave drops the wave's three coins; a sweep along
+                // the path picks them up.
+                string[] screens = Regex.Split(run.Run(ReplayLevelOne + ";screen;" + LevelEndTests.DefendFromTheTurn.Replace("wait 40", "wait 14")
+                    + ";screen;" + LevelEndTests.SweepThePath + ";wait 4;screen"), "\nscreen ");
+
+                Assert.Contains("text \"Need 3 cards!\"", screens[1]);
+                Assert.Contains("hand_count \"2/10\"", screens[1]);
+                LevelEndTests.AssertInOrder(screens[2], "fossil_coins \"0\"", "pause_button \"Pause\"",
+                    "steak_meter (hidden: Dynamite01 Dynamite02 BBQ)", "money_text \"10\"");
+                Assert.Equal(3, Regex.Matches(screens[3], "level/_coin_template at").Count);
+                Assert.Contains("fossil_coins \"0\"", screens[3]);
+                Assert.Contains("fossil_coins \"3\"", screens[4]);
+                Assert.DoesNotContain("_coin_template", screens[4]);
+            }
+        }
+
+        [Fact]
+        public void J21_PauseStopsTheLevelAndQuitReturnsToLevelSelect()
+        {
+            using (HostRun run = new HostRun())
+            {
+                SaveAfterWinningLevelOne(run);
+                // Escape does nothing before the level has started.
+                string output = run.Run("wait 1;press levelselect;wait 1;press levelbutton-world_1-0;wait 4;key KC_ESCAPE;"
+                    + "press loadout_card_0;press loadout_card_1;press loadout_card_3;press ready;wait 6;press pause_button;screen;wait 3;screen;"
+                    + "press resume;wait 1;screen;key KC_ESCAPE;press quit;screen;press no;press quit;press yes;wait 1;screen");
+                string[] screens = Regex.Split(output, "\nscreen ");
+
+                // The pause button, then Escape: twice, not three times.
+                Assert.Equal(2, Regex.Matches(output, "GotoScreen pause_screen").Count);
+                LevelEndTests.AssertInOrder(screens[1], "pause_screen", "panel pause_panel", "level_name \"Level 1-1 Paused\"", "resume \"Resume\"");
+                Assert.Matches(@"sounds .*ambience_world_1 \(paused\), jungle_loop \(paused\)", screens[1]);
+                string raptor = Regex.Match(screens[1], @"dinos/raptor at \([^)]*\)").Value;
+                Assert.NotEqual("", raptor);
+                Assert.Contains(raptor, screens[2]);
+                Assert.StartsWith("game", screens[3]);
+                Assert.DoesNotContain(raptor, screens[3]);
+                Assert.DoesNotContain("(paused)", screens[3]);
+                Assert.Contains("popup_widget \"Quit this level?\"", screens[4]);
+                LevelEndTests.AssertInOrder(screens[4], "Sound close_popup", "GotoScreen loading_levelselect", "GotoScreen levelselect");
+                Assert.StartsWith("levelselect", screens[5]);
+            }
+        }
+
+        [Fact]
+        public void J32_MusicAndCuesFollowTheLevel()
+        {
+            using (HostRun run = new HostRun())
+            {
+                // The intro cutscene ends by itself; its music stops and the level's starts.
+                string output = run.Run("wait 1;press play_game;wait 7;screen;wait 3;press dino_intro_continue;wait 3;press ready;wait 6;screen;"
+                    + LevelEndTests.DefendFromTheTurn + ";" + LevelEndTests.ClickAlongThePath + ";screen;wait 1.5;screen");
+                string[] screens = Regex.Split(output, "\nscreen ");
+
+                Assert.Matches(@"sounds .*ambience_world_1", screens[1]);
+                Assert.Matches(@"sounds .*jungle_loop_intro", screens[1]);
+                Assert.DoesNotContain("intro_music", screens[1].Substring(screens[1].IndexOf("  sounds")));
+                // Ready: the loop moves on from its intro at the next phrase.
+                Assert.Matches(@"sounds .*jungle_loop(,|\n)", screens[2]);
+                LevelEndTests.AssertInOrder(output, "Sound raptor_spawn", "Sound raptor_death");
+                // The chest creaks while it opens; its win music replaces the level loop.
+                Assert.Matches(@"sounds .*level_win_loop.*treasure_creak", screens[3]);
+                Assert.DoesNotContain("treasure_creak", screens[4].Substring(screens[4].IndexOf("  sounds")));
+                Assert.DoesNotMatch(@"sounds .*jungle_loop", screens[4]);
+            }
+        }
+    }
+}

@@ -1,0 +1,178 @@
+using System.IO;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace BelneFen.Tests
+{
+    /// <summary>
+    /// Playing level 1 of world 1 to its end: the avatar (J15), damage, death and drops (J16),
+    /// steaks, mines and the BBQ (J17), losing and retrying (J18), the results (J19).
+    /// </summary>
+    public class LevelEndTests
+    {
+        /// <summary>A new player: the intro skipped, the new raptor met, Ready pressed.</summary>
+        public const string NewPlayerReady = "wait 1;press play_game;key KC_SPACE;wait 3;press dino_intro_continue;wait 3;press ready";
+
+        /// <summary>The avatar dug in beside the path's first turn, where every raptor walks in range; then all seven fall.</summary>
+        public const string DefendFromTheTurn = "click 30 30;wait 40";
+
+        /// <summary>A click on every tile of level 1's path: one of them opens the chest where the last raptor fell.</summary>
+        public const string ClickAlongThePath = "click 20 0;click 20 10;click 20 20;click 20 30;click 20 40;click 30 40;click 40 40;"
+            + "click 50 40;click 60 40;click 70 40;click 80 40;click 90 40;click 90 50;click 90 60;click 90 70";
+
+        /// <summary>The mouse drawn along the whole path, over the coins that landed on it.</summary>
+        public const string SweepThePath = "click 20 0;click 20 40;click 90 40;click 90 70";
+
+        internal static void AssertInOrder(string asOutput, params string[] aParts)
+        {
+            int at = 0;
+            foreach (string part in aParts)
+            {
+                int found = asOutput.IndexOf(part, at, System.StringComparison.Ordinal);
+                Assert.True(found >= 0, "Missing, or out of order: " + part + "\n" + asOutput);
+                at = found + part.Length;
+            }
+        }
+
+        /// <summary>The save's progress, a JSON text of its own.</summary>
+        internal static JsonElement SavedProgress(HostRun aRun, out int aiCoins)
+        {
+            JsonElement save = JsonDocument.Parse(File.ReadAllText(Path.Combine(aRun.SaveFolder, "save.json"))).RootElement;
+            aiCoins = save.GetProperty("coins").GetInt32();
+            return JsonDocument.Parse(save.GetProperty("progress").GetString()).RootElement;
+        }
+
+        [Fact]
+        public void J15_TheAvatarAttacksTheDinoItIsSentAt()
+        {
+            using (HostRun run = new HostRun())
+            {
+                // A boulder's cell is refused; then a click on the first raptor, still walking
+                // down the path's first stretch.
+                string[] screens = Regex.Split(run.Run(NewPlayerReady + ";wait 5;click 40 10;screen;click 20 15;wait 3;screen"), "\nscreen ");
+
+                Assert.Contains("avatar/avatar at (5, 0, 6)", screens[1]);
+                string raptor = Regex.Match(screens[1], @"entity (\d+) dinos/raptor at \(2, 0, 1\.5").Groups[1].Value;
+                Assert.NotEqual("", raptor);
+                AssertInOrder(screens[1] + screens[2], "Change focus from null to " + raptor, "Sound basic_fire", "Dino damage to #" + raptor + " of 5");
+                Assert.DoesNotContain("avatar/avatar at (5, 0, 6)", screens[2]);
+            }
+        }
+
+        [Fact]
+        public void J16_RocksKillRaptorsAndTheLastLeavesATreasureChestOfCoins()
+        {
+            using (HostRun run = new HostRun())
+            {
+                string output = run.Run(NewPlayerReady + ";" + DefendFromTheTurn + ";screen;" + ClickAlongThePath + ";wait 1.5;screen;"
+                    + SweepThePath + ";wait 1;screen");
+                string[] screens = Regex.Split(output, "\nscreen ");
+
+                // Raptors have 10 health and a rock does 5: two hits each, seven raptors.
+                Assert.Equal(7, Regex.Matches(output, @"Sound dino_death playing").Count);
+                Assert.True(Regex.Matches(output, @"Dino damage to #\d+ of 5").Count >= 14);
+                Assert.Contains("On Wave destroyed 1", screens[0]);
+                Assert.Matches(@"entity \d+ level/treasure at", screens[1]);
+                Assert.DoesNotContain("dinos/raptor", screens[1]);
+                // Opened: it creaks and pays out the level's five treasure coins.
+                Assert.Contains("Sound treasure_creak", screens[1] + screens[2]);
+                Assert.Equal(5, Regex.Matches(screens[2], @"level/treasure_coin at").Count);
+                Assert.DoesNotContain("treasure_coin", screens[3]);
+            }
+        }
+
+        [Fact]
+        public void J17_EachMineCostsASteakAndTheBbqTheLast()
+        {
+            using (HostRun run = new HostRun())
+            {
+                // Nobody defends: each mine blows up the first raptor on it, the third raptor reaches the BBQ.
+                string output = run.Run(NewPlayerReady + ";wait 8" + string.Concat(System.Linq.Enumerable.Repeat(";wait 1;screen", 20)));
+
+                AssertInOrder(output,
+                    "steak_meter (hidden: Dynamite01 Dynamite02 BBQ)\n    steak_1\n    steak_2\n    steak_3",
+                    "Sound mine_explode_1",
+                    "steak_meter (hidden: Dynamite02 BBQ)\n    steak_2\n    steak_3",
+                    "Sound mine_explode_1",
+                    "steak_meter (hidden: BBQ)\n    steak_3",
+                    "Sound lose_music",
+                    "Data point Level Failed,0_steak,101,");
+                Assert.Equal(2, Regex.Matches(output, @"Dino damage to #\d+ of 10").Count);
+                Assert.Contains("\\\"num_mines_exploded\\\": 2", output);
+            }
+        }
+
+        [Fact]
+        public void J18_ALostLevelEndsOnItsResultsAndRetryStartsItAgain()
+        {
+            using (HostRun run = new HostRun())
+            {
+                // Next is no button of a lost level.
+                string[] screens = Regex.Split(run.Run(NewPlayerReady + ";wait 35;screen;press next;press retry2;wait 2;screen"), "\nscreen ");
+
+                Assert.StartsWith("win_results_screen", screens[1]);
+                Assert.Contains("complete \"LEVEL 1-1 LOST\"", screens[1]);
+                Assert.Contains("retry2 \"Try Again\"", screens[1]);
+                Assert.DoesNotContain("next \"Next\"", screens[1]);
+                AssertInOrder(screens[1], "No pressable widget next", "GotoScreen retry_level_screen", "Enter Panel: retry_level_panel",
+                    "GotoScreen game");
+                Assert.StartsWith("game", screens[2]);
+                AssertInOrder(screens[2], "title \"Level 1-1\"", "hand_count \"10/10\"", "ready \"Ready\"");
+                Assert.Contains("steak_meter (hidden: Dynamite01 Dynamite02 BBQ)", screens[2]);
+                Assert.DoesNotContain("dinos/raptor", screens[2]);
+            }
+        }
+
+        [Fact]
+        public void J19_AWonLevelsResultsCountTheSteaksAndBankTheCoins()
+        {
+            using (HostRun run = new HostRun())
+            {
+                // Next is pressed once before the results' buttons have come in.
+                string output = run.Run(NewPlayerReady + ";" + DefendFromTheTurn + ";" + ClickAlongThePath + ";wait 1.5;" + SweepThePath
+                    + ";wait 3;press next;wait 4;screen;save;press next;wait 1;screen");
+                string[] screens = Regex.Split(output, "\nscreen ");
+
+                Assert.Contains("No pressable widget next", screens[0]);
+                Assert.Matches(@"Data point Level Complete,3_steak,101,\d+,5", screens[0]);
+                Assert.StartsWith("win_results_screen", screens[1]);
+                AssertInOrder(screens[1], "complete \"LEVEL 1-1 COMPLETE!\"", "next \"Next\"", "retry \"Retry\"", "Grillable_1", "Grillable_2", "Grillable_3");
+                int coins;
+                JsonElement progress = SavedProgress(run, out coins);
+                Assert.Equal(5, coins);
+                Assert.Equal(3, progress.GetProperty("world_1")[0].GetInt32());
+                Assert.Contains("UNLOCKED_LEVEL_SELECT", progress.GetProperty("flags").ToString());
+                // Next leads on to level 2.
+                AssertInOrder(screens[1], "GotoScreen loading_game_screen", "GotoScreen game");
+                Assert.Contains("title \"Level 1-2\"", screens[2]);
+            }
+        }
+
+        [Fact]
+        public void J19_AWonLevelCanBeSentToFriendsAsAChallenge()
+        {
+            using (HostRun run = new HostRun())
+            {
+                // Level 1 won: level 2 is played from level select and won at once with the cheat key.
+                Directory.CreateDirectory(run.SaveFolder);
+                File.WriteAllText(Path.Combine(run.SaveFolder, "save.json"), @"{
+  ""progress"": ""{\""save_version\"": 1, \""world_1\"": [3, 0], \""flags\"": [\""HAS_PLAYED_INTRO_ANIM\"", \""UNLOCKED_STORE\"", \""UNLOCKED_LOADOUT\"", \""UNLOCKED_LEVEL_SELECT\"", \""CAN_GET_COINS_FROM_DINOS\""], \""seen_dinos\"": {\""raptor\"": 1}}"",
+  ""storePurchases"": ""[\""tower_rambo\"", \""tower_slingshot\"", \""POWER_FireBall\""]""
+}");
+                File.WriteAllText(Path.Combine(run.SaveFolder, "platform.json"), "{\"friends\": [{\"id\": \"f1\", \"name\": \"ann\"}]}");
+                string output = run.Run("wait 1;press levelselect;wait 1;press levelbutton-world_1-1;wait 4;press loadout_card_0;press loadout_card_1;"
+                    + "press loadout_card_3;press ready;wait 2;key SC_W;wait 6;screen;press create_challenge;wait 3;press send;wait 3;screen",
+                    "pc", "gameconfig/cheats_enabled=true");
+                string[] screens = Regex.Split(output, "\nscreen ");
+
+                Assert.Contains("create_challenge \"Create Challenge\"", screens[1]);
+                Assert.Contains("level_text \"Level 1-2\"", screens[1]);
+                AssertInOrder(screens[1], "Created Challenge:", "\"level\": \"level_2\"", "storeChallenge_request", "GotoScreen challenge_friends_screen",
+                    "Populating Friend List with 1 entries!", "steamChallengeFriends_request");
+                Assert.Matches("challenge_code \"\\d+\"", screens[2]);
+                Assert.Contains("success_text \"Challenge sent!\"", screens[2]);
+            }
+        }
+    }
+}
