@@ -38,9 +38,12 @@ namespace AresInterop.Flow
 
         public Widget FindWidget(string asName)
         {
-            // "a:b:c" is a path of widgets, each under the one before.
+            // A widget's full name, else "a:b:c" as a path of widgets, each under the one before.
+            Widget found = AllWidgets().FirstOrDefault(w => w.Name == asName);
+            if (found != null)
+                return found;
             string[] path = asName.Split(':');
-            Widget found = AllWidgets().FirstOrDefault(w => w.Name == path[0]);
+            found = AllWidgets().FirstOrDefault(w => w._ShortName == path[0]);
             for (int i = 1; i < path.Length && found != null; ++i)
                 found = found.FindWidget(path[i]);
             return found;

@@ -56,16 +56,25 @@ namespace AresInterop.Flow
             Vector2 size = _Size;
             Json.ReadVector2(_WidgetData, "size", ref size);
             _Size = size;
+            // The engine's key for child widgets is "children"; panel configs here also use "widgets".
             JsonData children = null;
-            if (_WidgetData.SafeGet("widgets", ref children) && children.IsArray)
+            if ((_WidgetData.SafeGet("widgets", ref children) || _WidgetData.SafeGet("children", ref children)) && children.IsArray)
             {
                 for (int i = 0; i < children.Count; ++i)
                     AddChild(WidgetFactory.Create(children[i], aParent));
             }
         }
 
-        public string Name { get; internal set; }
-        public string FullName { get { return _Owner != null ? _Owner.FullName + ":" + Name : Name; } }
+        internal string _ShortName;
+
+        /// <summary>As in the engine, a child's name is its path from the panel: "parent:child".</summary>
+        public string Name
+        {
+            get { return _Owner != null ? _Owner.Name + ":" + _ShortName : _ShortName; }
+            internal set { _ShortName = value; }
+        }
+
+        public string FullName { get { return Name; } }
         public JsonData WidgetData { get { return _WidgetData; } }
         public MenuPanel ParentPanel { get { return _Parent; } }
         public bool Disabled { get; set; }
@@ -93,9 +102,17 @@ namespace AresInterop.Flow
             }
         }
 
+        /// <summary>A widget below this one by its own name, or by a "child:grandchild" path.</summary>
         public Widget FindWidget(string asName)
         {
-            return Descendants().FirstOrDefault(w => w.Name == asName);
+            Widget found = this;
+            foreach (string part in asName.Split(':'))
+            {
+                found = found.Descendants().FirstOrDefault(w => w._ShortName == part);
+                if (found == null)
+                    break;
+            }
+            return found;
         }
 
         public virtual void Enter()

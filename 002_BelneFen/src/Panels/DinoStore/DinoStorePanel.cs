@@ -1090,19 +1090,21 @@ namespace BelneFen.Panels.DinoStore
 						int cost = 0;
 						bw.WidgetData.SafeGet("cost", ref cost);
 
-						// Cost comes from the buy widget's data, which UpdateEntry writes, so it
-						// matches the entry as last shown.
-						if (PlayerProfile.Instance.PurchaseStoreItem(button.ItemID, cost))
+						// Cost and id come from the buy widget's data, which UpdateEntry writes, so
+						// they match the entry as last shown (a hand-size entry buys its next tier).
+						string itemId = button.ItemID;
+						bw.WidgetData.SafeGet("id", ref itemId);
+						if (PlayerProfile.Instance.PurchaseStoreItem(itemId, cost))
 						{
 							string storeType = "card";
 							bw.WidgetData.SafeGet("type", ref storeType);
 
 							Interop.PlaySoundCue("store_select");
-							HandleSuccessfulPurchase(storeType, button.ItemID);
+							HandleSuccessfulPurchase(storeType, itemId);
 						}
 						else
 						{
-							HandleFailedPurchase(button.ItemID);
+							HandleFailedPurchase(itemId);
 						}
 						return;
 					case "toggle_equip":

@@ -1,0 +1,69 @@
+using System.IO;
+using System.Text.Json;
+using Xunit;
+
+namespace BelneFen.Tests
+{
+    /// <summary>J23: the dino store, reached from the title with a PC save that has coins and level 1-1 beaten.</summary>
+    public class StoreTests
+    {
+        /// <summary>Writes the PC save (AresPlatform's save.json) a player with these coins and purchases would have.</summary>
+        public static void WriteSave(HostRun aRun, int aiCoins, string asProgress, string asPurchases = "[]")
+        {
+            Directory.CreateDirectory(aRun.SaveFolder);
+            var save = new { dlc = new string[0], progress = asProgress, properties = "{}", coins = aiCoins, storePurchases = asPurchases, awardments = "{}" };
+            File.WriteAllText(Path.Combine(aRun.SaveFolder, "save.json"), JsonSerializer.Serialize(save));
+        }
+
+        public static JsonElement ReadSave(HostRun aRun)
+        {
+            return JsonDocument.Parse(File.ReadAllText(Path.Combine(aRun.SaveFolder, "save.json"))).RootElement;
+        }
+
+        public const string BeatLevelOne = "{\"save_version\": 1, \"world_1\": [1, 0]}";
+
+        [Fact]
+        public void BuyingTakesCoinsTooFewIsRefusedAndPurchasesSurviveRestart()
+        {
+            using (HostRun run = new HostRun())
+            {
+                WriteSave(run, 150, BeatLevelOne);
+                string output = run.Run("wait 1;press dinostore;wait 3;"
+                    + "press header_mode:master:expand_from_small;press header_mode:master:buy_button;"
+                    + "press header_clothing:master:expand_from_small;press header_clothing:master:buy_button;"
+                    + "press header_upgrade:master:expand_from_small;press header_upgrade:master:buy_button;"
+                    + "press buy_coins;wait 2;screen");
+
+                Assert.Contains("> screen: dinostore_screen", output);
+                Assert.Contains("header_upgrade:master:card_name \"Bigger Hand\"", output);
+                Assert.Contains("dino_coins \"25\"", output);
+                Assert.Contains("Shopkeep_Text \"You need more coins for that one.\"", output);
+                Assert.Contains("[assert] Purchasing coins disabled!", output);
+                JsonElement save = ReadSave(run);
+                Assert.Equal(25, save.GetProperty("coins").GetInt32());
+                string purchases = save.GetProperty("storePurchases").GetString();
+                Assert.Contains("veggiemode", purchases);
+                Assert.Contains("outfit_cowboy", purchases);
+                Assert.DoesNotContain("hand_size", purchases);
+
+                output = run.Run("wait 1;press dinostore;screen");
+                Assert.Contains("dino_coins \"25\"", output);
+                Assert.Contains("header_mode:master:purchased_item \"In use\"", output);
+            }
+        }
+
+        [Fact]
+        public void HandSizeEntryBuysItsNextTier()
+        {
+            using (HostRun run = new HostRun())
+            {
+                WriteSave(run, 400, BeatLevelOne);
+                string output = run.Run("wait 1;press dinostore;wait 3;"
+                    + "press header_upgrade:master:expand_from_small;press header_upgrade:master:buy_button;screen");
+
+                Assert.Contains("header_upgrade:master:card_name \"Even Bigger Hand\"", output);
+                Assert.Contains("hand_size_1", ReadSave(run).GetProperty("storePurchases").GetString());
+            }
+        }
+    }
+}
