@@ -1,6 +1,7 @@
 // Stand-in for the Ares engine's platform services: the platform comes from a host setting;
 // save and options data are files in a save folder; stats, awardments, friends and resolutions
-// are kept in memory or read from the settings file "platform.json" in the save folder. Sign-in
+// are kept in memory or read from the settings file "platform.json" in the save folder, where
+// committed stats and given awardments are written, as the platform keeps them. Sign-in
 // and store services are not here: nothing is bought.
 using System;
 using System.Collections.Generic;
@@ -51,6 +52,9 @@ namespace AresInterop
                 foreach (string key in ((System.Collections.IDictionary)stats).Keys)
                     s_Stats[key] = (int)stats[key];
             }
+            JsonData awardments = Settings("awardments");
+            for (int i = 0; awardments != null && i < awardments.Count; ++i)
+                Awardments.Add((int)awardments[i]);
         }
 
         public static PlatformEnum GetCurrentPlatform() { return s_Platform; }
@@ -99,25 +103,45 @@ namespace AresInterop
         {
             s_Stats.Clear();
             if (abAwardmentsToo)
+            {
                 Awardments.Clear();
+                WriteAwardments();
+            }
+        }
+
+        /// <summary>Writes one key of the settings file, keeping the others.</summary>
+        static void WriteSetting(string asKey, JsonData aValue)
+        {
+            string text = ReadFile("platform.json");
+            JsonData settings = text != null ? JsonMapper.ToObject(text) : new JsonData(JsonType.Object);
+            settings[asKey] = aValue;
+            WriteFile("platform.json", settings.ToJson(true));
         }
 
         /// <summary>Stats are written to the settings file, where the next start reads them.</summary>
         public static void CommitStats()
         {
-            string text = ReadFile("platform.json");
-            JsonData settings = text != null ? JsonMapper.ToObject(text) : new JsonData(JsonType.Object);
             JsonData stats = new JsonData(JsonType.Object);
             foreach (KeyValuePair<string, int> pair in s_Stats)
                 stats[pair.Key] = pair.Value;
-            settings["stats"] = stats;
-            WriteFile("platform.json", settings.ToJson(true));
+            WriteSetting("stats", stats);
         }
 
+        static void WriteAwardments()
+        {
+            JsonData list = new JsonData(JsonType.Array);
+            foreach (int id in Awardments)
+                list.Add(id);
+            WriteSetting("awardments", list);
+        }
+
+        /// <summary>An awardment is given once and kept in the settings file.</summary>
         public static void AwardAwardment(int aiId)
         {
-            if (!Awardments.Contains(aiId))
-                Awardments.Add(aiId);
+            if (Awardments.Contains(aiId))
+                return;
+            Awardments.Add(aiId);
+            WriteAwardments();
             Logger.Log("Awardment " + aiId + " awarded");
         }
 
