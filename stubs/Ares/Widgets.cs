@@ -56,7 +56,7 @@ namespace AresInterop.Flow
             Vector2 size = _Size;
             Json.ReadVector2(_WidgetData, "size", ref size);
             _Size = size;
-            // The engine's key for child widgets is "children"; panel configs here also use "widgets".
+            // "children" is the same list as "widgets", as the widget-list messages give it.
             JsonData children = null;
             if ((_WidgetData.SafeGet("widgets", ref children) || _WidgetData.SafeGet("children", ref children)) && children.IsArray)
             {

@@ -30,24 +30,25 @@ namespace BelneFen.Tests
                 WriteSave(run, 150, BeatLevelOne);
                 string output = run.Run("wait 1;press dinostore;wait 3;"
                     + "press header_mode:master:expand_from_small;press header_mode:master:buy_button;"
-                    + "press header_clothing:master:expand_from_small;press header_clothing:master:buy_button;"
+                    + "press header_card:master:expand_from_small;press header_card:master:buy_button;"
                     + "press header_upgrade:master:expand_from_small;press header_upgrade:master:buy_button;"
                     + "press buy_coins;wait 2;screen");
 
                 Assert.Contains("> screen: dinostore_screen", output);
                 Assert.Contains("header_upgrade:master:card_name \"Bigger Hand\"", output);
-                Assert.Contains("dino_coins \"25\"", output);
+                Assert.Contains("header_card:master:card_name \"Fire Ball\"", output);
+                Assert.Contains("dino_coins \"20\"", output);
                 Assert.Contains("Shopkeep_Text \"You need more coins for that one.\"", output);
                 Assert.Contains("[assert] Purchasing coins disabled!", output);
                 JsonElement save = ReadSave(run);
-                Assert.Equal(25, save.GetProperty("coins").GetInt32());
+                Assert.Equal(20, save.GetProperty("coins").GetInt32());
                 string purchases = save.GetProperty("storePurchases").GetString();
                 Assert.Contains("veggiemode", purchases);
-                Assert.Contains("outfit_cowboy", purchases);
+                Assert.Contains("POWER_FireBall", purchases);
                 Assert.DoesNotContain("hand_size", purchases);
 
                 output = run.Run("wait 1;press dinostore;screen");
-                Assert.Contains("dino_coins \"25\"", output);
+                Assert.Contains("dino_coins \"20\"", output);
                 Assert.Contains("header_mode:master:purchased_item \"In use\"", output);
             }
         }
