@@ -56,8 +56,8 @@ namespace AresInterop.Flow
             Vector2 size = _Size;
             Json.ReadVector2(_WidgetData, "size", ref size);
             _Size = size;
-            // "children" is the same list as "widgets", as the widget-list messages give it.
             JsonData children = null;
+            // "children" is the same list as "widgets", as the widget-list messages give it.
             if ((_WidgetData.SafeGet("widgets", ref children) || _WidgetData.SafeGet("children", ref children)) && children.IsArray)
             {
                 for (int i = 0; i < children.Count; ++i)
