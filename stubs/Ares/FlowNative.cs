@@ -25,6 +25,8 @@ namespace AresInterop.Flow
         public Dictionary<string, float> PlayingAnims = new Dictionary<string, float>();
         public HashSet<string> LoopingAnims = new HashSet<string>();
         public string Scene, Camera;
+        /// <summary>Entities made through this panel; they go when it exits.</summary>
+        public List<uint> Entities = new List<uint>();
 
         public IEnumerable<Widget> AllWidgets()
         {
@@ -64,6 +66,8 @@ namespace AresInterop.Flow
     {
         /// <summary>World units to screen pixels of the top-down view.</summary>
         public const float PixelsPerUnit = 10.0f;
+        /// <summary>Height of the top-down camera above the ground.</summary>
+        public const float CameraHeight = 100.0f;
 
         static string s_CurScreen = "";
         static readonly List<NativePanel> s_Panels = new List<NativePanel>();
@@ -207,10 +211,22 @@ namespace AresInterop.Flow
             Logger.Trace("Unload resources of " + asName);
         }
 
+        /// <summary>
+        /// Menu panels lay out in screen pixels, other panels (the game) in world units of the
+        /// top-down view. A screen point goes to the ground under it, or, with afProjectBack, to
+        /// that distance below the camera.
+        /// </summary>
         public static Vector3 ConvertCoords(Vector3 aPos, Panel aFromPanel, Panel aToPanel, float afProjectBack)
         {
-            // Every panel shares the one top-down view, so coordinates carry over unchanged.
-            return aPos;
+            bool fromScreen = aFromPanel is MenuPanel;
+            if (fromScreen == aToPanel is MenuPanel)
+                return aPos;
+            if (!fromScreen)
+                return WorldToScreen(aPos);
+            Vector3 world = ScreenToWorld(aPos.X, aPos.Y);
+            if (afProjectBack != 0)
+                world.Y = CameraHeight - afProjectBack;
+            return world;
         }
 
         public static Vector3 ScreenToWorld(float x, float y) { return new Vector3(x / PixelsPerUnit, 0, y / PixelsPerUnit); }
@@ -239,6 +255,11 @@ namespace AresInterop.Flow
                 widget.Exit();
             n.Entered = false;
             n.PlayingAnims.Clear();
+            // The panel's scene goes with it, newest entity first, so the level entity that made
+            // the others is removed last.
+            foreach (uint id in n.Entities.OrderByDescending(i => i).ToList())
+                EntityManager.DestroyEntity(id);
+            n.Entities.Clear();
         }
 
         /// <summary>Widgets update, then anims advance; each that ends sends AnimationEnded to the panel.</summary>
@@ -381,7 +402,7 @@ namespace AresInterop.Flow
 
         public static void SetScene(Panel p, string asScene) { N(p).Scene = asScene; }
         public static void SetCamera(Panel p, string asCameraName) { N(p).Camera = asCameraName; }
-        public static Vector3 GetCameraPosition(Panel p) { return new Vector3(0, 100, 0); }
+        public static Vector3 GetCameraPosition(Panel p) { return new Vector3(0, FlowManagerNative.CameraHeight, 0); }
         public static Vector3 GetCameraDirection(Panel p) { return -Vector3.UnitY; }
 
         public static void Load(Panel p, string asToLoad) { Logger.Trace(N(p).Name + " loads " + asToLoad); }
@@ -391,25 +412,42 @@ namespace AresInterop.Flow
 
         public static uint CreateEntityIdFromType(Panel p, string asType)
         {
-            return EntityManager.CreateEntity(Config.GetObjectFromPath("entities/" + asType), asType);
+            return Own(p, EntityManager.CreateEntity(Config.GetObjectFromPath("entities/" + asType), asType));
         }
 
         public static uint CreateEntityIdFromConfigPath(Panel p, string asPath)
         {
-            return EntityManager.CreateEntity(Config.GetObjectFromPath(asPath), asPath);
+            return Own(p, EntityManager.CreateEntity(Config.GetObjectFromPath(asPath), asPath));
         }
 
         public static uint CreateAndDeserializeEntity(Panel p, string asData)
         {
-            return EntityManager.DeserializeEntity(asData);
+            return Own(p, EntityManager.DeserializeEntity(asData));
         }
 
-        /// <summary>Each entry of the config list at asPath is an entity type path.</summary>
+        static uint Own(Panel p, uint aId)
+        {
+            if (aId != 0)
+                N(p).Entities.Add(aId);
+            return aId;
+        }
+
+        /// <summary>
+        /// Each entry of the config list at asPath is an entity type under "entities/" (else a
+        /// config path), or an entity's config written in place.
+        /// </summary>
         public static void CreateEntitiesFromList(Panel p, string asPath)
         {
             JsonData list = Config.GetObjectFromPath(asPath);
             for (int i = 0; list != null && i < list.Count; ++i)
-                CreateEntityIdFromConfigPath(p, (string)list[i]);
+            {
+                if (list[i].IsObject)
+                    Own(p, EntityManager.CreateEntity(list[i], asPath + "/" + i));
+                else if (Config.GetObjectFromPath("entities/" + (string)list[i]) != null)
+                    CreateEntityIdFromType(p, (string)list[i]);
+                else
+                    CreateEntityIdFromConfigPath(p, (string)list[i]);
+            }
         }
 
         public static void DestroyEntity(Panel p, uint e) { EntityManager.DestroyEntity(e); }
@@ -426,15 +464,26 @@ namespace AresInterop.Flow
             return ground;
         }
 
-        public static Vector3 GetWorldPosition(Panel p, float screenX, float screenY, float camDist) { return FlowManagerNative.ScreenToWorld(screenX, screenY); }
+        /// <summary>The point under the screen point at camDist from the camera, in the panel's own space.</summary>
+        public static Vector3 GetWorldPosition(Panel p, float screenX, float screenY, float camDist)
+        {
+            if (p is MenuPanel)
+                return new Vector3(screenX, screenY, camDist);
+            Vector3 world = FlowManagerNative.ScreenToWorld(screenX, screenY);
+            world.Y = FlowManagerNative.CameraHeight - camDist;
+            return world;
+        }
         public static void RetainLoadedItems(Panel p, string aPanelName) { }
         public static Widget FindWidget(Panel p, string aWidgetName) { return N(p).FindWidget(aWidgetName); }
         public static string AddSceneNode(Panel p, string asAttachNodeName) { return asAttachNodeName; }
 
+        /// <summary>A node placed by SetNodePosition, else the scene's node from config ("scenes/<scene>/nodes"), else the origin.</summary>
         public static Vector3 GetNodeWorldPosition(Panel p, string aNodeName)
         {
+            NativePanel n = N(p);
             Vector3 pos;
-            N(p).NodePositions.TryGetValue(aNodeName ?? "", out pos);
+            if (!n.NodePositions.TryGetValue(aNodeName ?? "", out pos) && n.Scene != null && aNodeName != null)
+                Json.ReadVector3(Config.GetObjectFromPath("scenes/" + n.Scene + "/nodes"), aNodeName, ref pos);
             return pos;
         }
 
