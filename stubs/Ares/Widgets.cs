@@ -153,9 +153,25 @@ namespace AresInterop.Flow
             return Math.Abs(x - pos.X) <= _Size.X * Scale.X / 2 && Math.Abs(y - pos.Y) <= _Size.Y * Scale.Y / 2;
         }
 
-        public Vector3 ScreenPosition { get { return _Owner != null ? _Owner.ScreenPosition + Position : Position; } }
+        /// <summary>
+        /// The widget this one hangs under: its owner, else a widget of the panel named by its
+        /// "attach" node, which it follows and hides with while keeping its own name.
+        /// </summary>
+        Widget Holder
+        {
+            get
+            {
+                if (_Owner != null)
+                    return _Owner;
+                string attach = Json.ReadString(_WidgetData, "attach", null);
+                Widget holder = attach != null && attach != Name && _Parent != null ? FlowManagerNative.Native(_Parent).FindWidget(attach) : null;
+                return holder != this ? holder : null;
+            }
+        }
 
-        public bool IsVisible { get { return !Disabled && (_Owner == null || _Owner.IsVisible); } }
+        public Vector3 ScreenPosition { get { Widget holder = Holder; return holder != null ? holder.ScreenPosition + Position : Position; } }
+
+        public bool IsVisible { get { Widget holder = Holder; return !Disabled && (holder == null || holder.IsVisible); } }
 
         public void SetDisabled(bool abDisabled) { Disabled = abDisabled; }
         public void SetHitBoxEnabled(bool abEnabled) { HitBoxEnabled = abEnabled; }

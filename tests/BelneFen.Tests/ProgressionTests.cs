@@ -32,5 +32,28 @@ namespace BelneFen.Tests
                 Assert.DoesNotContain("Awardment", output);
             }
         }
+
+        public const string ReachLoadout = "wait 1;press play_game;wait 2;press levelbutton-world_1-0;wait 3;";
+        public const string IntroPlayed = "{\"save_version\": 1, \"world_1\": [1, 0], \"flags\": [\"HAS_PLAYED_INTRO_ANIM\"]}";
+        public const string TwoCards = "[\"tower_rambo\", \"tower_slingshot\"]";
+
+        [Fact]
+        public void NewDinoShowsOnceAndACardBoughtFromTheLoadoutIsDealt()
+        {
+            using (HostRun run = new HostRun())
+            {
+                StoreTests.WriteSave(run, 150, IntroPlayed, TwoCards);
+                string output = run.Run(ReachLoadout + "screen;press dino_intro_continue;wait 2;press dinostore;wait 3;"
+                    + "press header_card:master:expand_from_small;press header_card:master:buy_button;press done_button;wait 1;screen");
+                Assert.Contains("ui_title \"New Dino!\"", output);
+                Assert.Contains("> screen: store_to_game", output);
+                Assert.Contains("loadout_card_3_name \"Fire Ball\"", output);
+
+                output = run.Run(ReachLoadout + "screen");
+                Assert.Contains("> screen: game", output);
+                Assert.DoesNotContain("New Dino!", output);
+                Assert.Contains("loadout_card_3_name \"Fire Ball\"", output);
+            }
+        }
     }
 }
