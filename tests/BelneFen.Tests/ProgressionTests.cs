@@ -48,6 +48,7 @@ namespace BelneFen.Tests
                 Assert.Contains("ui_title \"New Dino!\"", output);
                 Assert.Contains("> screen: store_to_game", output);
                 Assert.Contains("loadout_card_3_name \"Fire Ball\"", output);
+                Assert.Contains("fossil_coins \"70\"", output);
 
                 output = run.Run(ReachLoadout + "screen");
                 Assert.Contains("> screen: game", output);

@@ -1172,6 +1172,8 @@ namespace BelneFen.Panels.DinoStore
 				case "loadout":
 					MusicMgr.ReplayLevelMusic();
 					FlowManager.GotoScreen("store_to_game");
+					// The loadout shows the cards, coins and music left by the store.
+					Hud.Instance.RefreshLoadoutAfterStore();
 					break;
 				case "title_screen":
 					FlowManager.GotoScreen("loading_title_screen");
