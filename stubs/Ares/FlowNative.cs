@@ -1,7 +1,8 @@
 // Stand-in for the Ares engine's native screen manager: the bodies behind the internal calls of
 // FlowManager, Panel and MenuPanel (bound by stubs/AresBinder). Screens and panels come from
-// config ("screens" and "panels"); panels keep their widgets, node visibility and playing anims
-// here, and nothing is drawn.
+// config ("screens" and "panels"; a panel's "share_focus": false keeps input from the panels
+// under it); panels keep their widgets, node visibility and playing anims here, and nothing is
+// drawn.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -40,7 +41,8 @@ namespace AresInterop.Flow
 
         public Widget FindWidget(string asName)
         {
-            // A widget's full name, else "a:b:c" as a path of widgets, each under the one before.
+            // "a:b:c" is a path of widgets, each under the one before, unless a widget has that
+            // very name (a child's full name, or e.g. a credits link named after its address).
             Widget found = AllWidgets().FirstOrDefault(w => w.Name == asName);
             if (found != null)
                 return found;
@@ -125,9 +127,21 @@ namespace AresInterop.Flow
             s_CurScreen = asName;
             foreach (string name in names)
             {
+                // A panel whose Enter went on to another screen (a loading screen) ends this one.
+                if (s_CurScreen != asName)
+                    break;
                 if (!s_Panels.Any(p => p.Name == name))
                     EnterPanel(name);
             }
+        }
+
+        /// <summary>A panel that starts its own exit leaves the screen; it exits once CanExit allows.</summary>
+        public static void StartExit(NativePanel aPanel)
+        {
+            if (!s_Panels.Remove(aPanel))
+                return;
+            aPanel.Exiting = true;
+            s_Exiting.Add(aPanel);
         }
 
         /// <summary>Exits each exiting panel whose CanExit allows it.</summary>
@@ -144,12 +158,17 @@ namespace AresInterop.Flow
             }
         }
 
+        /// <summary>The panel is built while CurScreen still names the screen it is added to.</summary>
         public static void AddPanel(string asName)
         {
             if (s_Panels.Any(p => p.Name == asName))
                 return;
+            Panel panel = CreatePanel(asName);
+            if (panel == null)
+                return;
             s_CurScreen = s_CurScreen + "+" + asName;
-            EnterPanel(asName);
+            s_Panels.Add(Native(panel));
+            panel.Enter();
         }
 
         static void EnterPanel(string asName)
@@ -179,6 +198,8 @@ namespace AresInterop.Flow
             Panel panel = (Panel)RuntimeHelpers.GetUninitializedObject(type);
             NativePanel native = Native(panel);
             native.Name = asName;
+            // "share_focus": false keeps input from the panels under it (a popup over a menu).
+            config.SafeGet("share_focus", ref native.FocusSharing);
             MenuPanel menu = panel as MenuPanel;
             JsonData widgets = null;
             if (config.SafeGet("widgets", ref widgets) && widgets.IsArray)
@@ -246,7 +267,7 @@ namespace AresInterop.Flow
                 widget.Enter();
         }
 
-        public static void BaseStartExit(Panel p) { }
+        public static void BaseStartExit(Panel p) { FlowManagerNative.StartExit(N(p)); }
 
         public static void BaseExit(Panel p)
         {
@@ -441,12 +462,15 @@ namespace AresInterop.Flow
             JsonData list = Config.GetObjectFromPath(asPath);
             for (int i = 0; list != null && i < list.Count; ++i)
             {
+                string type = list[i].IsObject ? asPath + "/" + i : (string)list[i];
+                uint id;
                 if (list[i].IsObject)
-                    Own(p, EntityManager.CreateEntity(list[i], asPath + "/" + i));
-                else if (Config.GetObjectFromPath("entities/" + (string)list[i]) != null)
-                    CreateEntityIdFromType(p, (string)list[i]);
+                    id = Own(p, EntityManager.CreateEntity(list[i], type));
+                else if (Config.GetObjectFromPath("entities/" + type) != null)
+                    id = CreateEntityIdFromType(p, type);
                 else
-                    CreateEntityIdFromConfigPath(p, (string)list[i]);
+                    id = CreateEntityIdFromConfigPath(p, type);
+                Logger.Trace(N(p).Name + " created entity " + id + " " + type);
             }
         }
 

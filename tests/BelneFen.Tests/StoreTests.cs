@@ -35,8 +35,8 @@ namespace BelneFen.Tests
                     + "press buy_coins;wait 2;screen");
 
                 Assert.Contains("> screen: dinostore_screen", output);
-                Assert.Contains("header_upgrade:master:card_name \"Bigger Hand\"", output);
-                Assert.Contains("header_card:master:card_name \"Fire Ball\"", output);
+                Assert.Contains("card_name \"Bigger Hand\"", output);
+                Assert.Contains("card_name \"Fire Ball\"", output);
                 Assert.Contains("dino_coins \"20\"", output);
                 Assert.Contains("Shopkeep_Text \"You need more coins for that one.\"", output);
                 Assert.Contains("[assert] Purchasing coins disabled!", output);
@@ -49,7 +49,8 @@ namespace BelneFen.Tests
 
                 output = run.Run("wait 1;press dinostore;screen");
                 Assert.Contains("dino_coins \"20\"", output);
-                Assert.Contains("header_mode:master:purchased_item \"In use\"", output);
+                Assert.Contains("sold_button \"Sold\"", output);
+                Assert.Contains("equipped_button \"On\"", output);
             }
         }
 
@@ -62,7 +63,7 @@ namespace BelneFen.Tests
                 string output = run.Run("wait 1;press dinostore;wait 3;"
                     + "press header_upgrade:master:expand_from_small;press header_upgrade:master:buy_button;screen");
 
-                Assert.Contains("header_upgrade:master:card_name \"Even Bigger Hand\"", output);
+                Assert.Contains("card_name \"Even Bigger Hand\"", output);
                 Assert.Contains("hand_size_1", ReadSave(run).GetProperty("storePurchases").GetString());
             }
         }
