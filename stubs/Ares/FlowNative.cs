@@ -42,12 +42,12 @@ namespace AresInterop.Flow
         public Widget FindWidget(string asName)
         {
             // "a:b:c" is a path of widgets, each under the one before, unless a widget has that
-            // very name (e.g. a credits link named after its address).
+            // very name (a child's full name, or e.g. a credits link named after its address).
             Widget found = AllWidgets().FirstOrDefault(w => w.Name == asName);
             if (found != null)
                 return found;
             string[] path = asName.Split(':');
-            found = AllWidgets().FirstOrDefault(w => w.Name == path[0]);
+            found = AllWidgets().FirstOrDefault(w => w._ShortName == path[0]);
             for (int i = 1; i < path.Length && found != null; ++i)
                 found = found.FindWidget(path[i]);
             return found;

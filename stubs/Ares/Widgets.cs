@@ -66,8 +66,16 @@ namespace AresInterop.Flow
             }
         }
 
-        public string Name { get; internal set; }
-        public string FullName { get { return _Owner != null ? _Owner.FullName + ":" + Name : Name; } }
+        internal string _ShortName;
+
+        /// <summary>As in the engine, a child's name is its path from the panel: "parent:child".</summary>
+        public string Name
+        {
+            get { return _Owner != null ? _Owner.Name + ":" + _ShortName : _ShortName; }
+            internal set { _ShortName = value; }
+        }
+
+        public string FullName { get { return Name; } }
         public JsonData WidgetData { get { return _WidgetData; } }
         public MenuPanel ParentPanel { get { return _Parent; } }
         public bool Disabled { get; set; }
@@ -95,9 +103,17 @@ namespace AresInterop.Flow
             }
         }
 
+        /// <summary>A widget below this one by its own name, or by a "child:grandchild" path.</summary>
         public Widget FindWidget(string asName)
         {
-            return Descendants().FirstOrDefault(w => w.Name == asName);
+            Widget found = this;
+            foreach (string part in asName.Split(':'))
+            {
+                found = found.Descendants().FirstOrDefault(w => w._ShortName == part);
+                if (found == null)
+                    break;
+            }
+            return found;
         }
 
         public virtual void Enter()
@@ -138,9 +154,25 @@ namespace AresInterop.Flow
             return Math.Abs(x - pos.X) <= _Size.X * Scale.X / 2 && Math.Abs(y - pos.Y) <= _Size.Y * Scale.Y / 2;
         }
 
-        public Vector3 ScreenPosition { get { return _Owner != null ? _Owner.ScreenPosition + Position : Position; } }
+        /// <summary>
+        /// The widget this one hangs under: its owner, else a widget of the panel named by its
+        /// "attach" node, which it follows and hides with while keeping its own name.
+        /// </summary>
+        Widget Holder
+        {
+            get
+            {
+                if (_Owner != null)
+                    return _Owner;
+                string attach = Json.ReadString(_WidgetData, "attach", null);
+                Widget holder = attach != null && attach != Name && _Parent != null ? FlowManagerNative.Native(_Parent).FindWidget(attach) : null;
+                return holder != this ? holder : null;
+            }
+        }
 
-        public bool IsVisible { get { return !Disabled && (_Owner == null || _Owner.IsVisible); } }
+        public Vector3 ScreenPosition { get { Widget holder = Holder; return holder != null ? holder.ScreenPosition + Position : Position; } }
+
+        public bool IsVisible { get { Widget holder = Holder; return !Disabled && (holder == null || holder.IsVisible); } }
 
         public void SetDisabled(bool abDisabled) { Disabled = abDisabled; }
         public void SetHitBoxEnabled(bool abEnabled) { HitBoxEnabled = abEnabled; }
@@ -204,7 +236,7 @@ namespace AresInterop.Flow
         public override string ToString()
         {
             string hidden = string.Join(" ", _NodeVisibility.Where(n => !n.Value).Select(n => n.Key));
-            return Name + (_Text.Length > 0 ? " \"" + _Text + "\"" : "") + (hidden.Length > 0 ? " (hidden: " + hidden + ")" : "");
+            return _ShortName + (_Text.Length > 0 ? " \"" + _Text + "\"" : "") + (hidden.Length > 0 ? " (hidden: " + hidden + ")" : "");
         }
     }
 

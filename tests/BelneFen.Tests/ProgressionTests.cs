@@ -1,0 +1,60 @@
+using System.IO;
+using Xunit;
+
+namespace BelneFen.Tests
+{
+    /// <summary>J5: progress read from the save unlocks features; awardments go through the platform once and are kept.</summary>
+    public class ProgressionTests
+    {
+        [Fact]
+        public void BeatenLevelUnlocksFeaturesAndAwardmentsAreGivenOnceAcrossRestarts()
+        {
+            using (HostRun run = new HostRun())
+            {
+                string output = run.Run("wait 1;screen");
+                Assert.DoesNotContain("dinostore \"Dino Store\"", output);
+                Assert.DoesNotContain("levelselect \"Level Select\"", output);
+
+                StoreTests.WriteSave(run, 150, StoreTests.BeatLevelOne);
+                output = run.Run("wait 1;screen;press dinostore;wait 3;"
+                    + "press header_mode:master:expand_from_small;press header_mode:master:buy_button");
+                Assert.Contains("Setting event: UNLOCKED_STORE as done!", output);
+                Assert.Contains("levelselect \"Level Select\"", output);
+                Assert.Contains("dinostore \"Dino Store\"", output);
+                Assert.Contains("Awardment 1 awarded", output);
+                Assert.Contains("Awardment 2 awarded", output);
+                string platform = File.ReadAllText(Path.Combine(run.SaveFolder, "platform.json"));
+                Assert.Matches("\"awardments\": \\[\\s*1,\\s*2\\s*\\]", platform);
+
+                output = run.Run("wait 1;screen;press dinostore;wait 3;"
+                    + "press header_clothing:master:expand_from_small;press header_clothing:master:buy_button");
+                Assert.Contains("levelselect \"Level Select\"", output);
+                Assert.DoesNotContain("Awardment", output);
+            }
+        }
+
+        public const string ReachLoadout = "wait 1;press play_game;wait 2;press levelbutton-world_1-0;wait 3;";
+        public const string IntroPlayed = "{\"save_version\": 1, \"world_1\": [1, 0], \"flags\": [\"HAS_PLAYED_INTRO_ANIM\"]}";
+        public const string TwoCards = "[\"tower_rambo\", \"tower_slingshot\"]";
+
+        [Fact]
+        public void NewDinoShowsOnceAndACardBoughtFromTheLoadoutIsDealt()
+        {
+            using (HostRun run = new HostRun())
+            {
+                StoreTests.WriteSave(run, 150, IntroPlayed, TwoCards);
+                string output = run.Run(ReachLoadout + "screen;press dino_intro_continue;wait 2;press dinostore;wait 3;"
+                    + "press header_card:master:expand_from_small;press header_card:master:buy_button;press done_button;wait 1;screen");
+                Assert.Contains("ui_title \"New Dino!\"", output);
+                Assert.Contains("> screen: store_to_game", output);
+                Assert.Contains("loadout_card_3_name \"Fire Ball\"", output);
+                Assert.Contains("fossil_coins \"70\"", output);
+
+                output = run.Run(ReachLoadout + "screen");
+                Assert.Contains("> screen: game", output);
+                Assert.DoesNotContain("New Dino!", output);
+                Assert.Contains("loadout_card_3_name \"Fire Ball\"", output);
+            }
+        }
+    }
+}
