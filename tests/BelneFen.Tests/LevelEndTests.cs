@@ -83,6 +83,29 @@ namespace BelneFen.Tests
         }
 
         [Fact]
+        public void J16_AGopherWithAJackhammerBreaksARockForItsLoot()
+        {
+            using (HostRun run = new HostRun())
+            {
+                // Level 2 has a breakable rock beside the gopher; the store's jackhammer lets it dig.
+                Directory.CreateDirectory(run.SaveFolder);
+                File.WriteAllText(Path.Combine(run.SaveFolder, "save.json"), @"{
+  ""progress"": ""{\""save_version\"": 1, \""world_1\"": [3, 0], \""flags\"": [\""HAS_PLAYED_INTRO_ANIM\"", \""UNLOCKED_STORE\"", \""UNLOCKED_LOADOUT\"", \""UNLOCKED_LEVEL_SELECT\"", \""CAN_GET_COINS_FROM_DINOS\""], \""seen_dinos\"": {\""raptor\"": 1}}"",
+  ""storePurchases"": ""[\""tower_rambo\"", \""tower_slingshot\"", \""POWER_FireBall\"", \""jackhammer\""]""
+}");
+                // A click on the rock before Ready does nothing.
+                string[] screens = Regex.Split(run.Run("wait 1;press levelselect;wait 1;press levelbutton-world_1-1;wait 4;click 70 40;press loadout_card_0;"
+                    + "press loadout_card_1;press loadout_card_3;press ready;wait 1;screen;click 70 40;wait 4;screen;click 70 30;click 70 50;wait 4;screen"), "\nscreen ");
+
+                AssertInOrder(screens[1], "level/breakable_rock at (7, 0, 4)", "avatar/avatar at (7, 0, 5)",
+                    "Sound rock_breaking_loop", "Sound rock_break", "Sound coin_land");
+                Assert.DoesNotContain("breakable_rock", screens[2]);
+                Assert.Contains("entities/level/_coin_template at (7, 0, 4)", screens[2]);
+                Assert.Contains("fossil_coins \"1\"", screens[3]);
+            }
+        }
+
+        [Fact]
         public void J17_EachMineCostsASteakAndTheBbqTheLast()
         {
             using (HostRun run = new HostRun())
