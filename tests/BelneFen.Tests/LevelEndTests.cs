@@ -127,6 +127,23 @@ namespace BelneFen.Tests
         }
 
         [Fact]
+        public void ACutsceneAfterAWaveHandsTheLevelBack()
+        {
+            using (HostRun run = new HostRun())
+            {
+                // The intro cinematic shown over the level once the first wave is beaten: it runs
+                // its 6 seconds with the level paused, then the level goes on.
+                string[] screens = Regex.Split(run.Run(NewPlayerReady + ";click 30 30;wait 15;screen;wait 8;screen", "pc",
+                    "levels/world_1/level_1/intermediary_cutscene={\"trigger_wave\": 1, \"cutscene\": \"cutscene_intro\"}"), "\nscreen ");
+
+                Assert.StartsWith("game+cutscene_intro", screens[1]);
+                Assert.StartsWith("game\n", screens[2]);
+                Assert.Matches(@"sounds .*jungle_loop", screens[2]);
+                Assert.NotEqual(Regex.Match(screens[1], @"dinos/raptor at \([^)]*\)").Value, Regex.Match(screens[2], @"dinos/raptor at \([^)]*\)").Value);
+            }
+        }
+
+        [Fact]
         public void J18_ALostLevelEndsOnItsResultsAndRetryStartsItAgain()
         {
             using (HostRun run = new HostRun())

@@ -79,7 +79,7 @@ namespace BelneFen.Panels
             // Game: unpause and return to base
             // Loading: Go continue on to the thing we care about
 
-            if (AresInterop.Flow.FlowManager.CurScreen == "game")
+            if (AresInterop.Flow.FlowManager.CurScreen.Split('+')[0] == "game")
             {
                 Game.Instance.UnpauseGame(Game.PauseFlags.CutsceneUp);
                 FlowManager.ReturnToBaseScreen();
