@@ -22,7 +22,7 @@ namespace BelneFen.Tests
 
         /// <summary>Level 1 again from level select, with two cards, then three, in the hand.</summary>
         const string ReplayLevelOne = "wait 1;press levelselect;wait 1;press levelbutton-world_1-0;wait 4;press loadout_card_0;press loadout_card_1;"
-            + "press ready;screen;press loadout_card_3;press ready";
+            + "press ready;screen;press loadout_card_0;press ready";
 
         [Fact]
         public void J20_TheHudShowsCoconutsCoinsAndMessages()
@@ -54,7 +54,7 @@ namespace BelneFen.Tests
                 SaveAfterWinningLevelOne(run);
                 // Escape does nothing before the level has started.
                 string output = run.Run("wait 1;press levelselect;wait 1;press levelbutton-world_1-0;wait 4;key KC_ESCAPE;"
-                    + "press loadout_card_0;press loadout_card_1;press loadout_card_3;press ready;wait 6;press pause_button;screen;wait 3;screen;"
+                    + "press loadout_card_0;press loadout_card_0;press loadout_card_1;press ready;wait 6;press pause_button;screen;wait 3;screen;"
                     + "press resume;wait 1;screen;key KC_ESCAPE;press quit;screen;press no;press quit;press yes;wait 1;screen");
                 string[] screens = Regex.Split(output, "\nscreen ");
 

@@ -95,7 +95,7 @@ namespace BelneFen.Tests
 }");
                 // A click on the rock before Ready does nothing.
                 string[] screens = Regex.Split(run.Run("wait 1;press levelselect;wait 1;press levelbutton-world_1-1;wait 4;click 70 40;press loadout_card_0;"
-                    + "press loadout_card_1;press loadout_card_3;press ready;wait 1;screen;click 70 40;wait 4;screen;click 70 30;click 70 50;wait 4;screen"), "\nscreen ");
+                    + "press loadout_card_0;press loadout_card_1;press ready;wait 1;screen;click 70 40;wait 4;screen;click 70 30;click 70 50;wait 4;screen"), "\nscreen ");
 
                 AssertInOrder(screens[1], "level/breakable_rock at (7, 0, 4)", "avatar/avatar at (7, 0, 5)",
                     "Sound rock_breaking_loop", "Sound rock_break", "Sound coin_land");
@@ -202,7 +202,7 @@ namespace BelneFen.Tests
 }");
                 File.WriteAllText(Path.Combine(run.SaveFolder, "platform.json"), "{\"friends\": [{\"id\": \"f1\", \"name\": \"ann\"}]}");
                 string output = run.Run("wait 1;press levelselect;wait 1;press levelbutton-world_1-1;wait 4;press loadout_card_0;press loadout_card_1;"
-                    + "press loadout_card_3;press ready;wait 2;key SC_W;wait 6;screen;press create_challenge;wait 3;press send;wait 3;screen",
+                    + "press loadout_card_0;press ready;wait 2;key SC_W;wait 6;screen;press create_challenge;wait 3;press send;wait 3;screen",
                     "pc", "gameconfig/cheats_enabled=true");
                 string[] screens = Regex.Split(output, "\nscreen ");
 
