@@ -106,6 +106,33 @@ namespace BelneFen.Tests
         }
 
         [Fact]
+        public void J16_AFirstWinsTreasureHoldsTheLevelsCard()
+        {
+            using (HostRun run = new HostRun())
+            {
+                Directory.CreateDirectory(run.SaveFolder);
+                File.WriteAllText(Path.Combine(run.SaveFolder, "save.json"), @"{
+  ""progress"": ""{\""save_version\"": 1, \""world_1\"": [3, 0], \""flags\"": [\""HAS_PLAYED_INTRO_ANIM\"", \""UNLOCKED_STORE\"", \""UNLOCKED_LOADOUT\"", \""UNLOCKED_LEVEL_SELECT\"", \""CAN_GET_COINS_FROM_DINOS\""], \""seen_dinos\"": {\""raptor\"": 1}}"",
+  ""storePurchases"": ""[\""tower_rambo\"", \""tower_slingshot\""]""
+}");
+                // Level 2 defended from the corner of its second and third stretches; its chest
+                // is opened by a click along the path.
+                string path = "click 10 0;click 10 10;click 10 20;click 10 30;click 10 40;click 10 50;click 20 50;click 30 50;click 40 50;click 50 50;"
+                    + "click 50 40;click 50 30;click 50 20;click 60 20;click 70 20;click 80 20;click 90 20;click 100 20;click 100 30;click 100 40;"
+                    + "click 100 50;click 100 60;click 100 70";
+                string[] screens = Regex.Split(run.Run("wait 1;press levelselect;wait 1;press levelbutton-world_1-1;wait 4;press loadout_card_0;"
+                    + "press loadout_card_0;press loadout_card_1;press ready;wait 1;click 50 40;wait 45;" + path + ";wait 6;screen;"
+                    + "press card_intro_continue;wait 2;save"), "\nscreen ");
+
+                AssertInOrder(screens[0], "Sound treasure_creak", "gift_card_in_position");
+                Assert.DoesNotContain("treasure_coin", screens[0]);
+                AssertInOrder(screens[1], "panel win_get_card_panel", "ui_title \"New Card!\"", "GotoScreen win_results_screen");
+                string save = File.ReadAllText(Path.Combine(run.SaveFolder, "save.json"));
+                Assert.Contains("tower_mammoth", save);
+            }
+        }
+
+        [Fact]
         public void J17_EachMineCostsASteakAndTheBbqTheLast()
         {
             using (HostRun run = new HostRun())
