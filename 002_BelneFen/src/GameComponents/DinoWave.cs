@@ -278,10 +278,6 @@ namespace BelneFen.GameComponents
             Logger.Assert(waveData.SafeGet("time_between_dinos", ref interval), "Could not get time_between_dinos for wave!" + waveData.ToJson());
             Logger.Assert(waveData.SafeGet("dino_type", ref type), "Could not get dino_type for wave!" + waveData.ToJson());
 
-            // Set directly rather than added to. SetupGroups below also adds this count again for
-            // the same category.
-            DinosRemaining[GetDinoCategoryFromConfigAddress(type)] = count;
-
             // Builds the same array-of-arrays form an explicit "groups" entry uses: [type, count,
             // interval], led by a delay group of one entry.
             JsonData delayGroup = new JsonData();

@@ -185,6 +185,7 @@ namespace BelneFen.GameComponents
         public override void Init()
         {
             _TimeUntilNextWave = 0.0f;
+            LevelState.Instance.NumDinoWaves = NumWaves;
         }
 
         /// <summary>
@@ -297,6 +298,7 @@ namespace BelneFen.GameComponents
             {
                 Logger.Trace("Starting Next Dino Wave");
                 _DinoWaves[_CurrentWaveIndex].Begin(abShouldShowSplosionPopup);
+                Hud.Instance.SetWaveInfo(_CurrentWaveIndex + 1, NumWaves);
 
                 // Cache out gate rumble timing
                 _GateStartDelay = 0;

@@ -995,14 +995,14 @@ namespace BelneFen.GameComponents
                 }
             }
 
-            // These cells must be path tiles, and the BBQ tile counts as invalid. Any failure
-            // marks only validLocs[0].
+            // These cells must be path tiles, and the BBQ tile counts as invalid; a cell off the
+            // grid holds nothing. Any failure marks only validLocs[0].
             Point[] footprintPathAvailability = aGridObject.GetRequiredFootprintPathAt(gridLoc);
             if (footprintPathAvailability != null)
             {
                 for (int i = 0; i < footprintPathAvailability.Length; i++)
                 {
-                    var curGridObject = _Grid[footprintPathAvailability[i].X, footprintPathAvailability[i].Y];
+                    var curGridObject = GetObjectAt(footprintPathAvailability[i]);
                     if ((IsBBQLocation(footprintPathAvailability[i]) || curGridObject == null) || (curGridObject != null && !curGridObject.IsPathNode))
                     {
                         isValidPlacement = false;

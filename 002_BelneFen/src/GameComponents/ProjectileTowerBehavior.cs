@@ -353,8 +353,8 @@ namespace BelneFen.GameComponents
 
             //Find how much we need to rotate to get to that direction
             Vector3 curFacing = aOgreEnt.GetNodeFacing(asRotateNode);
-            // The angle is measured around Y, with 0 along +Z. Atan2(-x, z) matches the rotation
-            // that Quaternion.CreateFromAxisAngle applies about UnitY.
+            // The angle is measured around Y, with 0 along +Z and positive toward -X: the opposite
+            // sign of Quaternion.CreateFromAxisAngle about UnitY, which FaceTarget undoes.
             float curAngle = MathHelper.ToDegrees((float)System.Math.Atan2(-curFacing.X, curFacing.Z));
             float desiredAngle = MathHelper.ToDegrees((float)System.Math.Atan2(-towardsDino.X, towardsDino.Z));
             float angleToTurn = desiredAngle - curAngle;
@@ -428,7 +428,7 @@ namespace BelneFen.GameComponents
             curAngle += amountToRotate;
 
             // Rotate turret by that much
-            Quaternion newDirQuat = Quaternion.CreateFromAxisAngle(Vector3.UnitY, MathHelper.ToRadians(curAngle));
+            Quaternion newDirQuat = Quaternion.CreateFromAxisAngle(Vector3.UnitY, MathHelper.ToRadians(-curAngle));
             Vector3 newDir = Vector3.Transform(Vector3.UnitZ, newDirQuat);
             aOgreEnt.SetNodeFacing(asRotateNode, newDir);
         }
