@@ -1,6 +1,7 @@
 // Stand-in for the Ares engine's platform services: the platform comes from a host setting;
 // save and options data are files in a save folder; stats, awardments, friends, resolutions and
-// the display mode chosen are kept in memory or in the settings file "platform.json" there. Sign-in
+// the display mode chosen are kept in memory or in the settings file "platform.json" there
+// (committed stats and given awardments too, as the platform keeps them). Sign-in
 // and store services are not here: nothing is bought.
 using System;
 using System.Collections.Generic;
@@ -51,6 +52,9 @@ namespace AresInterop
                 foreach (string key in ((System.Collections.IDictionary)stats).Keys)
                     s_Stats[key] = (int)stats[key];
             }
+            JsonData awardments = Settings("awardments");
+            for (int i = 0; awardments != null && i < awardments.Count; ++i)
+                Awardments.Add((int)awardments[i]);
             JsonData resolution = Settings("resolution");
             s_ResolutionIndex = resolution != null ? (int)resolution["index"] : 0;
             s_FullScreen = resolution != null && (bool)resolution["full_screen"];
@@ -103,7 +107,10 @@ namespace AresInterop
         {
             s_Stats.Clear();
             if (abAwardmentsToo)
+            {
                 Awardments.Clear();
+                WriteAwardments();
+            }
         }
 
         /// <summary>Stats are written to the settings file, where the next start reads them.</summary>
@@ -123,10 +130,21 @@ namespace AresInterop
             WriteFile("platform.json", settings.ToJson(true));
         }
 
+        static void WriteAwardments()
+        {
+            JsonData list = new JsonData(JsonType.Array);
+            foreach (int id in Awardments)
+                list.Add(id);
+            WriteSetting("awardments", list);
+        }
+
+        /// <summary>An awardment is given once and kept in the settings file.</summary>
         public static void AwardAwardment(int aiId)
         {
-            if (!Awardments.Contains(aiId))
-                Awardments.Add(aiId);
+            if (Awardments.Contains(aiId))
+                return;
+            Awardments.Add(aiId);
+            WriteAwardments();
             Logger.Log("Awardment " + aiId + " awarded");
         }
 
