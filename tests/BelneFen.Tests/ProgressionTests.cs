@@ -47,13 +47,13 @@ namespace BelneFen.Tests
                     + "press header_card:master:expand_from_small;press header_card:master:buy_button;press done_button;wait 1;screen");
                 Assert.Contains("ui_title \"New Dino!\"", output);
                 Assert.Contains("> screen: store_to_game", output);
-                Assert.Contains("loadout_card_3_name \"Fire Ball\"", output);
+                Assert.Contains("loadout_card_10_name \"Fire Ball\"", output);
                 Assert.Contains("fossil_coins \"70\"", output);
 
                 output = run.Run(ReachLoadout + "screen");
                 Assert.Contains("> screen: game", output);
                 Assert.DoesNotContain("New Dino!", output);
-                Assert.Contains("loadout_card_3_name \"Fire Ball\"", output);
+                Assert.Contains("loadout_card_10_name \"Fire Ball\"", output);
             }
         }
     }
