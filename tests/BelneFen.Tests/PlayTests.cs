@@ -88,15 +88,16 @@ namespace BelneFen.Tests
             using (HostRun run = new HostRun())
             {
                 SaveWithAllCards(run);
-                // Hand: Rambo (3), Mammoth (5), Fire Ball (4); 10 coconuts. Rambo is refused on
-                // the boulder at (4, 1) and on the path at (2, 2), then stands at (4, 3) and shoots
-                // arrows; Mammoth is refused over Rambo and stands at (7, 5); 2 coconuts are too
-                // few for Fire Ball.
+                // Hand: Rambo (3), Mammoth (5), Fire Ball (4); 10 coconuts. Rambo taken off the
+                // grid goes back to the hand; it is refused on the boulder at (4, 1) and on the
+                // path at (2, 2), then stands at (4, 3) and shoots arrows; Mammoth is refused over
+                // Rambo and stands at (7, 5); 2 coconuts are too few for Fire Ball.
                 string output = run.Run(StartLevelOne(0, 2, 10)
-                    + "click 482 654;click 40 10;click 20 20;screen;click 40 30;wait 2;"
+                    + "click 482 654;click 1200 300;wait 1;click 482 654;click 40 10;click 20 20;screen;click 40 30;wait 2;"
                     + "click 535 654;click 40 30;click 70 50;wait 2;click 587 654;screen");
 
                 AssertInOrder(output,
+                    "Sound click", "Sound click",
                     "money_text \"10\"", "weapons/tower_rambo at (2, 0, 2)",
                     "TowerPlaced,rambo,101,", ",40300",
                     "TowerPlaced,mammoth,101,", ",70500", "of 4 with null",
@@ -133,12 +134,12 @@ namespace BelneFen.Tests
             using (HostRun run = new HostRun())
             {
                 SaveWithAllCards(run);
-                // The teleporter needs the path cell below it: carried from the hand it first
-                // hangs over the bottom row, whose cell below is off the grid.
-                string output = run.Run(StartLevelOne(0, 6, 7) + "click 587 654;screen;click 50 30;wait 9;screen");
+                // The teleporter needs the path cell below it: over the bottom row (5, 7) that
+                // cell is off the grid, so it is refused there; above (5, 4) it stands.
+                string output = run.Run(StartLevelOne(0, 6, 7) + "click 587 654;click 50 70;screen;click 50 30;wait 9;screen");
 
                 AssertInOrder(output,
-                    "weapons/tower_teleporter at (11, 0, 8)",
+                    "weapons/tower_teleporter at (5, 0, 8)",
                     "TowerPlaced,teleporter,101,", ",50300",
                     "raptor: Changing anim state from walk to teleport",
                     "raptor: Changing anim state from teleport to walk",

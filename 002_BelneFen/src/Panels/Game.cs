@@ -933,7 +933,9 @@ namespace BelneFen.Panels
 
             Plane plane = new Plane(0.0f, 1.0f, 0.0f, 0.0f);
             Vector3 posAtPlane = CastAtPlane(absX, absY, plane);
-            Point gridPos = LevelState.Instance.PosToGrid(posAtPlane);
+            // Not clamped: off the grid the block is out of bounds, its card shows again and a
+            // click there puts the card back in the hand.
+            Point gridPos = LevelState.Instance.PosToGrid(posAtPlane, true);
             _CurBlock.SetPosition(gridPos);
 
             // This returns true when placement is valid, yet it is stored as bOutOfBounds. The
