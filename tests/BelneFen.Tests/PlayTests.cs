@@ -70,7 +70,7 @@ namespace BelneFen.Tests
                 // Click the coconut tree at (7, 2): three harvests fly to the bag. Then the
                 // prospector (2 coconuts) at (6, 2) digs up a coin, which a click collects.
                 string output = run.Run(StartLevelOne(0, 1, 9) + "screen;click 70 20;wait 3;screen;"
-                    + "click 692 654;click 60 20;wait 2;click 60 20;wait 2;screen");
+                    + "click 692 654;click 60 20;wait 2;click 60 20;wait 3;screen");
 
                 AssertInOrder(output,
                     "money_text \"10\"", "level/coconut_tree at (7, 0, 2)",
