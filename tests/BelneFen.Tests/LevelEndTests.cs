@@ -133,6 +133,28 @@ namespace BelneFen.Tests
         }
 
         [Fact]
+        public void J16_TheFireBallPowerUpArmsTheGopherForItsTime()
+        {
+            using (HostRun run = new HostRun())
+            {
+                Directory.CreateDirectory(run.SaveFolder);
+                File.WriteAllText(Path.Combine(run.SaveFolder, "save.json"), @"{
+  ""progress"": ""{\""save_version\"": 1, \""world_1\"": [3, 0], \""flags\"": [\""HAS_PLAYED_INTRO_ANIM\""], \""seen_dinos\"": {\""raptor\"": 1}}"",
+  ""storePurchases"": ""[\""tower_rambo\"", \""tower_slingshot\"", \""POWER_FireBall\""]""
+}");
+                // The Fire Ball card, third in the hand, dropped at (4, 3): the gopher fetches it.
+                string[] screens = Regex.Split(run.Run("wait 1;press levelselect;wait 1;press levelbutton-world_1-0;wait 4;press loadout_card_0;"
+                    + "press loadout_card_1;press loadout_card_10;press ready;wait 2;click 692 654;click 40 30;wait 3;screen;wait 12;screen"), "\nscreen ");
+
+                AssertInOrder(screens[0], "TowerPlaced,fireball", "Activating power up POWER_FireBall", "Sound avatar_powerup_get");
+                Assert.Contains("avatar/fireball at", screens[1]);
+                // Fire balls hit for 10 while it lasts; it warns before it ends, then rocks hit for 5 again.
+                AssertInOrder(screens[1], "Dino damage to #", " of 10 ", "Sound powerup_begin_stop_sfx", " of 5 ");
+                Assert.DoesNotContain("avatar/fireball", screens[2]);
+            }
+        }
+
+        [Fact]
         public void J17_EachMineCostsASteakAndTheBbqTheLast()
         {
             using (HostRun run = new HostRun())
