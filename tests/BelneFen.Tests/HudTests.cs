@@ -37,8 +37,9 @@ namespace BelneFen.Tests
 
                 Assert.Contains("text \"Need 3 cards!\"", screens[1]);
                 Assert.Contains("hand_count \"2/10\"", screens[1]);
-                LevelEndTests.AssertInOrder(screens[2], "fossil_coins \"0\"", "pause_button \"Pause\"",
+                LevelEndTests.AssertInOrder(screens[2], "wave_current \"1\"", "wave_max \"2\"", "fossil_coins \"0\"", "pause_button \"Pause\"",
                     "steak_meter (hidden: Dynamite01 Dynamite02 BBQ)", "money_text \"10\"");
+                Assert.Contains("wave_current \"2\"", screens[3]);
                 Assert.Equal(3, Regex.Matches(screens[3], "level/_coin_template at").Count);
                 Assert.Contains("fossil_coins \"0\"", screens[3]);
                 Assert.Contains("fossil_coins \"3\"", screens[4]);
