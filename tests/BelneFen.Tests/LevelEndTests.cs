@@ -155,6 +155,24 @@ namespace BelneFen.Tests
         }
 
         [Fact]
+        public void J16_APterodactylDropsRaptorsThatCountInItsWave()
+        {
+            using (HostRun run = new HostRun())
+            {
+                // Level 1 with one wave of a single pterodactyl (level 3 sends one last).
+                string output = run.Run(NewPlayerReady + ";click 30 30;wait 25;screen", "pc",
+                    "levels/world_1/level_1/level_entity/BelneFen.GameComponents.FixedWaveDinoSpawner/waves="
+                    + "[{\"groups\": [[\"delay\", 1, 1.0], [\"dinos/pterodactyl\", 1, 1.0]]}]");
+
+                AssertInOrder(output, "pterodactyl: Changing anim state from fly to drop_raptors", "raptor: Changing anim state from walk to fall_from_sky",
+                    "raptor: Changing anim state from walk to fall_from_sky", "raptor: Changing anim state from fall_from_sky to walk");
+                // The wave ends, and the chest comes, only with the dropped raptors dead too.
+                Assert.Equal(3, Regex.Matches(output.Substring(0, output.IndexOf("On Wave destroyed 0")), "Sound dino_death playing").Count);
+                Assert.Matches(@"entity \d+ level/treasure at", output);
+            }
+        }
+
+        [Fact]
         public void J17_EachMineCostsASteakAndTheBbqTheLast()
         {
             using (HostRun run = new HostRun())
