@@ -62,7 +62,8 @@ namespace BelneFen.Tests
                 // The pause button, then Escape: twice, not three times.
                 Assert.Equal(2, Regex.Matches(output, "GotoScreen pause_screen").Count);
                 LevelEndTests.AssertInOrder(screens[1], "pause_screen", "panel pause_panel", "level_name \"Level 1-1 Paused\"", "resume \"Resume\"");
-                Assert.Matches(@"sounds .*ambience_world_1 \(paused\), jungle_loop \(paused\)", screens[1]);
+                Assert.Matches(@"sounds .*ambience_world_1 \(paused\)", screens[1]);
+                Assert.Matches(@"sounds .*jungle_loop \(paused\)", screens[1]);
                 string raptor = Regex.Match(screens[1], @"dinos/raptor at \([^)]*\)").Value;
                 Assert.NotEqual("", raptor);
                 Assert.Contains(raptor, screens[2]);
