@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace BelneFen.Tests
@@ -30,6 +31,33 @@ namespace BelneFen.Tests
                     + "press header_clothing:master:expand_from_small;press header_clothing:master:buy_button");
                 Assert.Contains("levelselect \"Level Select\"", output);
                 Assert.DoesNotContain("Awardment", output);
+                // The Cowboy Hat, put on by its purchase, is worn in the save.
+                Assert.Contains("\"active_clothing\": \"outfit_cowboy\"", StoreTests.ReadSave(run).GetProperty("progress").GetString());
+            }
+        }
+
+        [Fact]
+        public void WinningLevelOneUnlocksOnceAndTheUnlocksSurviveARestart()
+        {
+            using (HostRun run = new HostRun())
+            {
+                // The new raptor's card is looked at once, before Ready.
+                string output = run.Run(LevelEndTests.NewPlayerReady.Replace("press dino", "screen;press dino") + ";" + LevelEndTests.DefendFromTheTurn + ";" + LevelEndTests.ClickAlongThePath
+                    + ";wait 1.5;" + LevelEndTests.SweepThePath + ";wait 7;screen");
+                Assert.Single(Regex.Matches(output, "ui_title \"New Dino!\""));
+                LevelEndTests.AssertInOrder(output, "Awardment 1 awarded", "Awardment 4 awarded", "Setting event: UNLOCKED_STORE as done!",
+                    "Setting event: UNLOCKED_LEVEL_SELECT as done!", "screen win_results_screen", "complete \"LEVEL 1-1 COMPLETE!\"");
+                Assert.Matches("\"awardments\": \\[\\s*1,\\s*4\\s*\\]", File.ReadAllText(Path.Combine(run.SaveFolder, "platform.json")));
+
+                // Started again: the title offers the store (with new items) and level select,
+                // level 2 is open, level 1 opens on its loadout; no new dino, no awardment again.
+                string[] screens = Regex.Split(run.Run("wait 1;screen;press levelselect;wait 1;screen;press levelbutton-world_1-0;wait 4;screen"), "\nscreen ");
+                LevelEndTests.AssertInOrder(screens[1], "levelselect \"Level Select\"", "dinostore \"Dino Store\"", "dinostore_badge \"New!\"");
+                Assert.Contains("levelbutton-world_1-1 (hidden: medal_1 medal_2 medal_3 lock)", screens[2]);
+                Assert.Contains("levelbutton-world_1-2 (hidden: medal_1 medal_2 medal_3)\n", screens[2]);
+                Assert.Contains("loadout_card_1_name \"Slingshot\"", screens[3]);
+                Assert.DoesNotContain("New Dino!", screens[3]);
+                Assert.DoesNotContain("Awardment", string.Concat(screens));
             }
         }
 

@@ -979,6 +979,8 @@ namespace BelneFen.Panels.DinoStore
 			UpdateAllEntries();
 			CheckAwardments();
 			PlayerProfile.Instance.SetProperty("bought_from_store");
+			// The purchase saved before the mode, outfit, property and awardments above were set.
+			PlayerProfile.Instance.Persist();
 			ShopkeepItemDialog(asId, "on_purchase");
 			Tutorial.CheckTutorialEvent("purchased_store_item");
 
