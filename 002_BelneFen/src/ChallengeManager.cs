@@ -471,7 +471,8 @@ namespace BelneFen
             msgData["previousPlay"] = bPreviousPlay ? 1 : 0;
             msgData["userName"] = PlayerProfile.Instance.UserName;
             
-            GameDataServerProxy.Instance.SendServerMessage("completeChallenge_request", msgData, new GameDataServerProxy.ServerResponse(delegate(Message aRequest, Message aResponse) { PlayerProfile.Instance.CollectChallengeCompletionReward(aResponse); }));
+            // A challenge's results save nothing: the reward and the level's coins are saved with the answer.
+            GameDataServerProxy.Instance.SendServerMessage("completeChallenge_request", msgData, new GameDataServerProxy.ServerResponse(delegate(Message aRequest, Message aResponse) { PlayerProfile.Instance.CollectChallengeCompletionReward(aResponse); PlayerProfile.Instance.Persist(); }));
 
             Logger.Trace("Sent out completeChallenge_request");
 

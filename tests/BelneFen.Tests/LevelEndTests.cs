@@ -267,7 +267,7 @@ namespace BelneFen.Tests
   ""progress"": ""{\""save_version\"": 1, \""world_1\"": [3, 0], \""flags\"": [\""HAS_PLAYED_INTRO_ANIM\"", \""UNLOCKED_STORE\"", \""UNLOCKED_LOADOUT\"", \""UNLOCKED_LEVEL_SELECT\"", \""CAN_GET_COINS_FROM_DINOS\""], \""seen_dinos\"": {\""raptor\"": 1}}"",
   ""storePurchases"": ""[\""tower_rambo\"", \""tower_slingshot\"", \""POWER_FireBall\""]""
 }");
-                File.WriteAllText(Path.Combine(run.SaveFolder, "platform.json"), "{\"friends\": [{\"id\": \"f1\", \"name\": \"ann\"}]}");
+                File.WriteAllText(Path.Combine(run.SaveFolder, "platform.json"), "{\"friends\": [{\"id\": \"ann\", \"name\": \"ann\"}]}");
                 string output = run.Run("wait 1;press levelselect;wait 1;press levelbutton-world_1-1;wait 4;press loadout_card_0;press loadout_card_1;"
                     + "press loadout_card_0;press ready;wait 2;key SC_W;wait 6;screen;press create_challenge;wait 3;press send;wait 3;screen",
                     "pc", "gameconfig/cheats_enabled=true");
@@ -276,8 +276,11 @@ namespace BelneFen.Tests
                 Assert.Contains("create_challenge \"Create Challenge\"", screens[1]);
                 Assert.Contains("level_text \"Level 1-2\"", screens[1]);
                 AssertInOrder(screens[1], "Created Challenge:", "\"level\": \"level_2\"", "storeChallenge_request", "GotoScreen challenge_friends_screen",
-                    "Populating Friend List with 1 entries!", "steamChallengeFriends_request");
-                Assert.Matches("challenge_code \"\\d+\"", screens[2]);
+                    "Populating Friend List with 1 entries!", "Game data server: steamChallengeFriends_request -> {\"msg_id\"");
+                // The server stand-in stored the challenge under the code shown, and took it for the
+                // friend without an error (GameDataServerTests: the friend's fetch finds it).
+                string code = Regex.Match(screens[1], "storeChallenge_request -> {\"response\":\"\\d+\",\"cryptId\":\"(\\w+)\"").Groups[1].Value;
+                Assert.Contains("challenge_code \"" + code + "\"", screens[2]);
                 Assert.Contains("success_text \"Challenge sent!\"", screens[2]);
             }
         }
