@@ -419,6 +419,9 @@ namespace BelneFen.Panels
 
                 if (_CurBlock == null)
                 {
+                    if (HandleDinoClick(x, y))
+                        return true;
+
                     if (HandleResourceClick(x, y))
                     {
                         GopherVO.Instance.CheckVOEvent("avatar_gatherCoconutsVO");
@@ -933,7 +936,9 @@ namespace BelneFen.Panels
 
             Plane plane = new Plane(0.0f, 1.0f, 0.0f, 0.0f);
             Vector3 posAtPlane = CastAtPlane(absX, absY, plane);
-            Point gridPos = LevelState.Instance.PosToGrid(posAtPlane);
+            // Not clamped: off the grid the block is out of bounds, its card shows again and a
+            // click there puts the card back in the hand.
+            Point gridPos = LevelState.Instance.PosToGrid(posAtPlane, true);
             _CurBlock.SetPosition(gridPos);
 
             // This returns true when placement is valid, yet it is stored as bOutOfBounds. The
