@@ -82,7 +82,7 @@ namespace BelneFen.Tests
             using (HostRun run = new HostRun())
             {
                 // The intro cutscene ends by itself; its music stops and the level's starts.
-                string output = run.Run("wait 1;press play_game;wait 7;screen;wait 3;press dino_intro_continue;wait 3;press ready;wait 6;screen;"
+                string output = run.Run("wait 1;press play_game;wait 7;screen;wait 3;press dino_intro_continue;wait 3;press introduction_continue;wait 2;press ready;wait 6;screen;"
                     + LevelEndTests.DefendFromTheTurn + ";" + LevelEndTests.ClickAlongThePath + ";screen;wait 1.5;screen");
                 string[] screens = Regex.Split(output, "\nscreen ");
 

@@ -11,8 +11,8 @@ namespace BelneFen.Tests
     /// </summary>
     public class LevelEndTests
     {
-        /// <summary>A new player: the intro skipped, the new raptor met, Ready pressed.</summary>
-        public const string NewPlayerReady = "wait 1;press play_game;key KC_SPACE;wait 3;press dino_intro_continue;wait 3;press ready";
+        /// <summary>A new player: the intro skipped, the new raptor met, the tutorial's introduction read, Ready pressed.</summary>
+        public const string NewPlayerReady = "wait 1;press play_game;key KC_SPACE;wait 3;press dino_intro_continue;wait 3;press introduction_continue;wait 2;press ready";
 
         /// <summary>The avatar dug in beside the path's first turn, where every raptor walks in range; then all seven fall.</summary>
         public const string DefendFromTheTurn = "click 30 30;wait 40";
