@@ -32,8 +32,7 @@ namespace AresInterop
         /// <summary>Awardment ids given so far, in order.</summary>
         public static readonly List<int> Awardments = new List<int>();
 
-        /// <summary>Links opened, in order; ExitGame sets ExitRequested.</summary>
-        public static readonly List<string> ClickedLinks = new List<string>();
+        /// <summary>ExitGame sets it; the host then ends the run.</summary>
         public static bool ExitRequested { get; private set; }
 
         /// <summary>Set by the host: the platform and the folder that holds saves and settings.</summary>
@@ -44,7 +43,6 @@ namespace AresInterop
             Directory.CreateDirectory(s_SaveFolder);
             s_Stats.Clear();
             Awardments.Clear();
-            ClickedLinks.Clear();
             ExitRequested = false;
             JsonData stats = Settings("stats");
             if (stats != null)
@@ -96,12 +94,6 @@ namespace AresInterop
         }
 
         public static void SetStat(string asName, int aiValue) { s_Stats[asName] = aiValue; }
-
-        public static int GetStat(string asName)
-        {
-            int value;
-            return s_Stats.TryGetValue(asName, out value) ? value : 0;
-        }
 
         public static void ResetStats(bool abAwardmentsToo)
         {
@@ -194,7 +186,6 @@ namespace AresInterop
 
         public static void ClickLink(string asUrl)
         {
-            ClickedLinks.Add(asUrl);
             Logger.Log("Open link " + asUrl);
         }
 

@@ -109,12 +109,6 @@ namespace AresInterop
         /// <summary>Set by Interop.SetPauseComponentUpdates; script Updates are skipped while set.</summary>
         public static bool UpdatesPaused { get; set; }
 
-        public static void Reset()
-        {
-            s_Entities.Clear();
-            UpdatesPaused = false;
-        }
-
         public static bool Exists(uint aId) { return s_Entities.ContainsKey(aId); }
 
         public static string TypeOf(uint aId)

@@ -79,16 +79,6 @@ namespace AresInterop.Flow
 
         public static IList<NativePanel> Panels { get { return s_Panels; } }
 
-        public static void Reset()
-        {
-            foreach (NativePanel panel in s_Panels.Concat(s_Exiting).ToList())
-                panel.Managed.Exit();
-            s_Panels.Clear();
-            s_Exiting.Clear();
-            s_CurScreen = "";
-            s_PendingScreen = null;
-        }
-
         public static NativePanel Native(Panel aPanel)
         {
             NativePanel native;

@@ -25,18 +25,6 @@ namespace AresInterop
         static Func<JsonData> s_Serialize;
         static Action<JsonData> s_Deserialize;
 
-        /// <summary>Every cue started, in order, for the host to print.</summary>
-        public static readonly List<string> PlayedCues = new List<string>();
-
-        public static void Reset()
-        {
-            s_Sounds.Clear();
-            s_BusParameters.Clear();
-            PlayedCues.Clear();
-            s_Serialize = null;
-            s_Deserialize = null;
-        }
-
         static JsonData CueData(string asCue)
         {
             return Config.GetObjectFromPath("sounds/" + asCue.Split(':')[0]);
@@ -57,14 +45,11 @@ namespace AresInterop
             if (data != null)
                 data.SafeGet("loop", ref sound.Loop);
             s_Sounds[s_NextSound] = sound;
-            PlayedCues.Add(asCue);
             Logger.Trace("Sound " + asCue + " playing as " + s_NextSound);
             return s_NextSound++;
         }
 
         public static bool IsSoundPlaying(int aiHandle) { return s_Sounds.ContainsKey(aiHandle); }
-
-        public static bool IsCuePlaying(string asCue) { return s_Sounds.Values.Any(s => s.Cue == asCue); }
 
         public static void StopSound(int aiHandle) { s_Sounds.Remove(aiHandle); }
 
@@ -93,12 +78,6 @@ namespace AresInterop
             Sound sound;
             if (s_Sounds.TryGetValue(aiHandle, out sound))
                 sound.Volume = afVolume;
-        }
-
-        public static float GetSoundVolume(int aiHandle)
-        {
-            Sound sound;
-            return s_Sounds.TryGetValue(aiHandle, out sound) ? sound.Volume : 0.0f;
         }
 
         public static void FadeSoundOut(int aiHandle, float afTime, bool abStop)
@@ -138,12 +117,6 @@ namespace AresInterop
             if (!s_BusParameters.TryGetValue(asBus + "/" + aiIndex, out old) || old != afValue)
                 Logger.Trace("Sound bus " + asBus + " " + aiIndex + " = " + afValue);
             s_BusParameters[asBus + "/" + aiIndex] = afValue;
-        }
-
-        public static float GetSoundBusParameter(string asBus, int aiIndex)
-        {
-            float value;
-            return s_BusParameters.TryGetValue(asBus + "/" + aiIndex, out value) ? value : 0.0f;
         }
 
         /// <summary>Advances playing sounds but paused ones: each ends after its length unless it loops; fades run out.</summary>

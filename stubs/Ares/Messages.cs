@@ -19,12 +19,6 @@ namespace AresInterop
             s_Queue.Enqueue(aMessage);
         }
 
-        public static void Reset()
-        {
-            s_Queue.Clear();
-            MessageListener.s_Listeners.Clear();
-        }
-
         /// <summary>Delivers what was queued before this call; messages queued while delivering wait a frame.</summary>
         public static void DeliverQueued()
         {

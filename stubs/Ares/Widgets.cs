@@ -77,7 +77,6 @@ namespace AresInterop.Flow
 
         public string FullName { get { return Name; } }
         public JsonData WidgetData { get { return _WidgetData; } }
-        public MenuPanel ParentPanel { get { return _Parent; } }
         public bool Disabled { get; set; }
         public bool HitBoxEnabled { get; set; } = true;
         public Vector3 Position { get; set; }
@@ -193,13 +192,6 @@ namespace AresInterop.Flow
         {
             _NodeVisibility[asNode ?? ""] = abVisible;
             return true;
-        }
-
-        public bool GetNodeVisibility(string asNode)
-        {
-            bool visible = true;
-            _NodeVisibility.TryGetValue(asNode ?? "", out visible);
-            return visible;
         }
 
         public void SetMaterial(string asMaterial) { SetMaterial(asMaterial, null); }
