@@ -1,6 +1,7 @@
 using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
+using static BelneFen.Tests.Output;
 
 namespace BelneFen.Tests
 {
@@ -46,9 +47,9 @@ namespace BelneFen.Tests
                     + "click 482 654;click 40 30;click 640 654;click 30 10;" + LevelEndTests.DefendFromTheTurn + ";" + LevelEndTests.ClickAlongThePath
                     + ";wait 1.5;" + LevelEndTests.SweepThePath + ";wait 7;screen");
 
-                LevelEndTests.AssertInOrder(output, "Starting the level! world: world_1 level: level_1", "TowerPlaced,rambo", "TowerPlaced,slingshot",
+                AssertInOrder(output, "Starting the level! world: world_1 level: level_1", "TowerPlaced,rambo", "TowerPlaced,slingshot",
                     "Data point Level Complete,2,", "Game data server: completeChallenge_request -> {\"response\":10");
-                LevelEndTests.AssertInOrder(output, "screen win_results_screen", "back_to_challenges \"Challenges\"", "name_text \"bob\"");
+                AssertInOrder(output, "screen win_results_screen", "back_to_challenges \"Challenges\"", "name_text \"bob\"");
                 // The chest's 5 coins and the reward's 10 are in the platform save.
                 Assert.Equal(15, StoreTests.ReadSave(run).GetProperty("coins").GetInt32());
             }

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
+using static BelneFen.Tests.Output;
 
 namespace BelneFen.Tests
 {
@@ -37,7 +38,7 @@ namespace BelneFen.Tests
 
                 Assert.Contains("text \"Need 3 cards!\"", screens[1]);
                 Assert.Contains("hand_count \"2/10\"", screens[1]);
-                LevelEndTests.AssertInOrder(screens[2], "wave_current \"1\"", "wave_max \"2\"", "fossil_coins \"0\"", "pause_button \"Pause\"",
+                AssertInOrder(screens[2], "wave_current \"1\"", "wave_max \"2\"", "fossil_coins \"0\"", "pause_button \"Pause\"",
                     "steak_meter (hidden: Dynamite01 Dynamite02 BBQ)", "money_text \"10\"");
                 Assert.Contains("wave_current \"2\"", screens[3]);
                 Assert.Equal(3, Regex.Matches(screens[3], "level/_coin_template at").Count);
@@ -61,7 +62,7 @@ namespace BelneFen.Tests
 
                 // The pause button, then Escape: twice, not three times.
                 Assert.Equal(2, Regex.Matches(output, "GotoScreen pause_screen").Count);
-                LevelEndTests.AssertInOrder(screens[1], "pause_screen", "panel pause_panel", "level_name \"Level 1-1 Paused\"", "resume \"Resume\"");
+                AssertInOrder(screens[1], "pause_screen", "panel pause_panel", "level_name \"Level 1-1 Paused\"", "resume \"Resume\"");
                 Assert.Matches(@"sounds .*ambience_world_1 \(paused\)", screens[1]);
                 Assert.Matches(@"sounds .*jungle_loop \(paused\)", screens[1]);
                 string raptor = Regex.Match(screens[1], @"dinos/raptor at \([^)]*\)").Value;
@@ -71,7 +72,7 @@ namespace BelneFen.Tests
                 Assert.DoesNotContain(raptor, screens[3]);
                 Assert.DoesNotContain("(paused)", screens[3]);
                 Assert.Contains("popup_widget \"Quit this level?\"", screens[4]);
-                LevelEndTests.AssertInOrder(screens[4], "Sound close_popup", "GotoScreen loading_levelselect", "GotoScreen levelselect");
+                AssertInOrder(screens[4], "Sound close_popup", "GotoScreen loading_levelselect", "GotoScreen levelselect");
                 Assert.StartsWith("levelselect", screens[5]);
             }
         }
@@ -91,7 +92,7 @@ namespace BelneFen.Tests
                 Assert.DoesNotContain("intro_music", screens[1].Substring(screens[1].IndexOf("  sounds")));
                 // Ready: the loop moves on from its intro at the next phrase.
                 Assert.Matches(@"sounds .*jungle_loop(,|\n)", screens[2]);
-                LevelEndTests.AssertInOrder(output, "Sound raptor_spawn", "Sound raptor_death");
+                AssertInOrder(output, "Sound raptor_spawn", "Sound raptor_death");
                 // The chest creaks while it opens; its win music replaces the level loop.
                 Assert.Matches(@"sounds .*level_win_loop.*treasure_creak", screens[3]);
                 Assert.DoesNotContain("treasure_creak", screens[4].Substring(screens[4].IndexOf("  sounds")));

@@ -2,6 +2,7 @@ using System.IO;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Xunit;
+using static BelneFen.Tests.Output;
 
 namespace BelneFen.Tests
 {
@@ -23,17 +24,6 @@ namespace BelneFen.Tests
 
         /// <summary>The mouse drawn along the whole path, over the coins that landed on it.</summary>
         public const string SweepThePath = "click 20 0;click 20 40;click 90 40;click 90 70";
-
-        internal static void AssertInOrder(string asOutput, params string[] aParts)
-        {
-            int at = 0;
-            foreach (string part in aParts)
-            {
-                int found = asOutput.IndexOf(part, at, System.StringComparison.Ordinal);
-                Assert.True(found >= 0, "Missing, or out of order: " + part + "\n" + asOutput);
-                at = found + part.Length;
-            }
-        }
 
         /// <summary>The save's progress, a JSON text of its own.</summary>
         internal static JsonElement SavedProgress(HostRun aRun, out int aiCoins)

@@ -1,5 +1,6 @@
 using System.IO;
 using Xunit;
+using static BelneFen.Tests.Output;
 
 namespace BelneFen.Tests
 {
@@ -20,17 +21,6 @@ namespace BelneFen.Tests
   ""progress"": ""{\""save_version\"": 1, \""world_1\"": [1, 0], \""flags\"": [\""HAS_PLAYED_INTRO_ANIM\""], \""seen_dinos\"": {\""raptor\"": 1}}"",
   ""storePurchases"": ""[\""tower_rambo\"", \""tower_slingshot\"", \""tower_mammoth\"", \""POWER_FireBall\""]""
 }");
-        }
-
-        static void AssertInOrder(string asOutput, params string[] aParts)
-        {
-            int at = 0;
-            foreach (string part in aParts)
-            {
-                int found = asOutput.IndexOf(part, at, System.StringComparison.Ordinal);
-                Assert.True(found >= 0, "Missing, or out of order: " + part + "\n" + asOutput);
-                at = found + part.Length;
-            }
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
+using static BelneFen.Tests.Output;
 
 namespace BelneFen.Tests
 {
@@ -29,17 +30,6 @@ namespace BelneFen.Tests
             return "wait 1;press levelselect;wait 1;press levelbutton-world_1-0;wait 4;"
                 + "press loadout_card_" + aiCard1 + ";press loadout_card_" + aiCard2 + ";press loadout_card_" + aiCard3
                 + ";press ready;wait 2;";
-        }
-
-        static void AssertInOrder(string asOutput, params string[] aParts)
-        {
-            int at = 0;
-            foreach (string part in aParts)
-            {
-                int found = asOutput.IndexOf(part, at, System.StringComparison.Ordinal);
-                Assert.True(found >= 0, "Missing, or out of order: " + part + "\n" + asOutput);
-                at = found + part.Length;
-            }
         }
 
         [Fact]

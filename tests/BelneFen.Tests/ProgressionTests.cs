@@ -1,6 +1,7 @@
 using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
+using static BelneFen.Tests.Output;
 
 namespace BelneFen.Tests
 {
@@ -45,14 +46,14 @@ namespace BelneFen.Tests
                 string output = run.Run(LevelEndTests.NewPlayerReady.Replace("press dino", "screen;press dino") + ";" + LevelEndTests.DefendFromTheTurn + ";" + LevelEndTests.ClickAlongThePath
                     + ";wait 1.5;" + LevelEndTests.SweepThePath + ";wait 7;screen");
                 Assert.Single(Regex.Matches(output, "ui_title \"New Dino!\""));
-                LevelEndTests.AssertInOrder(output, "Awardment 1 awarded", "Awardment 4 awarded", "Setting event: UNLOCKED_STORE as done!",
+                AssertInOrder(output, "Awardment 1 awarded", "Awardment 4 awarded", "Setting event: UNLOCKED_STORE as done!",
                     "Setting event: UNLOCKED_LEVEL_SELECT as done!", "screen win_results_screen", "complete \"LEVEL 1-1 COMPLETE!\"");
                 Assert.Matches("\"awardments\": \\[\\s*1,\\s*4\\s*\\]", File.ReadAllText(Path.Combine(run.SaveFolder, "platform.json")));
 
                 // Started again: the title offers the store (with new items) and level select,
                 // level 2 is open, level 1 opens on its loadout; no new dino, no awardment again.
                 string[] screens = Regex.Split(run.Run("wait 1;screen;press levelselect;wait 1;screen;press levelbutton-world_1-0;wait 4;screen"), "\nscreen ");
-                LevelEndTests.AssertInOrder(screens[1], "levelselect \"Level Select\"", "dinostore \"Dino Store\"", "dinostore_badge \"New!\"");
+                AssertInOrder(screens[1], "levelselect \"Level Select\"", "dinostore \"Dino Store\"", "dinostore_badge \"New!\"");
                 Assert.Contains("levelbutton-world_1-1 (hidden: medal_1 medal_2 medal_3 lock)", screens[2]);
                 Assert.Contains("levelbutton-world_1-2 (hidden: medal_1 medal_2 medal_3)\n", screens[2]);
                 Assert.Contains("loadout_card_1_name \"Slingshot\"", screens[3]);

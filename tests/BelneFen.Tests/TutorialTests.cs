@@ -1,5 +1,6 @@
 using System.IO;
 using Xunit;
+using static BelneFen.Tests.Output;
 
 namespace BelneFen.Tests
 {
@@ -24,7 +25,7 @@ namespace BelneFen.Tests
                     + "click 430 654;click 50 30;click 40 30;click 30 30;wait 6;click 70 20;wait 20;"
                     + LevelEndTests.ClickAlongThePath + ";wait 1.5;" + LevelEndTests.SweepThePath + ";wait 6;screen");
 
-                LevelEndTests.AssertInOrder(output,
+                AssertInOrder(output,
                     "Starting scripted tutorial state: welcome",
                     "Starting scripted tutorial state: intro",
                     "No pressable widget ready",
