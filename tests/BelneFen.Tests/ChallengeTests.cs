@@ -1,4 +1,3 @@
-using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
 using static BelneFen.Tests.Output;
@@ -15,11 +14,6 @@ namespace BelneFen.Tests
         // The tutorial is not done, so the title warns first; "yes" goes on to the challenges.
         const string ToChallenges = "wait 1;press challenges;press popup_widget:yes;wait 1;";
 
-        static string Saved(HostRun aRun)
-        {
-            return File.ReadAllText(Path.Combine(aRun.SaveFolder, "Zalravex.json"));
-        }
-
         [Fact]
         public void TheFetchedChallengesAreListedAndAcceptingOneStartsItsLevel()
         {
@@ -32,7 +26,7 @@ namespace BelneFen.Tests
                 Assert.Contains("challenge_widget1_card_hand2", output);
                 Assert.DoesNotContain("challenge_widget1_card_hand3", output);
                 Assert.Contains("GotoScreen loading_game_screen", output);
-                Assert.Contains("\"current_level\": \"level_2\"", Saved(run));
+                Assert.Contains("\"current_level\": \"level_2\"", Saves.ReadFile(run, "Zalravex.json"));
             }
         }
 
@@ -51,7 +45,7 @@ namespace BelneFen.Tests
                     "Data point Level Complete,2,", "Game data server: completeChallenge_request -> {\"response\":10");
                 AssertInOrder(output, "screen win_results_screen", "back_to_challenges \"Challenges\"", "name_text \"bob\"");
                 // The chest's 5 coins and the reward's 10 are in the platform save.
-                Assert.Equal(15, StoreTests.ReadSave(run).GetProperty("coins").GetInt32());
+                Assert.Equal(15, Saves.Read(run).GetProperty("coins").GetInt32());
             }
         }
 
@@ -84,7 +78,7 @@ namespace BelneFen.Tests
                 Assert.Contains("text0 \"ann beat your challenge!\"", screens[1]);
                 Assert.Contains("action_button0 \"Collect Reward!\"", screens[1]);
                 Assert.Contains("completed_widget0 \"Done!\"", screens[2]);
-                Assert.Contains("\"coins\": 10,", Saved(run));
+                Assert.Contains("\"coins\": 10,", Saves.ReadFile(run, "Zalravex.json"));
             }
         }
     }

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
 using static BelneFen.Tests.Output;
@@ -14,11 +13,7 @@ namespace BelneFen.Tests
         /// <summary>A player who has won level 1 (dinos now drop coins) and bought the fire ball.</summary>
         static void SaveAfterWinningLevelOne(HostRun aRun)
         {
-            Directory.CreateDirectory(aRun.SaveFolder);
-            File.WriteAllText(Path.Combine(aRun.SaveFolder, "save.json"), @"{
-  ""progress"": ""{\""save_version\"": 1, \""world_1\"": [3, 0], \""flags\"": [\""HAS_PLAYED_INTRO_ANIM\"", \""UNLOCKED_STORE\"", \""UNLOCKED_LOADOUT\"", \""UNLOCKED_LEVEL_SELECT\"", \""CAN_GET_COINS_FROM_DINOS\""], \""seen_dinos\"": {\""raptor\"": 1}}"",
-  ""storePurchases"": ""[\""tower_rambo\"", \""tower_slingshot\"", \""POWER_FireBall\""]""
-}");
+            Saves.Write(aRun, Saves.WonLevelOne, Saves.TwoCardsAndFireBall);
         }
 
         /// <summary>Level 1 again from level select, with two cards, then three, in the hand.</summary>

@@ -10,7 +10,7 @@ namespace BelneFen.Tests
         {
             using (HostRun run = new HostRun())
             {
-                StoreTests.WriteSave(run, 0, ProgressionTests.IntroPlayed, ProgressionTests.TwoCards);
+                Saves.Write(run, Saves.IntroPlayed, Saves.TwoCards);
                 string output = run.Run(ProgressionTests.ReachLoadout + "press dino_intro_continue;wait 2;"
                     + "press infobutton_1;wait 1;screen;press card_intro_continue;wait 2;press dinohead_raptor;wait 1;screen");
 

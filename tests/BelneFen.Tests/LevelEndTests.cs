@@ -1,4 +1,3 @@
-using System.IO;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -28,7 +27,7 @@ namespace BelneFen.Tests
         /// <summary>The save's progress, a JSON text of its own.</summary>
         internal static JsonElement SavedProgress(HostRun aRun, out int aiCoins)
         {
-            JsonElement save = JsonDocument.Parse(File.ReadAllText(Path.Combine(aRun.SaveFolder, "save.json"))).RootElement;
+            JsonElement save = Saves.Read(aRun);
             aiCoins = save.GetProperty("coins").GetInt32();
             return JsonDocument.Parse(save.GetProperty("progress").GetString()).RootElement;
         }
@@ -78,11 +77,7 @@ namespace BelneFen.Tests
             using (HostRun run = new HostRun())
             {
                 // Level 2 has a breakable rock beside the gopher; the store's jackhammer lets it dig.
-                Directory.CreateDirectory(run.SaveFolder);
-                File.WriteAllText(Path.Combine(run.SaveFolder, "save.json"), @"{
-  ""progress"": ""{\""save_version\"": 1, \""world_1\"": [3, 0], \""flags\"": [\""HAS_PLAYED_INTRO_ANIM\"", \""UNLOCKED_STORE\"", \""UNLOCKED_LOADOUT\"", \""UNLOCKED_LEVEL_SELECT\"", \""CAN_GET_COINS_FROM_DINOS\""], \""seen_dinos\"": {\""raptor\"": 1}}"",
-  ""storePurchases"": ""[\""tower_rambo\"", \""tower_slingshot\"", \""POWER_FireBall\"", \""jackhammer\""]""
-}");
+                Saves.Write(run, Saves.WonLevelOne, "[\"tower_rambo\", \"tower_slingshot\", \"POWER_FireBall\", \"jackhammer\"]");
                 // A click on the rock before Ready does nothing.
                 string[] screens = Regex.Split(run.Run("wait 1;press levelselect;wait 1;press levelbutton-world_1-1;wait 4;click 70 40;press loadout_card_0;"
                     + "press loadout_card_0;press loadout_card_1;press ready;wait 1;screen;click 70 40;wait 4;screen;click 70 30;click 70 50;wait 4;screen"), "\nscreen ");
@@ -100,11 +95,7 @@ namespace BelneFen.Tests
         {
             using (HostRun run = new HostRun())
             {
-                Directory.CreateDirectory(run.SaveFolder);
-                File.WriteAllText(Path.Combine(run.SaveFolder, "save.json"), @"{
-  ""progress"": ""{\""save_version\"": 1, \""world_1\"": [3, 0], \""flags\"": [\""HAS_PLAYED_INTRO_ANIM\"", \""UNLOCKED_STORE\"", \""UNLOCKED_LOADOUT\"", \""UNLOCKED_LEVEL_SELECT\"", \""CAN_GET_COINS_FROM_DINOS\""], \""seen_dinos\"": {\""raptor\"": 1}}"",
-  ""storePurchases"": ""[\""tower_rambo\"", \""tower_slingshot\""]""
-}");
+                Saves.Write(run, Saves.WonLevelOne, Saves.TwoCards);
                 // Level 2 defended from the corner of its second and third stretches; its chest
                 // is opened by a click along the path.
                 string path = "click 10 0;click 10 10;click 10 20;click 10 30;click 10 40;click 10 50;click 20 50;click 30 50;click 40 50;click 50 50;"
@@ -117,7 +108,7 @@ namespace BelneFen.Tests
                 AssertInOrder(screens[0], "Sound treasure_creak", "gift_card_in_position");
                 Assert.DoesNotContain("treasure_coin", screens[0]);
                 AssertInOrder(screens[1], "panel win_get_card_panel", "ui_title \"New Card!\"", "GotoScreen win_results_screen");
-                string save = File.ReadAllText(Path.Combine(run.SaveFolder, "save.json"));
+                string save = Saves.ReadFile(run, "save.json");
                 Assert.Contains("tower_mammoth", save);
             }
         }
@@ -127,11 +118,7 @@ namespace BelneFen.Tests
         {
             using (HostRun run = new HostRun())
             {
-                Directory.CreateDirectory(run.SaveFolder);
-                File.WriteAllText(Path.Combine(run.SaveFolder, "save.json"), @"{
-  ""progress"": ""{\""save_version\"": 1, \""world_1\"": [3, 0], \""flags\"": [\""HAS_PLAYED_INTRO_ANIM\""], \""seen_dinos\"": {\""raptor\"": 1}}"",
-  ""storePurchases"": ""[\""tower_rambo\"", \""tower_slingshot\"", \""POWER_FireBall\""]""
-}");
+                Saves.Write(run, "{\"save_version\": 1, \"world_1\": [3, 0], \"flags\": [\"HAS_PLAYED_INTRO_ANIM\"], \"seen_dinos\": {\"raptor\": 1}}", Saves.TwoCardsAndFireBall);
                 // The Fire Ball card, third in the hand, dropped at (4, 3): the gopher fetches it.
                 string[] screens = Regex.Split(run.Run("wait 1;press levelselect;wait 1;press levelbutton-world_1-0;wait 4;press loadout_card_0;"
                     + "press loadout_card_1;press loadout_card_10;press ready;wait 2;click 692 654;click 40 30;wait 3;screen;wait 12;screen"), "\nscreen ");
@@ -252,12 +239,8 @@ namespace BelneFen.Tests
             using (HostRun run = new HostRun())
             {
                 // Level 1 won: level 2 is played from level select and won at once with the cheat key.
-                Directory.CreateDirectory(run.SaveFolder);
-                File.WriteAllText(Path.Combine(run.SaveFolder, "save.json"), @"{
-  ""progress"": ""{\""save_version\"": 1, \""world_1\"": [3, 0], \""flags\"": [\""HAS_PLAYED_INTRO_ANIM\"", \""UNLOCKED_STORE\"", \""UNLOCKED_LOADOUT\"", \""UNLOCKED_LEVEL_SELECT\"", \""CAN_GET_COINS_FROM_DINOS\""], \""seen_dinos\"": {\""raptor\"": 1}}"",
-  ""storePurchases"": ""[\""tower_rambo\"", \""tower_slingshot\"", \""POWER_FireBall\""]""
-}");
-                File.WriteAllText(Path.Combine(run.SaveFolder, "platform.json"), "{\"friends\": [{\"id\": \"ann\", \"name\": \"ann\"}]}");
+                Saves.Write(run, Saves.WonLevelOne, Saves.TwoCardsAndFireBall);
+                Saves.WriteFile(run, "platform.json", "{\"friends\": [{\"id\": \"ann\", \"name\": \"ann\"}]}");
                 string output = run.Run("wait 1;press levelselect;wait 1;press levelbutton-world_1-1;wait 4;press loadout_card_0;press loadout_card_1;"
                     + "press loadout_card_0;press ready;wait 2;key SC_W;wait 6;screen;press create_challenge;wait 3;press send;wait 3;screen",
                     "pc", "gameconfig/cheats_enabled=true");

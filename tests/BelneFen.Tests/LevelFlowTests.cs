@@ -1,4 +1,3 @@
-using System.IO;
 using Xunit;
 using static BelneFen.Tests.Output;
 
@@ -16,11 +15,7 @@ namespace BelneFen.Tests
         /// </summary>
         static void SaveAfterLevelOne(HostRun aRun)
         {
-            Directory.CreateDirectory(aRun.SaveFolder);
-            File.WriteAllText(Path.Combine(aRun.SaveFolder, "save.json"), @"{
-  ""progress"": ""{\""save_version\"": 1, \""world_1\"": [1, 0], \""flags\"": [\""HAS_PLAYED_INTRO_ANIM\""], \""seen_dinos\"": {\""raptor\"": 1}}"",
-  ""storePurchases"": ""[\""tower_rambo\"", \""tower_slingshot\"", \""tower_mammoth\"", \""POWER_FireBall\""]""
-}");
+            Saves.Write(aRun, Saves.RaptorMet, "[\"tower_rambo\", \"tower_slingshot\", \"tower_mammoth\", \"POWER_FireBall\"]");
         }
 
         [Fact]

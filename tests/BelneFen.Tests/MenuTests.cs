@@ -6,15 +6,6 @@ namespace BelneFen.Tests
     /// <summary>The start and the menu screens (J1, J2, J4, J22, J29, J33), through the host.</summary>
     public class MenuTests
     {
-        /// <summary>A returning player's platform save: world 1 level 1 beaten, 5 coins.</summary>
-        const string ReturningPlayer = "{\"progress\": \"{\\\"save_version\\\": 1, \\\"world_1\\\": [1, 0]}\", \"coins\": 5}";
-
-        static void WriteSave(HostRun aRun, string asName, string asText)
-        {
-            Directory.CreateDirectory(aRun.SaveFolder);
-            File.WriteAllText(Path.Combine(aRun.SaveFolder, asName), asText);
-        }
-
         [Fact]
         public void BootEntersTheTitleLoggedIn()
         {
@@ -46,7 +37,7 @@ namespace BelneFen.Tests
                 Assert.Contains("> screen: credits_screen", output);
                 Assert.Contains("GotoScreen loading_challenges_screen", output);
 
-                WriteSave(run, "save.json", ReturningPlayer);
+                Saves.Write(run, Saves.BeatLevelOne, aiCoins: 5);
                 Assert.Contains("GotoScreen loading_levelselect_from_title", run.Run("wait 1;press play_game"));
                 Assert.Contains("GotoScreen loading_levelselect\n", run.Run("wait 1;press levelselect"));
                 Assert.Contains("GotoScreen loading_dinostore", run.Run("wait 1;press dinostore"));
@@ -64,16 +55,16 @@ namespace BelneFen.Tests
         {
             using (HostRun run = new HostRun())
             {
-                WriteSave(run, "save.json", ReturningPlayer);
+                Saves.Write(run, Saves.BeatLevelOne, aiCoins: 5);
                 string first = run.Run("wait 1;save");
-                string saved = File.ReadAllText(Path.Combine(run.SaveFolder, "Zalravex.json"));
+                string saved = Saves.ReadFile(run, "Zalravex.json");
                 Assert.Contains("[trace] Reading Save Data", first);
                 Assert.Contains("\"current_level\": \"level_2\"", saved);
 
                 // Started on a screen before the title, only the saved game state is read.
                 File.Delete(Path.Combine(run.SaveFolder, "save.json"));
                 string second = run.Run("save", "pc", "first_screen=jump_screen");
-                string again = File.ReadAllText(Path.Combine(run.SaveFolder, "Zalravex.json"));
+                string again = Saves.ReadFile(run, "Zalravex.json");
                 Assert.Contains("[log] Game state loaded", second);
                 Assert.Contains("\"current_level\": \"level_2\"", again);
                 Assert.Contains("\"coins\": 5", again);

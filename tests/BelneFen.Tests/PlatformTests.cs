@@ -1,4 +1,3 @@
-using System.IO;
 using Xunit;
 
 namespace BelneFen.Tests
@@ -14,7 +13,7 @@ namespace BelneFen.Tests
                 using (HostRun run = new HostRun())
                 {
                     string output = run.Run("wait 1;screen;save", platform);
-                    string save = File.ReadAllText(Path.Combine(run.SaveFolder, "Zalravex.json"));
+                    string save = Saves.ReadFile(run, "Zalravex.json");
                     Assert.Contains("play_game \"Play\"", output);
                     // iOS keeps everything local and never signs in.
                     Assert.Equal(platform != "ios", output.Contains("[log] Login Succeeded!"));

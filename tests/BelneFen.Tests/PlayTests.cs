@@ -1,4 +1,3 @@
-using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
 using static BelneFen.Tests.Output;
@@ -17,11 +16,7 @@ namespace BelneFen.Tests
         /// </summary>
         static void SaveWithAllCards(HostRun aRun)
         {
-            Directory.CreateDirectory(aRun.SaveFolder);
-            File.WriteAllText(Path.Combine(aRun.SaveFolder, "save.json"), @"{
-  ""progress"": ""{\""save_version\"": 1, \""world_1\"": [1, 0], \""flags\"": [\""HAS_PLAYED_INTRO_ANIM\""], \""seen_dinos\"": {\""raptor\"": 1}}"",
-  ""storePurchases"": ""[\""tower_rambo\"", \""tower_slingshot\"", \""tower_mammoth\"", \""tower_stomper\"", \""tower_snowflake\"", \""tower_drummer\"", \""tower_teleporter\"", \""tower_meteor\"", \""tower_snowball\"", \""tower_prospector\"", \""POWER_FireBall\""]""
-}");
+            Saves.Write(aRun, Saves.RaptorMet, "[\"tower_rambo\", \"tower_slingshot\", \"tower_mammoth\", \"tower_stomper\", \"tower_snowflake\", \"tower_drummer\", \"tower_teleporter\", \"tower_meteor\", \"tower_snowball\", \"tower_prospector\", \"POWER_FireBall\"]");
         }
 
         /// <summary>Into level 1 with the three loadout cards given (by card index), Ready, then 2 s.</summary>

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
 using static BelneFen.Tests.Output;
@@ -17,7 +16,7 @@ namespace BelneFen.Tests
                 Assert.DoesNotContain("dinostore \"Dino Store\"", output);
                 Assert.DoesNotContain("levelselect \"Level Select\"", output);
 
-                StoreTests.WriteSave(run, 150, StoreTests.BeatLevelOne);
+                Saves.Write(run, Saves.BeatLevelOne, aiCoins: 150);
                 output = run.Run("wait 1;screen;press dinostore;wait 3;"
                     + "press header_mode:master:expand_from_small;press header_mode:master:buy_button");
                 Assert.Contains("Setting event: UNLOCKED_STORE as done!", output);
@@ -25,7 +24,7 @@ namespace BelneFen.Tests
                 Assert.Contains("dinostore \"Dino Store\"", output);
                 Assert.Contains("Awardment 1 awarded", output);
                 Assert.Contains("Awardment 2 awarded", output);
-                string platform = File.ReadAllText(Path.Combine(run.SaveFolder, "platform.json"));
+                string platform = Saves.ReadFile(run, "platform.json");
                 Assert.Matches("\"awardments\": \\[\\s*1,\\s*2\\s*\\]", platform);
 
                 output = run.Run("wait 1;screen;press dinostore;wait 3;"
@@ -33,7 +32,7 @@ namespace BelneFen.Tests
                 Assert.Contains("levelselect \"Level Select\"", output);
                 Assert.DoesNotContain("Awardment", output);
                 // The Cowboy Hat, put on by its purchase, is worn in the save.
-                Assert.Contains("\"active_clothing\": \"outfit_cowboy\"", StoreTests.ReadSave(run).GetProperty("progress").GetString());
+                Assert.Contains("\"active_clothing\": \"outfit_cowboy\"", Saves.Read(run).GetProperty("progress").GetString());
             }
         }
 
@@ -48,7 +47,7 @@ namespace BelneFen.Tests
                 Assert.Single(Regex.Matches(output, "ui_title \"New Dino!\""));
                 AssertInOrder(output, "Awardment 1 awarded", "Awardment 4 awarded", "Setting event: UNLOCKED_STORE as done!",
                     "Setting event: UNLOCKED_LEVEL_SELECT as done!", "screen win_results_screen", "complete \"LEVEL 1-1 COMPLETE!\"");
-                Assert.Matches("\"awardments\": \\[\\s*1,\\s*4\\s*\\]", File.ReadAllText(Path.Combine(run.SaveFolder, "platform.json")));
+                Assert.Matches("\"awardments\": \\[\\s*1,\\s*4\\s*\\]", Saves.ReadFile(run, "platform.json"));
 
                 // Started again: the title offers the store (with new items) and level select,
                 // level 2 is open, level 1 opens on its loadout; no new dino, no awardment again.
@@ -63,15 +62,13 @@ namespace BelneFen.Tests
         }
 
         public const string ReachLoadout = "wait 1;press play_game;wait 2;press levelbutton-world_1-0;wait 3;";
-        public const string IntroPlayed = "{\"save_version\": 1, \"world_1\": [1, 0], \"flags\": [\"HAS_PLAYED_INTRO_ANIM\"]}";
-        public const string TwoCards = "[\"tower_rambo\", \"tower_slingshot\"]";
 
         [Fact]
         public void NewDinoShowsOnceAndACardBoughtFromTheLoadoutIsDealt()
         {
             using (HostRun run = new HostRun())
             {
-                StoreTests.WriteSave(run, 150, IntroPlayed, TwoCards);
+                Saves.Write(run, Saves.IntroPlayed, Saves.TwoCards, 150);
                 string output = run.Run(ReachLoadout + "screen;press dino_intro_continue;wait 2;press dinostore;wait 3;"
                     + "press header_card:master:expand_from_small;press header_card:master:buy_button;press done_button;wait 1;screen");
                 Assert.Contains("ui_title \"New Dino!\"", output);

@@ -1,4 +1,3 @@
-using System.IO;
 using Xunit;
 
 namespace BelneFen.Tests
@@ -29,7 +28,7 @@ namespace BelneFen.Tests
                 string output = run.Run("wait 1;screen;save", "nacl");
                 Assert.DoesNotContain("Game data server: fetchSavedData", output);
                 Assert.Contains("play_game \"Play\"", output);
-                Assert.Contains("\"coins\": 25", File.ReadAllText(Path.Combine(run.SaveFolder, "Zalravex.json")));
+                Assert.Contains("\"coins\": 25", Saves.ReadFile(run, "Zalravex.json"));
             }
         }
 

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Text.Json;
 using Xunit;
 
@@ -7,27 +6,12 @@ namespace BelneFen.Tests
     /// <summary>J23: the dino store, reached from the title with a PC save that has coins and level 1-1 beaten.</summary>
     public class StoreTests
     {
-        /// <summary>Writes the PC save (AresPlatform's save.json) a player with these coins and purchases would have.</summary>
-        public static void WriteSave(HostRun aRun, int aiCoins, string asProgress, string asPurchases = "[]")
-        {
-            Directory.CreateDirectory(aRun.SaveFolder);
-            var save = new { dlc = new string[0], progress = asProgress, properties = "{}", coins = aiCoins, storePurchases = asPurchases, awardments = "{}" };
-            File.WriteAllText(Path.Combine(aRun.SaveFolder, "save.json"), JsonSerializer.Serialize(save));
-        }
-
-        public static JsonElement ReadSave(HostRun aRun)
-        {
-            return JsonDocument.Parse(File.ReadAllText(Path.Combine(aRun.SaveFolder, "save.json"))).RootElement;
-        }
-
-        public const string BeatLevelOne = "{\"save_version\": 1, \"world_1\": [1, 0]}";
-
         [Fact]
         public void BuyingTakesCoinsTooFewIsRefusedAndPurchasesSurviveRestart()
         {
             using (HostRun run = new HostRun())
             {
-                WriteSave(run, 150, BeatLevelOne);
+                Saves.Write(run, Saves.BeatLevelOne, aiCoins: 150);
                 string output = run.Run("wait 1;press dinostore;wait 3;"
                     + "press header_mode:master:expand_from_small;press header_mode:master:buy_button;"
                     + "press header_card:master:expand_from_small;press header_card:master:buy_button;"
@@ -40,7 +24,7 @@ namespace BelneFen.Tests
                 Assert.Contains("dino_coins \"20\"", output);
                 Assert.Contains("Shopkeep_Text \"You need more coins for that one.\"", output);
                 Assert.Contains("[assert] Purchasing coins disabled!", output);
-                JsonElement save = ReadSave(run);
+                JsonElement save = Saves.Read(run);
                 Assert.Equal(20, save.GetProperty("coins").GetInt32());
                 string purchases = save.GetProperty("storePurchases").GetString();
                 Assert.Contains("veggiemode", purchases);
@@ -59,12 +43,12 @@ namespace BelneFen.Tests
         {
             using (HostRun run = new HostRun())
             {
-                WriteSave(run, 400, BeatLevelOne);
+                Saves.Write(run, Saves.BeatLevelOne, aiCoins: 400);
                 string output = run.Run("wait 1;press dinostore;wait 3;"
                     + "press header_upgrade:master:expand_from_small;press header_upgrade:master:buy_button;screen");
 
                 Assert.Contains("card_name \"Even Bigger Hand\"", output);
-                Assert.Contains("hand_size_1", ReadSave(run).GetProperty("storePurchases").GetString());
+                Assert.Contains("hand_size_1", Saves.Read(run).GetProperty("storePurchases").GetString());
             }
         }
     }

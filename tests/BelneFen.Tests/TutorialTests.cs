@@ -1,4 +1,3 @@
-using System.IO;
 using Xunit;
 using static BelneFen.Tests.Output;
 
@@ -41,7 +40,7 @@ namespace BelneFen.Tests
                     "Setting event: UNLOCKED_STORE as done!",
                     "LEVEL 1-1 COMPLETE!");
                 Assert.Single(System.Text.RegularExpressions.Regex.Matches(output, "TowerPlaced"));
-                Assert.Contains("tutorial_done", File.ReadAllText(Path.Combine(run.SaveFolder, "save.json")));
+                Assert.Contains("tutorial_done", Saves.ReadFile(run, "save.json"));
 
                 // A new start on the same save: the title no longer warns about the tutorial, and
                 // level 1 again runs no script.
