@@ -38,8 +38,7 @@ namespace BelneFen.Tests
                 // bob's challenge: level 1 with two Rambos and a Slingshot (a new player's own
                 // level 1 deals ten Rambos); the second and third cards are set, then the level won.
                 string output = run.Run(ToChallenges + "press challenge_widget0;wait 4;press dino_intro_continue;wait 3;press ready;wait 1;"
-                    + "click 482 654;click 40 30;click 640 654;click 30 10;" + LevelEndTests.DefendFromTheTurn + ";" + LevelEndTests.ClickAlongThePath
-                    + ";wait 1.5;" + LevelEndTests.SweepThePath + ";wait 7;screen");
+                    + "click 482 654;click 40 30;click 640 654;click 30 10;" + Commands.WinLevelOne + ";wait 7;screen");
 
                 AssertInOrder(output, "Starting the level! world: world_1 level: level_1", "TowerPlaced,rambo", "TowerPlaced,slingshot",
                     "Data point Level Complete,2,", "Game data server: completeChallenge_request -> {\"response\":10");

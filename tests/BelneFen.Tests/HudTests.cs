@@ -17,7 +17,7 @@ namespace BelneFen.Tests
         }
 
         /// <summary>Level 1 again from level select, with two cards, then three, in the hand.</summary>
-        const string ReplayLevelOne = "wait 1;press levelselect;wait 1;press levelbutton-world_1-0;wait 4;press loadout_card_0;press loadout_card_1;"
+        static readonly string ReplayLevelOne = Commands.FromLevelSelect(0) + "press loadout_card_0;press loadout_card_1;"
             + "press ready;screen;press loadout_card_0;press ready";
 
         [Fact]
@@ -28,8 +28,8 @@ namespace BelneFen.Tests
                 SaveAfterWinningLevelOne(run);
                 // The last raptor of the first wave drops the wave's three coins; a sweep along
                 // the path picks them up.
-                string[] screens = Regex.Split(run.Run(ReplayLevelOne + ";screen;" + LevelEndTests.DefendFromTheTurn.Replace("wait 40", "wait 14")
-                    + ";screen;" + LevelEndTests.SweepThePath + ";wait 4;screen"), "\nscreen ");
+                string[] screens = Regex.Split(run.Run(ReplayLevelOne + ";screen;" + Commands.DefendFromTheTurn.Replace("wait 40", "wait 14")
+                    + ";screen;" + Commands.SweepThePath + ";wait 4;screen"), "\nscreen ");
 
                 Assert.Contains("text \"Need 3 cards!\"", screens[1]);
                 Assert.Contains("hand_count \"2/10\"", screens[1]);
@@ -50,7 +50,7 @@ namespace BelneFen.Tests
             {
                 SaveAfterWinningLevelOne(run);
                 // Escape does nothing before the level has started.
-                string output = run.Run("wait 1;press levelselect;wait 1;press levelbutton-world_1-0;wait 4;key KC_ESCAPE;"
+                string output = run.Run(Commands.FromLevelSelect(0) + "key KC_ESCAPE;"
                     + "press loadout_card_0;press loadout_card_0;press loadout_card_1;press ready;wait 6;press pause_button;screen;wait 3;screen;"
                     + "press resume;wait 1;screen;key KC_ESCAPE;press quit;screen;press no;press quit;press yes;wait 1;screen");
                 string[] screens = Regex.Split(output, "\nscreen ");
@@ -79,7 +79,7 @@ namespace BelneFen.Tests
             {
                 // The intro cutscene ends by itself; its music stops and the level's starts.
                 string output = run.Run("wait 1;press play_game;wait 7;screen;wait 3;press dino_intro_continue;wait 3;press introduction_continue;wait 2;press ready;wait 6;screen;"
-                    + LevelEndTests.DefendFromTheTurn + ";" + LevelEndTests.ClickAlongThePath + ";screen;wait 1.5;screen");
+                    + Commands.DefendFromTheTurn + ";" + Commands.ClickAlongThePath + ";screen;wait 1.5;screen");
                 string[] screens = Regex.Split(output, "\nscreen ");
 
                 Assert.Matches(@"sounds .*ambience_world_1", screens[1]);

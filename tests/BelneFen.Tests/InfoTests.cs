@@ -11,7 +11,7 @@ namespace BelneFen.Tests
             using (HostRun run = new HostRun())
             {
                 Saves.Write(run, Saves.IntroPlayed, Saves.TwoCards);
-                string output = run.Run(ProgressionTests.ReachLoadout + "press dino_intro_continue;wait 2;"
+                string output = run.Run(Commands.ReachLoadout + "press dino_intro_continue;wait 2;"
                     + "press infobutton_1;wait 1;screen;press card_intro_continue;wait 2;press dinohead_raptor;wait 1;screen");
 
                 Assert.Contains("ui_title \"Card Info\"", output);

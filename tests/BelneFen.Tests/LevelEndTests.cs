@@ -11,19 +11,6 @@ namespace BelneFen.Tests
     /// </summary>
     public class LevelEndTests
     {
-        /// <summary>A new player: the intro skipped, the new raptor met, the tutorial's introduction read, Ready pressed.</summary>
-        public const string NewPlayerReady = "wait 1;press play_game;key KC_SPACE;wait 3;press dino_intro_continue;wait 3;press introduction_continue;wait 2;press ready";
-
-        /// <summary>The avatar dug in beside the path's first turn, where every raptor walks in range; then all seven fall.</summary>
-        public const string DefendFromTheTurn = "click 30 30;wait 40";
-
-        /// <summary>A click on every tile of level 1's path: one of them opens the chest where the last raptor fell.</summary>
-        public const string ClickAlongThePath = "click 20 0;click 20 10;click 20 20;click 20 30;click 20 40;click 30 40;click 40 40;"
-            + "click 50 40;click 60 40;click 70 40;click 80 40;click 90 40;click 90 50;click 90 60;click 90 70";
-
-        /// <summary>The mouse drawn along the whole path, over the coins that landed on it.</summary>
-        public const string SweepThePath = "click 20 0;click 20 40;click 90 40;click 90 70";
-
         /// <summary>The save's progress, a JSON text of its own.</summary>
         internal static JsonElement SavedProgress(HostRun aRun, out int aiCoins)
         {
@@ -39,7 +26,7 @@ namespace BelneFen.Tests
             {
                 // A boulder's cell is refused; then a click on the first raptor, still walking
                 // down the path's first stretch.
-                string[] screens = Regex.Split(run.Run(NewPlayerReady + ";wait 5;click 40 10;screen;click 20 15;wait 3;screen"), "\nscreen ");
+                string[] screens = Regex.Split(run.Run(Commands.NewPlayerReady + ";wait 5;click 40 10;screen;click 20 15;wait 3;screen"), "\nscreen ");
 
                 Assert.Contains("avatar/avatar at (5, 0, 6)", screens[1]);
                 string raptor = Regex.Match(screens[1], @"entity (\d+) dinos/raptor at \(2, 0, 1\.5").Groups[1].Value;
@@ -54,8 +41,8 @@ namespace BelneFen.Tests
         {
             using (HostRun run = new HostRun())
             {
-                string output = run.Run(NewPlayerReady + ";" + DefendFromTheTurn + ";screen;" + ClickAlongThePath + ";wait 1.5;screen;"
-                    + SweepThePath + ";wait 1;screen");
+                string output = run.Run(Commands.NewPlayerReady + ";" + Commands.DefendFromTheTurn + ";screen;" + Commands.ClickAlongThePath + ";wait 1.5;screen;"
+                    + Commands.SweepThePath + ";wait 1;screen");
                 string[] screens = Regex.Split(output, "\nscreen ");
 
                 // Raptors have 10 health and a rock does 5: two hits each, seven raptors.
@@ -79,7 +66,7 @@ namespace BelneFen.Tests
                 // Level 2 has a breakable rock beside the gopher; the store's jackhammer lets it dig.
                 Saves.Write(run, Saves.WonLevelOne, "[\"tower_rambo\", \"tower_slingshot\", \"POWER_FireBall\", \"jackhammer\"]");
                 // A click on the rock before Ready does nothing.
-                string[] screens = Regex.Split(run.Run("wait 1;press levelselect;wait 1;press levelbutton-world_1-1;wait 4;click 70 40;press loadout_card_0;"
+                string[] screens = Regex.Split(run.Run(Commands.FromLevelSelect(1) + "click 70 40;press loadout_card_0;"
                     + "press loadout_card_0;press loadout_card_1;press ready;wait 1;screen;click 70 40;wait 4;screen;click 70 30;click 70 50;wait 4;screen"), "\nscreen ");
 
                 AssertInOrder(screens[1], "level/breakable_rock at (7, 0, 4)", "avatar/avatar at (7, 0, 5)",
@@ -101,7 +88,7 @@ namespace BelneFen.Tests
                 string path = "click 10 0;click 10 10;click 10 20;click 10 30;click 10 40;click 10 50;click 20 50;click 30 50;click 40 50;click 50 50;"
                     + "click 50 40;click 50 30;click 50 20;click 60 20;click 70 20;click 80 20;click 90 20;click 100 20;click 100 30;click 100 40;"
                     + "click 100 50;click 100 60;click 100 70";
-                string[] screens = Regex.Split(run.Run("wait 1;press levelselect;wait 1;press levelbutton-world_1-1;wait 4;press loadout_card_0;"
+                string[] screens = Regex.Split(run.Run(Commands.FromLevelSelect(1) + "press loadout_card_0;"
                     + "press loadout_card_0;press loadout_card_1;press ready;wait 1;click 50 40;wait 45;" + path + ";wait 6;screen;"
                     + "press card_intro_continue;wait 2;save"), "\nscreen ");
 
@@ -120,7 +107,7 @@ namespace BelneFen.Tests
             {
                 Saves.Write(run, "{\"save_version\": 1, \"world_1\": [3, 0], \"flags\": [\"HAS_PLAYED_INTRO_ANIM\"], \"seen_dinos\": {\"raptor\": 1}}", Saves.TwoCardsAndFireBall);
                 // The Fire Ball card, third in the hand, dropped at (4, 3): the gopher fetches it.
-                string[] screens = Regex.Split(run.Run("wait 1;press levelselect;wait 1;press levelbutton-world_1-0;wait 4;press loadout_card_0;"
+                string[] screens = Regex.Split(run.Run(Commands.FromLevelSelect(0) + "press loadout_card_0;"
                     + "press loadout_card_1;press loadout_card_10;press ready;wait 2;click 692 654;click 40 30;wait 3;screen;wait 12;screen"), "\nscreen ");
 
                 AssertInOrder(screens[0], "TowerPlaced,fireball", "Activating power up POWER_FireBall", "Sound avatar_powerup_get");
@@ -137,7 +124,7 @@ namespace BelneFen.Tests
             using (HostRun run = new HostRun())
             {
                 // Level 1 with one wave of a single pterodactyl (level 3 sends one last).
-                string output = run.Run(NewPlayerReady + ";click 30 30;wait 25;screen", "pc",
+                string output = run.Run(Commands.NewPlayerReady + ";click 30 30;wait 25;screen", "pc",
                     "levels/world_1/level_1/level_entity/BelneFen.GameComponents.FixedWaveDinoSpawner/waves="
                     + "[{\"groups\": [[\"delay\", 1, 1.0], [\"dinos/pterodactyl\", 1, 1.0]]}]");
 
@@ -155,7 +142,7 @@ namespace BelneFen.Tests
             using (HostRun run = new HostRun())
             {
                 // Nobody defends: each mine blows up the first raptor on it, the third raptor reaches the BBQ.
-                string output = run.Run(NewPlayerReady + ";wait 8" + string.Concat(System.Linq.Enumerable.Repeat(";wait 1;screen", 20)));
+                string output = run.Run(Commands.NewPlayerReady + ";wait 8" + string.Concat(System.Linq.Enumerable.Repeat(";wait 1;screen", 20)));
 
                 AssertInOrder(output,
                     "steak_meter (hidden: Dynamite01 Dynamite02 BBQ)\n    steak_1\n    steak_2\n    steak_3",
@@ -177,7 +164,7 @@ namespace BelneFen.Tests
             {
                 // The intro cinematic shown over the level once the first wave is beaten: it runs
                 // its 6 seconds with the level paused, then the level goes on.
-                string[] screens = Regex.Split(run.Run(NewPlayerReady + ";click 30 30;wait 15;screen;wait 8;screen", "pc",
+                string[] screens = Regex.Split(run.Run(Commands.NewPlayerReady + ";click 30 30;wait 15;screen;wait 8;screen", "pc",
                     "levels/world_1/level_1/intermediary_cutscene={\"trigger_wave\": 1, \"cutscene\": \"cutscene_intro\"}"), "\nscreen ");
 
                 Assert.StartsWith("game+cutscene_intro", screens[1]);
@@ -193,7 +180,7 @@ namespace BelneFen.Tests
             using (HostRun run = new HostRun())
             {
                 // Next is no button of a lost level.
-                string[] screens = Regex.Split(run.Run(NewPlayerReady + ";wait 35;screen;press next;press retry2;wait 2;screen"), "\nscreen ");
+                string[] screens = Regex.Split(run.Run(Commands.NewPlayerReady + ";wait 35;screen;press next;press retry2;wait 2;screen"), "\nscreen ");
 
                 Assert.StartsWith("win_results_screen", screens[1]);
                 Assert.Contains("complete \"LEVEL 1-1 LOST\"", screens[1]);
@@ -214,7 +201,7 @@ namespace BelneFen.Tests
             using (HostRun run = new HostRun())
             {
                 // Next is pressed once before the results' buttons have come in.
-                string output = run.Run(NewPlayerReady + ";" + DefendFromTheTurn + ";" + ClickAlongThePath + ";wait 1.5;" + SweepThePath
+                string output = run.Run(Commands.NewPlayerReady + ";" + Commands.WinLevelOne
                     + ";wait 3;press next;wait 4;screen;save;press next;wait 1;screen");
                 string[] screens = Regex.Split(output, "\nscreen ");
 
@@ -241,7 +228,7 @@ namespace BelneFen.Tests
                 // Level 1 won: level 2 is played from level select and won at once with the cheat key.
                 Saves.Write(run, Saves.WonLevelOne, Saves.TwoCardsAndFireBall);
                 Saves.WriteFile(run, "platform.json", "{\"friends\": [{\"id\": \"ann\", \"name\": \"ann\"}]}");
-                string output = run.Run("wait 1;press levelselect;wait 1;press levelbutton-world_1-1;wait 4;press loadout_card_0;press loadout_card_1;"
+                string output = run.Run(Commands.FromLevelSelect(1) + "press loadout_card_0;press loadout_card_1;"
                     + "press loadout_card_0;press ready;wait 2;key SC_W;wait 6;screen;press create_challenge;wait 3;press send;wait 3;screen",
                     "pc", "gameconfig/cheats_enabled=true");
                 string[] screens = Regex.Split(output, "\nscreen ");

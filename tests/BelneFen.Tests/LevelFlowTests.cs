@@ -105,7 +105,7 @@ namespace BelneFen.Tests
             using (HostRun run = new HostRun())
             {
                 SaveAfterLevelOne(run);
-                string output = run.Run("wait 1;press levelselect;wait 1;press levelbutton-world_1-1;wait 4;"
+                string output = run.Run(Commands.FromLevelSelect(1)
                     + "press ready;press loadout_card_0;press loadout_card_0;press loadout_card_1;wait 1;screen;"
                     + "click 483 652;screen;press loadout_card_10;press ready;wait 4;click 30 60;wait 3;screen");
 

@@ -22,7 +22,7 @@ namespace BelneFen.Tests
         /// <summary>Into level 1 with the three loadout cards given (by card index), Ready, then 2 s.</summary>
         static string StartLevelOne(int aiCard1, int aiCard2, int aiCard3)
         {
-            return "wait 1;press levelselect;wait 1;press levelbutton-world_1-0;wait 4;"
+            return Commands.FromLevelSelect(0)
                 + "press loadout_card_" + aiCard1 + ";press loadout_card_" + aiCard2 + ";press loadout_card_" + aiCard3
                 + ";press ready;wait 2;";
         }

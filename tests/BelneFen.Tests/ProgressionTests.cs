@@ -42,8 +42,7 @@ namespace BelneFen.Tests
             using (HostRun run = new HostRun())
             {
                 // The new raptor's card is looked at once, before Ready.
-                string output = run.Run(LevelEndTests.NewPlayerReady.Replace("press dino", "screen;press dino") + ";" + LevelEndTests.DefendFromTheTurn + ";" + LevelEndTests.ClickAlongThePath
-                    + ";wait 1.5;" + LevelEndTests.SweepThePath + ";wait 7;screen");
+                string output = run.Run(Commands.NewPlayerReady.Replace("press dino", "screen;press dino") + ";" + Commands.WinLevelOne + ";wait 7;screen");
                 Assert.Single(Regex.Matches(output, "ui_title \"New Dino!\""));
                 AssertInOrder(output, "Awardment 1 awarded", "Awardment 4 awarded", "Setting event: UNLOCKED_STORE as done!",
                     "Setting event: UNLOCKED_LEVEL_SELECT as done!", "screen win_results_screen", "complete \"LEVEL 1-1 COMPLETE!\"");
@@ -61,7 +60,6 @@ namespace BelneFen.Tests
             }
         }
 
-        public const string ReachLoadout = "wait 1;press play_game;wait 2;press levelbutton-world_1-0;wait 3;";
 
         [Fact]
         public void NewDinoShowsOnceAndACardBoughtFromTheLoadoutIsDealt()
@@ -69,14 +67,14 @@ namespace BelneFen.Tests
             using (HostRun run = new HostRun())
             {
                 Saves.Write(run, Saves.IntroPlayed, Saves.TwoCards, 150);
-                string output = run.Run(ReachLoadout + "screen;press dino_intro_continue;wait 2;press dinostore;wait 3;"
+                string output = run.Run(Commands.ReachLoadout + "screen;press dino_intro_continue;wait 2;press dinostore;wait 3;"
                     + "press header_card:master:expand_from_small;press header_card:master:buy_button;press done_button;wait 1;screen");
                 Assert.Contains("ui_title \"New Dino!\"", output);
                 Assert.Contains("> screen: store_to_game", output);
                 Assert.Contains("loadout_card_10_name \"Fire Ball\"", output);
                 Assert.Contains("fossil_coins \"70\"", output);
 
-                output = run.Run(ReachLoadout + "screen");
+                output = run.Run(Commands.ReachLoadout + "screen");
                 Assert.Contains("> screen: game", output);
                 Assert.DoesNotContain("New Dino!", output);
                 Assert.Contains("loadout_card_10_name \"Fire Ball\"", output);

@@ -22,7 +22,7 @@ namespace BelneFen.Tests
                 string output = run.Run("wait 1;press play_game;key KC_SPACE;wait 3;press dino_intro_continue;wait 3;"
                     + "press ready;screen;press introduction_continue;wait 2;press ready;wait 10;screen;"
                     + "click 430 654;click 50 30;click 40 30;click 30 30;wait 6;click 70 20;wait 20;"
-                    + LevelEndTests.ClickAlongThePath + ";wait 1.5;" + LevelEndTests.SweepThePath + ";wait 6;screen");
+                    + Commands.ClickAlongThePath + ";wait 1.5;" + Commands.SweepThePath + ";wait 6;screen");
 
                 AssertInOrder(output,
                     "Starting scripted tutorial state: welcome",
