@@ -18,7 +18,8 @@ namespace BelneFen.Tests
             {
                 // Ready is out of reach while the introduction is up; waiting with coconuts brings
                 // the card reminder; the card is refused off the glowing square; the tree is
-                // harvested once the first wave is beaten; then the level is won.
+                // harvested once the first wave is beaten; then the level is won. From Ready on,
+                // the wave counter shows a head for the wave's raptors.
                 string output = run.Run("wait 1;press play_game;key KC_SPACE;wait 3;press dino_intro_continue;wait 3;"
                     + "press ready;screen;press introduction_continue;wait 2;press ready;wait 10;screen;"
                     + "click 430 654;click 50 30;click 40 30;click 30 30;wait 6;click 70 20;wait 20;"
@@ -31,6 +32,7 @@ namespace BelneFen.Tests
                     "introduction_ui_title \"How to play\"",
                     "Starting scripted tutorial state: ready",
                     "Starting scripted tutorial state: place_card",
+                    "    wave_head_0\n",
                     "text \"You have coconuts: pick a card from your hand.\"",
                     "Data point TowerPlaced,rambo,101,157,40300",
                     "Starting scripted tutorial state: wave",

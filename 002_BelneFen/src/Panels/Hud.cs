@@ -95,6 +95,7 @@ namespace BelneFen.Panels
 
         private ButtonWidget _ProgressMeter;
         private ButtonWidget _ProgressMeterBar;
+        private WaveDisplay _WaveDisplay;
         private ButtonWidget _SteakMeter;
         
 
@@ -298,6 +299,7 @@ namespace BelneFen.Panels
 
             _ProgressMeter = FindAndAssertWidget("progress_meter");
             _ProgressMeterBar = _ProgressMeter.FindAndAssertWidget("bar") as ButtonWidget;
+            _WaveDisplay = new WaveDisplay(this);
 
             _SteakMeter = FindAndAssertWidget("steak_meter");
             _SteakMeter.WidgetData.SafeGet("idle_anim_full_name", ref _SteakMeterAnimIdle);
@@ -1710,6 +1712,7 @@ namespace BelneFen.Panels
         /// <param name="finishedGroup"></param>
         public void OnDinoGroupFinished(DinoWave wave, int finishedGroup)
         {
+            _WaveDisplay.OnGroupFinished(wave);
             ButtonWidget currentIcon = _ProgressMeter.FindWidget(String.Format("group_{0}-{1}", wave.WaveNum, finishedGroup)) as ButtonWidget;
             if (currentIcon != null)
             {
@@ -2021,6 +2024,10 @@ namespace BelneFen.Panels
             {
                 waveInfoMaxWave.SetText(nMaxWaves.ToString());
                 waveInfoMaxWave.Disabled = false;
+            }
+            if (nCurrentWave > 0)
+            {
+                _WaveDisplay.SetNewWave(LevelState.Instance.Spawner.GetWave(nCurrentWave - 1));
             }
         }
 
