@@ -46,9 +46,7 @@ namespace AresInterop
         /// <summary>InboxPanel reads the names in a mail's "script" from slots of this width.</summary>
         const int NameSlot = 130;
 
-        public static GameDataServer Instance { get; private set; } = new GameDataServer();
-
-        public static void Reset() { Instance = new GameDataServer(); }
+        public static GameDataServer Instance { get; } = new GameDataServer();
 
         /// <summary>Telemetry received: event, detail, level, time, value.</summary>
         public readonly List<string> DataPoints = new List<string>();

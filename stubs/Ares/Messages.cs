@@ -1,6 +1,5 @@
 // Stand-in for the Ares engine's message switchboard: QueueMessage queues, and each frame the
 // engine delivers the queue to the listeners, the entered panels and the entities.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using AresInterop.Flow;
@@ -10,9 +9,6 @@ namespace AresInterop
     public static class Switchboard
     {
         static readonly Queue<Message> s_Queue = new Queue<Message>();
-
-        /// <summary>Code outside the panels and entities that wants messages too (e.g. a stand-in server).</summary>
-        public static event Action<Message> Delivered;
 
         public static void QueueMessage(Message aMessage)
         {
@@ -38,8 +34,6 @@ namespace AresInterop
                         menu.HandleMessage(msg);
                 }
                 EntityManager.BroadcastMessage(msg);
-                if (Delivered != null)
-                    Delivered(msg);
             }
         }
     }

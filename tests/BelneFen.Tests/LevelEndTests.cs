@@ -238,7 +238,7 @@ namespace BelneFen.Tests
                 AssertInOrder(screens[1], "Created Challenge:", "\"level\": \"level_2\"", "storeChallenge_request", "GotoScreen challenge_friends_screen",
                     "Populating Friend List with 1 entries!", "Game data server: steamChallengeFriends_request -> {\"msg_id\"");
                 // The server stand-in stored the challenge under the code shown, and took it for the
-                // friend without an error (GameDataServerTests: the friend's fetch finds it).
+                // friend without an error.
                 string code = Regex.Match(screens[1], "storeChallenge_request -> {\"response\":\"\\d+\",\"cryptId\":\"(\\w+)\"").Groups[1].Value;
                 Assert.Contains("challenge_code \"" + code + "\"", screens[2]);
                 Assert.Contains("success_text \"Challenge sent!\"", screens[2]);
