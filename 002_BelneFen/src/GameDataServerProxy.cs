@@ -295,7 +295,6 @@ namespace BelneFen
                 case "processMail":
                 case "fetchDLC":
                 case "redeemCode":
-                case "fetchChallengeList":
                 case "fetchChallenge":
                 {
                     break;
@@ -362,6 +361,11 @@ namespace BelneFen
                 case "fetchMail":
                 {
                     retVal["messages"] = new JsonData(JsonType.Array);
+                    break;
+                }
+                case "fetchChallengeList":
+                {
+                    retVal["challenges"] = new JsonData(JsonType.Array);
                     break;
                 }
                 default:
