@@ -472,7 +472,11 @@ namespace BelneFen
             msgData["userName"] = PlayerProfile.Instance.UserName;
             
             // A challenge's results save nothing: the reward and the level's coins are saved with the answer.
-            GameDataServerProxy.Instance.SendServerMessage("completeChallenge_request", msgData, new GameDataServerProxy.ServerResponse(delegate(Message aRequest, Message aResponse) { PlayerProfile.Instance.CollectChallengeCompletionReward(aResponse); PlayerProfile.Instance.Persist(); }));
+            GameDataServerProxy.Instance.SendServerMessage("completeChallenge_request", msgData, new GameDataServerProxy.ServerResponse(delegate(Message aRequest, Message aResponse)
+                {
+                    PlayerProfile.Instance.CollectChallengeCompletionReward(aResponse);
+                    PlayerProfile.Instance.Persist();
+                }));
 
             Logger.Trace("Sent out completeChallenge_request");
 
