@@ -175,7 +175,12 @@ namespace AresInterop
             return (AresPlatform.GetCurrentPlatform() & AresPlatform.PlatformEnum.kNacl) != 0;
         }
 
-        public static bool Is4x3() { return false; }
+        /// <summary>The current resolution is 4:3.</summary>
+        public static bool Is4x3()
+        {
+            ResolutionInfo resolution = AresPlatform.GetResolutionIndex();
+            return resolution.Width * 3 == resolution.Height * 4;
+        }
 
         /// <summary>A file of the game's data folder.</summary>
         public static bool CheckFileExists(string asPath)
