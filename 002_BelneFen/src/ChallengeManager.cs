@@ -203,11 +203,17 @@ namespace BelneFen
                 return;
             }
 
-            // If the info is already held, nothing is sent. _PassedInChallenge and the wait flag
-            // are left as they are.
+            // If the info is already held, nothing is sent. The initial request is finished here
+            // the same way ValidateChallenge finishes it.
             if (((IDictionary)Instance.ChallengeInfo).Contains(_PassedInChallenge))
             {
                 Logger.Log("Already have challenge!");
+                AddNewChallenge(_PassedInChallenge);
+                _bWaitForInitialChallengeData = false;
+                JsonData doneData = new JsonData();
+                doneData["challenge_id"] = _PassedInChallenge;
+                Switchboard.QueueMessage(new Message("processInitialChallenge_success", doneData));
+                _PassedInChallenge = null;
                 return;
             }
             
