@@ -463,6 +463,11 @@ namespace BelneFen.GameComponents
 			_AttachedEntitiesForPowerUp.Enqueue(ammo);
 
 			// Hide the vestigial rock...
+			if (!_HiddenVestigialRock.IsNull)
+			{
+				Panels.Game.Instance.DestroyEntity(_HiddenVestigialRock);
+				_HiddenVestigialRock = Entity.NullEntity;
+			}
 			string rockType = GetWeaponType(Powers.None);
 			// When a power-up replaces the rock, a hidden plain rock sits at the same attach node.
 			// It is shown during the off-phases of the flash, so the avatar seems to revert
@@ -514,6 +519,8 @@ namespace BelneFen.GameComponents
 			}
 
 			// Play appropriate loop
+			Interop.StopSound(_whirlwindSoundLoop);
+			_whirlwindSoundLoop = -1;
 			if (_EquippedWeapon == Powers.POWER_Whirlwind)
 			{
 				_whirlwindSoundLoop = Interop.PlaySoundCue("whirlwind_loop");
