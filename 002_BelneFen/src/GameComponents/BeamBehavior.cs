@@ -113,6 +113,21 @@ namespace BelneFen.GameComponents
             var boundingBox = Parent.As<NativeComponents.SimpleCollidable>();
             boundingBox.EnterCollision -= OnEnterCollision;
             boundingBox.LeaveCollision -= OnLeaveCollision;
+
+            if (_IsFiring)
+            {
+                StopFiring();
+            }
+            if (_isLoopPlaying)
+            {
+                _isLoopPlaying = false;
+                --loopCounter;
+                if (loopCounter == 0)
+                {
+                    Interop.StopSound(_beamLoop);
+                    Interop.PlaySoundCue("beam_release");
+                }
+            }
             
             // Game.Instance can be gone during shutdown, and then the particle is not destroyed.
             if(Game.Instance != null)
