@@ -221,7 +221,7 @@ namespace BelneFen.GameComponents.Dinos
         {
             --_Count;
 
-            // When the last dino leaves, its sounds are stopped, but the death cue below still
+            // When the last dino leaves, its sounds are stopped, but its death cue still
             // plays.
             if (_Count == 0)
             {
@@ -229,9 +229,17 @@ namespace BelneFen.GameComponents.Dinos
                 {
                     Interop.StopSound(cue);
                 }
-            }
+                _PlayingSounds.Clear();
 
-            PlayCue(_DeathCue);
+                // The departing dino still counts toward the limit for its own death cue.
+                ++_Count;
+                PlayCue(_DeathCue);
+                --_Count;
+            }
+            else
+            {
+                PlayCue(_DeathCue);
+            }
 
             if (_CurrentChatterTier == -1)
             {
