@@ -277,7 +277,7 @@ namespace BelneFen.GameComponents
                 return false;
             }
 
-            if (_DinoWaves[_CurrentWaveIndex + 1].RequireDinosDead && LevelState.Instance.AllDinosDead(false))
+            if (_DinoWaves[_CurrentWaveIndex + 1].RequireDinosDead && !LevelState.Instance.AllDinosDead(false))
             {
                 return false;
             }

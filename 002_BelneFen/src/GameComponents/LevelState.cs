@@ -1419,8 +1419,7 @@ namespace BelneFen.GameComponents
             if (reqInactiveSpawners && StillSpawningDinos())
                 return false;
 
-            // This returns whether any DinoState component still exists.
-            return EntityManager.AnyComponentsExist<DinoState>();
+            return !EntityManager.AnyComponentsExist<DinoState>();
         }
 
         public Point[] LineOfSightPathPoints(Point origin)
