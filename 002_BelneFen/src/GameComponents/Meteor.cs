@@ -100,9 +100,10 @@ namespace BelneFen.GameComponents
             }
 
             // After impact the meteor stays only until its animation stops.
-            if ( _StruckGround == true && _OgreEnt.IsAnimating() == false )
+            if ( _StruckGround == true )
             {
-                KillMyself();
+                if ( _OgreEnt.IsAnimating() == false )
+                    KillMyself();
                 return;
             }
 
