@@ -303,7 +303,7 @@ namespace BelneFen.GameComponents
             _ExplosionIndex++;
             _NextExplosionTimer = _ExplosionDelay;
             // After the last blast an immortal mine becomes visible again and re-arms with its
-            // index reset. Otherwise the mine entity is destroyed.
+            // index reset and a fresh set of blasts. Otherwise the mine entity is destroyed.
             if (_ExplosionIndex >= _Explosions.Length)
             {
                 if (GameState.Instance.ImmortalMines)
@@ -311,6 +311,7 @@ namespace BelneFen.GameComponents
                     this.Parent.As<AresInterop.NativeComponents.OgreEntityComponent>().SetVisible(true);
                     _Triggered = false;
                     _ExplosionIndex = 0;
+                    SetupExplosions();
                     return;
                 }
                 // Remove mine when it's explosions are over
@@ -435,6 +436,7 @@ namespace BelneFen.GameComponents
                     return;
                 }
             }
+            Array.Resize(ref _Explosions, addedObjects);
         }
 
         /// <summary>
