@@ -238,7 +238,7 @@ namespace BelneFen.GameComponents
             // lerp the X and Z components between the start and landing locations
             newPos = (1 - progress) * StartLocation + progress * LandingLocation;
             // height follows a parabola over the course of the arc
-            newPos.Y = _Apogee * (1 - progress) * (progress);
+            newPos.Y = 4.0f * _Apogee * (1 - progress) * (progress);
 
 
             _Transform.Pos = newPos;
