@@ -213,7 +213,10 @@ namespace BelneFen.GameComponents
 			var resourceName = "level/vis_money";
 			_CreationData.SafeGet("resource", ref resourceName);
 			
-			Tutorial.Instance.OnTreeHarvested();
+			if( Tutorial.Instance != null )
+			{
+				Tutorial.Instance.OnTreeHarvested();
+			}
 			
 			var newRes = Game.Instance.CreateEntityFromType( resourceName );
 
