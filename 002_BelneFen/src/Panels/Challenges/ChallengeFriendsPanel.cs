@@ -86,7 +86,7 @@ namespace BelneFen.Panels.Challenges
                 ButtonWidget buttonCode = FindWidget( "challenge_code" ) as ButtonWidget;
                 // Unlike the CryptChallengeID setter, this assumes the challenge_code widget
                 // exists.
-                buttonCode.SetText( _ChallengeID );
+                buttonCode.SetText( _CryptChallengeID ?? _ChallengeID );
             }
         }
 
