@@ -229,13 +229,14 @@ namespace BelneFen.Panels.Challenges
                 if(ChallengeManager.Instance.ChallengeInfo.Contains((string)msg.Data["challengeID"]))
                 {
                     
-                    // If the id is not found, -1 is still queued after the assert, and
+                    // If the id is not found, nothing is queued after the assert, since
                     // UpdateEntryInChallengeList only asserts on the range.
                     int challengeIndex = GetEntryIndexForChallengeID(msg.Data["challengeID"]);
                     Logger.Assert(challengeIndex != -1, "Couldn't find requested challenge info in challenge list! " + (string)msg.Data["challengeID"]);
                     
                     // Queued rather than updated at once, so Update applies it at its own rate.
-                    _ChallengesToUpdate.Add(challengeIndex);
+                    if(challengeIndex != -1)
+                        _ChallengesToUpdate.Add(challengeIndex);
                 }
             }
         }
