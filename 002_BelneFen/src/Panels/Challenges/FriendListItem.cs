@@ -38,9 +38,9 @@ namespace BelneFen.Panels.Challenges
                 // value even if the widget lookup throws.
                 _BackgroundEnabled = value;
                 var elem = (ButtonWidget)FindWidget("background");
-                // Disabled is set to the same value as BackgroundEnabled, not its inverse, so
-                // passing true disables the "background" button.
-                elem.Disabled = _BackgroundEnabled;
+                // Disabled is set to the inverse of BackgroundEnabled, so passing true enables
+                // the "background" button.
+                elem.Disabled = !_BackgroundEnabled;
             }
         }
         private bool _BackgroundEnabled = true;
