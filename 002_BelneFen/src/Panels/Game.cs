@@ -1503,7 +1503,7 @@ namespace BelneFen.Panels
 
         /// <summary>
         /// The avatar is assumed to exist at index 0. Entries in the towers and dinos arrays are
-        /// appended without commas between them.
+        /// separated by commas.
         /// </summary>
         public string Serialize()
         {
@@ -1515,17 +1515,27 @@ namespace BelneFen.Panels
             serializeString.Append(@", ""towers"": [");
 
             TowerBase[] cTowers = EntityManager.GetAllComponents<TowerBase>();
-            foreach (TowerBase tower in cTowers)
+            if (cTowers != null)
             {
-                serializeString.Append(EntityManager.SerializeEntity(tower.Parent._iId));
+                foreach (TowerBase tower in cTowers)
+                {
+                    if (tower != cTowers[0])
+                        serializeString.Append(@", ");
+                    serializeString.Append(EntityManager.SerializeEntity(tower.Parent._iId));
+                }
             }
             serializeString.Append(@"]");
             serializeString.Append(@", ""dinos"": [");
 
             DinoState[] cDinos = EntityManager.GetAllComponents<DinoState>();
-            foreach (DinoState dino in cDinos)
+            if (cDinos != null)
             {
-                serializeString.Append(EntityManager.SerializeEntity(dino.Parent._iId));
+                foreach (DinoState dino in cDinos)
+                {
+                    if (dino != cDinos[0])
+                        serializeString.Append(@", ");
+                    serializeString.Append(EntityManager.SerializeEntity(dino.Parent._iId));
+                }
             }
             serializeString.Append(@"]");
             serializeString.Append(@"}");
