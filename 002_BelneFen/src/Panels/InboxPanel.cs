@@ -181,7 +181,8 @@ namespace BelneFen.Panels
                 _InboxMessageIDs.Clear();
                 if (PlayerProfile.Instance.InboxMessages.Count > _ListWidgets.Count)
                 {
-                    Logger.Error("Adding widgets is not handled yet!");
+                    InitializeMessagesList(PlayerProfile.Instance.InboxMessages.Count);
+                    return;
                 }
                 
                 for (int i = 0; i < PlayerProfile.Instance.InboxMessages.Count; ++i)
