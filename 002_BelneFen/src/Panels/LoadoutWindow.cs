@@ -76,10 +76,28 @@ namespace BelneFen.Panels
 				child.ClickCallback -= OnCardClicked;
 				child.TouchCallback -= OnCardClicked;
 				
+				RemoveWidgetByName(child.Name + "_name");
+				RemoveWidgetByName(child.Name + "_sunburst");
+				RemoveWidgetByName("infobutton_" + CardManager.Instance.GetCardIndex(child.CardID));
 				_Parent.RequestRemoveWidget(child);
 			}
 			
+			Point cardRange = CardManager.Instance.CardTypeRange(CardType.AllUsable);
+			for (int slot = 0; slot <= cardRange.Y - cardRange.X; ++slot)
+			{
+				RemoveWidgetByName("loadout_card_" + slot + "_background");
+			}
+			
 			_CardBank.Clear();
+		}
+
+		private void RemoveWidgetByName(string name)
+		{
+			ButtonWidget widget = _Parent.FindWidget(name) as ButtonWidget;
+			if (widget != null)
+			{
+				_Parent.RequestRemoveWidget(widget);
+			}
 		}
 
 		public void Update(float t, float dt)
@@ -422,16 +440,17 @@ namespace BelneFen.Panels
             for (int i = 0; i < _CardBank.Count; i++)
             {
                 _CardBank[i].HitBoxEnabled = bEnabled;
-                // Info buttons are named by card index at creation, while i here is the CardBank
-                // position; these only agree when every card in the range is owned.
-                ButtonWidget infoArrow = _Parent.FindWidget("infobutton_" + i) as ButtonWidget;
+                // Info buttons are named by card index at creation, so that index is looked up
+                // from the card here.
+                int cardIndex = CardManager.Instance.GetCardIndex(_CardBank[i].CardID);
+                ButtonWidget infoArrow = _Parent.FindWidget("infobutton_" + cardIndex) as ButtonWidget;
                 if (infoArrow != null)
                 {
                     infoArrow.HitBoxEnabled = bEnabled;
                 }
                 else
                 {
-                    Logger.Warn("Could not find infobutton_" + i);
+                    Logger.Warn("Could not find infobutton_" + cardIndex);
                 }
             }
         }
