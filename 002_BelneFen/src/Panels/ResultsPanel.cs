@@ -411,6 +411,8 @@ namespace BelneFen.Panels
                 FlowManager.GotoScreen("challenge_friends_screen");
                 GameDataServerProxy.Instance.SendServerMessage( "storeChallenge_request", data, delegate (Message aRequest, Message aResponse) {
                     ChallengeFriendsPanel challengeFriendsPanel = FlowManager.FindPanel( "challenge_friends_panel" ) as ChallengeFriendsPanel;
+                    if( challengeFriendsPanel == null )
+                        return;
                     if( !aResponse.IsError ) {
                         string chalID = aResponse.Data["response"].ToString();
                         challengeFriendsPanel.ChallengeID = chalID;
