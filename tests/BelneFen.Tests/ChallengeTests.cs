@@ -12,7 +12,7 @@ namespace BelneFen.Tests
     public class ChallengeTests
     {
         // The tutorial is not done, so the title warns first; "yes" goes on to the challenges.
-        const string ToChallenges = "wait 1;press challenges;press popup_widget:yes;wait 1;";
+        const string ToChallenges = "wait 1;press start;press challenges;press popup_widget:yes;wait 1;";
 
         [Fact]
         public void TheFetchedChallengesAreListedAndAcceptingOneStartsItsLevel()
@@ -72,7 +72,7 @@ namespace BelneFen.Tests
         {
             using (HostRun run = new HostRun())
             {
-                string output = run.Run("wait 1;press inbox;screen;press action_button0;press action_button0;screen;save");
+                string output = run.Run("wait 1;press start;press inbox;screen;press action_button0;press action_button0;screen;save");
                 string[] screens = Regex.Split(output, "\nscreen ");
                 Assert.Contains("text0 \"ann beat your challenge!\"", screens[1]);
                 Assert.Contains("action_button0 \"Collect Reward!\"", screens[1]);

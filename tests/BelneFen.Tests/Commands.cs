@@ -4,7 +4,7 @@ namespace BelneFen.Tests
     static class Commands
     {
         /// <summary>A new player: the intro skipped, the new raptor met, the tutorial's introduction read, Ready pressed.</summary>
-        public const string NewPlayerReady = "wait 1;press play_game;key KC_SPACE;wait 3;press dino_intro_continue;wait 3;press introduction_continue;wait 2;press ready";
+        public const string NewPlayerReady = "wait 1;press start;press play_game;key KC_SPACE;wait 3;press dino_intro_continue;wait 3;press introduction_continue;wait 2;press ready";
 
         /// <summary>The avatar dug in beside the path's first turn, where every raptor walks in range; then all seven fall.</summary>
         public const string DefendFromTheTurn = "click 30 30;wait 40";
@@ -20,12 +20,12 @@ namespace BelneFen.Tests
         public const string WinLevelOne = DefendFromTheTurn + ";" + ClickAlongThePath + ";wait 1.5;" + SweepThePath;
 
         /// <summary>A player past level 1: Play goes to level select, level 1 opens on its loadout.</summary>
-        public const string ReachLoadout = "wait 1;press play_game;wait 2;press levelbutton-world_1-0;wait 3;";
+        public const string ReachLoadout = "wait 1;press start;press play_game;wait 2;press levelbutton-world_1-0;wait 3;";
 
         /// <summary>From the title through level select into world 1's level (0 = level 1), on its loadout.</summary>
         public static string FromLevelSelect(int aiLevel)
         {
-            return "wait 1;press levelselect;wait 1;press levelbutton-world_1-" + aiLevel + ";wait 4;";
+            return "wait 1;press start;press levelselect;wait 1;press levelbutton-world_1-" + aiLevel + ";wait 4;";
         }
     }
 }

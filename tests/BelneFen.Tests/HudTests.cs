@@ -78,7 +78,7 @@ namespace BelneFen.Tests
             using (HostRun run = new HostRun())
             {
                 // The intro cutscene ends by itself; its music stops and the level's starts.
-                string output = run.Run("wait 1;press play_game;wait 7;screen;wait 3;press dino_intro_continue;wait 3;press introduction_continue;wait 2;press ready;wait 6;screen;"
+                string output = run.Run("wait 1;press start;press play_game;wait 7;screen;wait 3;press dino_intro_continue;wait 3;press introduction_continue;wait 2;press ready;wait 6;screen;"
                     + Commands.DefendFromTheTurn + ";" + Commands.ClickAlongThePath + ";screen;wait 1.5;screen");
                 string[] screens = Regex.Split(output, "\nscreen ");
 

@@ -23,7 +23,7 @@ namespace BelneFen.Tests
         {
             using (HostRun run = new HostRun())
             {
-                string output = run.Run("wait 1;press play_game;wait 3;screen;wait 4;screen");
+                string output = run.Run("wait 1;press start;press play_game;wait 3;screen;wait 4;screen");
 
                 AssertInOrder(output,
                     "> screen: cinematic_screen_intro",
@@ -40,7 +40,7 @@ namespace BelneFen.Tests
             using (HostRun run = new HostRun())
             {
                 // A key skips the cutscene on to the level's loading screen.
-                string output = run.Run("wait 1;press play_game;key KC_SPACE;screen");
+                string output = run.Run("wait 1;press start;press play_game;key KC_SPACE;screen");
 
                 AssertInOrder(output,
                     "GotoScreen loading_game_screen",
@@ -59,7 +59,7 @@ namespace BelneFen.Tests
             {
                 SaveAfterLevelOne(run);
                 // Level 3 is locked: pressing it or clicking on it does nothing.
-                string output = run.Run("wait 1;press levelselect;wait 1;press levelbutton-world_1-2;click 840 260;screen;"
+                string output = run.Run("wait 1;press start;press levelselect;wait 1;press levelbutton-world_1-2;click 840 260;screen;"
                     + "press levelbutton-world_1-1;wait 1;screen");
 
                 AssertInOrder(output,
@@ -77,7 +77,7 @@ namespace BelneFen.Tests
         {
             using (HostRun run = new HostRun())
             {
-                string output = run.Run("wait 1;press play_game;key KC_SPACE;screen");
+                string output = run.Run("wait 1;press start;press play_game;key KC_SPACE;screen");
 
                 // Path from (2, 0) down, across and down to the BBQ at (9, 7); gate off the grid
                 // above the path's start; boulders, avatar spawn and two mines before the BBQ.

@@ -11,12 +11,16 @@ namespace BelneFen.Tests
         {
             using (HostRun run = new HostRun())
             {
-                string output = run.Run("wait 1;screen");
+                string output = run.Run("wait 1;screen;press start;screen");
+                string[] screens = output.Split("\nscreen ");
 
                 Assert.Contains("[log] GotoScreen title_screen", output);
                 Assert.Contains("[log] Creating a fresh save profile.", output);
                 Assert.Contains("[log] Login Succeeded!", output);
-                Assert.Contains("    play_game \"Play\"", output);
+                // Logged in, the title shows Start; Start brings up the menu.
+                Assert.Contains("    start \"Start\"", screens[1]);
+                Assert.DoesNotContain("play_game", screens[1]);
+                Assert.Contains("    play_game \"Play\"", screens[2]);
                 Assert.True(File.Exists(Path.Combine(run.SaveFolder, "save.json")));
             }
         }
@@ -26,24 +30,24 @@ namespace BelneFen.Tests
         {
             using (HostRun run = new HostRun())
             {
-                string output = run.Run("press play_game;wait 1;press facebook;press twitter;press options;key KC_ESCAPE;"
+                string output = run.Run("press play_game;wait 1;press start;press facebook;press twitter;press options;key KC_ESCAPE;"
                     + "press challenges;press no;press credits;press back_button;wait 1;press challenges;press yes");
 
                 Assert.Contains("No pressable widget play_game", output);
                 Assert.Contains("[log] Open link https://www.facebook.com/ExampleStudio", output);
                 Assert.Contains("[log] Open link https://twitter.com/ExampleStudio", output);
                 Assert.Contains("> screen: title_screen+options_panel", output);
-                Assert.Contains("    popup_widget \"Finish the tutorial first?", run.Run("wait 1;press challenges;screen"));
+                Assert.Contains("    popup_widget \"Finish the tutorial first?", run.Run("wait 1;press start;press challenges;screen"));
                 Assert.Contains("> screen: credits_screen", output);
                 Assert.Contains("GotoScreen loading_challenges_screen", output);
 
                 Saves.Write(run, Saves.BeatLevelOne, aiCoins: 5);
-                Assert.Contains("GotoScreen loading_levelselect_from_title", run.Run("wait 1;press play_game"));
-                Assert.Contains("GotoScreen loading_levelselect\n", run.Run("wait 1;press levelselect"));
-                Assert.Contains("GotoScreen loading_dinostore", run.Run("wait 1;press dinostore"));
-                Assert.Contains("GotoScreen loading_challenges_screen", run.Run("wait 1;press challenges"));
-                Assert.Contains("GotoScreen inbox_screen", run.Run("wait 1;press inbox"));
-                string exit = run.Run("wait 1;press exit;screen");
+                Assert.Contains("GotoScreen loading_levelselect_from_title", run.Run("wait 1;press start;press play_game"));
+                Assert.Contains("GotoScreen loading_levelselect\n", run.Run("wait 1;press start;press levelselect"));
+                Assert.Contains("GotoScreen loading_dinostore", run.Run("wait 1;press start;press dinostore"));
+                Assert.Contains("GotoScreen loading_challenges_screen", run.Run("wait 1;press start;press challenges"));
+                Assert.Contains("GotoScreen inbox_screen", run.Run("wait 1;press start;press inbox"));
+                string exit = run.Run("wait 1;press start;press exit;screen");
                 Assert.Contains("[log] Exit game", exit);
                 Assert.EndsWith("> exit\n", exit);
                 Assert.DoesNotContain("screen title_screen", exit);
@@ -76,7 +80,7 @@ namespace BelneFen.Tests
         {
             using (HostRun run = new HostRun())
             {
-                string output = run.Run("wait 1;press options;press apply_res;press toggle_music;press scroll_rt;press fullscreen;"
+                string output = run.Run("wait 1;press start;press options;press apply_res;press toggle_music;press scroll_rt;press fullscreen;"
                     + "press apply_res;click 690 220;screen;key KC_ESCAPE");
 
                 Assert.Contains("No pressable widget apply_res", output);
@@ -84,7 +88,7 @@ namespace BelneFen.Tests
                 Assert.Contains("    music_slider 25%", output);
                 Assert.Contains("> screen: title_screen\n", output);
 
-                string restart = run.Run("wait 1;press options;screen");
+                string restart = run.Run("wait 1;press start;press options;screen");
                 Assert.Contains("[trace] Sound bus music_bus 0 = 0", restart);
                 Assert.Contains("    toggle_music \"Music\" (hidden: placement_node)", restart);
                 Assert.Contains("    fullscreen \"Full screen\"\n", restart);
@@ -97,7 +101,7 @@ namespace BelneFen.Tests
         {
             using (HostRun run = new HostRun())
             {
-                string output = run.Run("wait 1;press credits;wait 11;screen;press link_http://www.game.example;press back_button;"
+                string output = run.Run("wait 1;press start;press credits;wait 11;screen;press link_http://www.game.example;press back_button;"
                     + "wait 1;press credits;click 1220 360;wait 11;screen");
 
                 Assert.Contains("    scroll_bar 100%", output);

@@ -12,7 +12,7 @@ namespace BelneFen.Tests
             {
                 using (HostRun run = new HostRun())
                 {
-                    string output = run.Run("wait 1;screen;save", platform);
+                    string output = run.Run("wait 1;press start;screen;save", platform);
                     string save = Saves.ReadFile(run, "Zalravex.json");
                     Assert.Contains("play_game \"Play\"", output);
                     // iOS keeps everything local and never signs in.

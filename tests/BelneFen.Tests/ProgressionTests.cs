@@ -12,12 +12,12 @@ namespace BelneFen.Tests
         {
             using (HostRun run = new HostRun())
             {
-                string output = run.Run("wait 1;screen");
+                string output = run.Run("wait 1;press start;screen");
                 Assert.DoesNotContain("dinostore \"Dino Store\"", output);
                 Assert.DoesNotContain("levelselect \"Level Select\"", output);
 
                 Saves.Write(run, Saves.BeatLevelOne, aiCoins: 150);
-                output = run.Run("wait 1;screen;press dinostore;wait 3;"
+                output = run.Run("wait 1;press start;screen;press dinostore;wait 3;"
                     + "press header_mode:master:expand_from_small;press header_mode:master:buy_button");
                 Assert.Contains("Setting event: UNLOCKED_STORE as done!", output);
                 Assert.Contains("levelselect \"Level Select\"", output);
@@ -27,7 +27,7 @@ namespace BelneFen.Tests
                 string platform = Saves.ReadFile(run, "platform.json");
                 Assert.Matches("\"awardments\": \\[\\s*1,\\s*2\\s*\\]", platform);
 
-                output = run.Run("wait 1;screen;press dinostore;wait 3;"
+                output = run.Run("wait 1;press start;screen;press dinostore;wait 3;"
                     + "press header_clothing:master:expand_from_small;press header_clothing:master:buy_button");
                 Assert.Contains("levelselect \"Level Select\"", output);
                 Assert.DoesNotContain("Awardment", output);
@@ -50,7 +50,7 @@ namespace BelneFen.Tests
 
                 // Started again: the title offers the store (with new items) and level select,
                 // level 2 is open, level 1 opens on its loadout; no new dino, no awardment again.
-                string[] screens = Regex.Split(run.Run("wait 1;screen;press levelselect;wait 1;screen;press levelbutton-world_1-0;wait 4;screen"), "\nscreen ");
+                string[] screens = Regex.Split(run.Run("wait 1;press start;screen;press levelselect;wait 1;screen;press levelbutton-world_1-0;wait 4;screen"), "\nscreen ");
                 AssertInOrder(screens[1], "levelselect \"Level Select\"", "dinostore \"Dino Store\"", "dinostore_badge \"New!\"");
                 Assert.Contains("levelbutton-world_1-1 (hidden: medal_1 medal_2 medal_3 lock)", screens[2]);
                 Assert.Contains("levelbutton-world_1-2 (hidden: medal_1 medal_2 medal_3)\n", screens[2]);

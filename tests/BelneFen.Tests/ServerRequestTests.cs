@@ -25,7 +25,7 @@ namespace BelneFen.Tests
             {
                 run.SetData("gameconfig.json", "{\"challenges_enabled\": true, \"no_net_mode\": true}");
                 run.SetData("fake_save_data.json", "{\"coins\": 25, \"progress\": {}}");
-                string output = run.Run("wait 1;screen;save;press challenges;press popup_widget:yes;wait 1;screen", "nacl");
+                string output = run.Run("wait 1;press start;screen;save;press challenges;press popup_widget:yes;wait 1;screen", "nacl");
                 Assert.DoesNotContain("Game data server: fetchSavedData", output);
                 Assert.Contains("play_game \"Play\"", output);
                 Assert.Contains("\"coins\": 25", Saves.ReadFile(run, "Zalravex.json"));

@@ -12,7 +12,7 @@ namespace BelneFen.Tests
             using (HostRun run = new HostRun())
             {
                 Saves.Write(run, Saves.BeatLevelOne, aiCoins: 150);
-                string output = run.Run("wait 1;press dinostore;wait 3;"
+                string output = run.Run("wait 1;press start;press dinostore;wait 3;"
                     + "press header_mode:master:expand_from_small;press header_mode:master:buy_button;"
                     + "press header_card:master:expand_from_small;press header_card:master:buy_button;"
                     + "press header_upgrade:master:expand_from_small;press header_upgrade:master:buy_button;"
@@ -31,7 +31,7 @@ namespace BelneFen.Tests
                 Assert.Contains("POWER_FireBall", purchases);
                 Assert.DoesNotContain("hand_size", purchases);
 
-                output = run.Run("wait 1;press dinostore;screen");
+                output = run.Run("wait 1;press start;press dinostore;screen");
                 Assert.Contains("dino_coins \"20\"", output);
                 Assert.Contains("sold_button \"Sold\"", output);
                 Assert.Contains("equipped_button \"On\"", output);
@@ -44,7 +44,7 @@ namespace BelneFen.Tests
             using (HostRun run = new HostRun())
             {
                 Saves.Write(run, Saves.BeatLevelOne, aiCoins: 400);
-                string output = run.Run("wait 1;press dinostore;wait 3;"
+                string output = run.Run("wait 1;press start;press dinostore;wait 3;"
                     + "press header_upgrade:master:expand_from_small;press header_upgrade:master:buy_button;screen");
 
                 Assert.Contains("card_name \"Even Bigger Hand\"", output);

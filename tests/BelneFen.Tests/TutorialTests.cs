@@ -20,7 +20,7 @@ namespace BelneFen.Tests
                 // the card reminder; the card is refused off the glowing square; the tree is
                 // harvested once the first wave is beaten; then the level is won. From Ready on,
                 // the wave counter shows a head for the wave's raptors.
-                string output = run.Run("wait 1;press play_game;key KC_SPACE;wait 3;press dino_intro_continue;wait 3;"
+                string output = run.Run("wait 1;press start;press play_game;key KC_SPACE;wait 3;press dino_intro_continue;wait 3;"
                     + "press ready;screen;press introduction_continue;wait 2;press ready;wait 10;screen;"
                     + "click 430 654;click 50 30;click 40 30;click 30 30;wait 6;click 70 20;wait 20;"
                     + Commands.ClickAlongThePath + ";wait 1.5;" + Commands.SweepThePath + ";wait 6;screen");
@@ -46,9 +46,9 @@ namespace BelneFen.Tests
 
                 // A new start on the same save: the title no longer warns about the tutorial, and
                 // level 1 again runs no script.
-                output = run.Run("wait 1;press challenges;screen");
+                output = run.Run("wait 1;press start;press challenges;screen");
                 Assert.DoesNotContain("Finish the tutorial first?", output);
-                output = run.Run("wait 1;press play_game;wait 1;press levelbutton-world_1-0;wait 4;"
+                output = run.Run("wait 1;press start;press play_game;wait 1;press levelbutton-world_1-0;wait 4;"
                     + "press loadout_card_0;press loadout_card_1;press loadout_card_1;press ready;wait 1");
                 Assert.Contains("Starting Next Dino Wave", output);
                 Assert.DoesNotContain("tutorial state", output);

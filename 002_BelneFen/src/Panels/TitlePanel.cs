@@ -311,9 +311,9 @@ namespace BelneFen.Panels
             // This relies on the UserState enum order: any state before Ready counts as not logged
             // in, so the loading text below shows for each of them.
             bool bUserNotLoggedIn = ZalravexPlatform.Instance.CurrentUserState < ZalravexPlatform.UserState.Ready;
-            _HasStarted = !bUserNotLoggedIn;
+            _HasStarted = _HasStarted && !bUserNotLoggedIn;
             
-            // The start button stays active until the player is logged in and the show delay has
+            // The start button stays active until the player has pressed it and the show delay has
             // run out. Every other menu button is disabled while it is active.
             bool bStartButtonActive = !_HasStarted || _ButtonTimer >= 0;
             
@@ -420,7 +420,7 @@ namespace BelneFen.Panels
             ButtonWidget startButtonWidget = FindWidget("start") as ButtonWidget;
             if (startButtonWidget != null)
             {
-                // The start button only shows while not logged in and not yet started.
+                // The start button only shows while logged in and not yet started.
                 startButtonWidget.Disabled = bUserNotLoggedIn || _HasStarted;
             }          
             
