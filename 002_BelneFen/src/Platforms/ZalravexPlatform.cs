@@ -196,7 +196,7 @@ namespace BelneFen.Platforms
 			string challengeIDStr = null;
 			if ( msg.Data[ "login_data" ].Contains( "challenge_id" ) )
 			{
-				msg.Data.SafeGet( "challenge_id", ref challengeIDStr );
+				msg.Data[ "login_data" ].SafeGet( "challenge_id", ref challengeIDStr );
 			}
 			// A challenge id in the web config overrides one taken from the login message.
 			Config.Instance[ "web" ].SafeGet( "challenge_id", ref challengeIDStr );
