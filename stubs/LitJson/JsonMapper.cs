@@ -13,14 +13,21 @@ namespace LitJson
         };
 
         /// <summary>
-        /// Malformed text throws System.Text.Json.JsonException. A JSON null becomes a null
-        /// JsonData, as in LitJson.
+        /// Malformed text throws LitJson's JsonException. A JSON null becomes a null JsonData, as
+        /// in LitJson.
         /// </summary>
         public static JsonData ToObject(string aJson)
         {
-            using (JsonDocument document = JsonDocument.Parse(aJson, _ReadOptions))
+            try
             {
-                return ToJsonData(document.RootElement);
+                using (JsonDocument document = JsonDocument.Parse(aJson, _ReadOptions))
+                {
+                    return ToJsonData(document.RootElement);
+                }
+            }
+            catch (System.Text.Json.JsonException e)
+            {
+                throw new JsonException(e.Message, e);
             }
         }
 

@@ -55,6 +55,19 @@ namespace BelneFen.Tests
         }
 
         [Fact]
+        public void ASaveCutShortStartsAFreshProfile()
+        {
+            using (HostRun run = new HostRun())
+            {
+                Saves.WriteFile(run, "save.json", "{\"dlc\": [], \"progress\": \"{\\\"save_ver");
+                string output = run.Run("wait 1;press start;screen");
+
+                Assert.Contains("[log] Creating a fresh save profile.", output);
+                Assert.Contains("    play_game \"Play\"", output);
+            }
+        }
+
+        [Fact]
         public void SavedGameStateComesBackAfterTheProfile()
         {
             using (HostRun run = new HostRun())

@@ -88,14 +88,21 @@ namespace BelneFen.Platforms
             // parsing.
             if( save != null && save != string.Empty )
             {
-                // Malformed save JSON makes JsonMapper throw here, and the state then stays at
-                // LoadingSaveData.
-                JsonData saveData = JsonMapper.ToObject( save );
-                PlayerProfile.Instance.ReadSaveData( saveData );
+                // Malformed save JSON makes JsonMapper throw here; the profile is then reset to its
+                // initial configuration.
+                try
+                {
+                    JsonData saveData = JsonMapper.ToObject( save );
+                    PlayerProfile.Instance.ReadSaveData( saveData );
 
-                // Runs only after save data is read, so the next level is chosen from the loaded
-                // progress.
-                PlayerProfile.Instance.SelectNextLevel();
+                    // Runs only after save data is read, so the next level is chosen from the loaded
+                    // progress.
+                    PlayerProfile.Instance.SelectNextLevel();
+                }
+                catch( JsonException )
+                {
+                    PlayerProfile.Instance.ResetSaveDataToInitialConfiguration();
+                }
             }
             else
             {

@@ -41,11 +41,20 @@ namespace BelneFen.Platforms
             // configuration instead of being parsed.
             if (aSaveData != null && aSaveData != String.Empty)
             {
-                JsonData aPlayerData = JsonMapper.ToObject(aSaveData);
-                PlayerProfile.Instance.ReadSaveData(aPlayerData);
-                // After a restored save the next level is selected; a fresh profile skips this
-                // step.
-                PlayerProfile.Instance.SelectNextLevel();
+                // Malformed save JSON makes JsonMapper throw; the profile is then reset to its
+                // initial configuration.
+                try
+                {
+                    JsonData aPlayerData = JsonMapper.ToObject(aSaveData);
+                    PlayerProfile.Instance.ReadSaveData(aPlayerData);
+                    // After a restored save the next level is selected; a fresh profile skips this
+                    // step.
+                    PlayerProfile.Instance.SelectNextLevel();
+                }
+                catch (JsonException)
+                {
+                    PlayerProfile.Instance.ResetSaveDataToInitialConfiguration();
+                }
             }
             else
             {
