@@ -378,6 +378,11 @@ namespace BelneFen {
 		public void Reset() {
 			ClearAllPowers();
 			_PlayerEvents = PlayerEvents.NONE;
+			_PlayerEventsDirty = false;
+			_PlayerProgress = new JsonData(JsonType.Object);
+			_PlayerProperties = new JsonData(JsonType.Object);
+			_AwardmentStatus = new JsonData(JsonType.Object);
+			_YouGotMail = false;
 			_AvatarHatID = string.Empty;
 			_UserName = string.Empty;
 			_FossilCoins = 0;
@@ -1183,10 +1188,10 @@ namespace BelneFen {
 			JsonData worldData = _PlayerProgress[worldName];
 			JsonData levelsConfig = Config.Instance["levels"][worldName];
 			int numLevels = levelsConfig.Count;
-			// Using numLevels + 1 keeps the final "lastLevel < numLevels" check false, so no
+			// Using numLevels keeps the final "lastLevel < numLevels" check false, so no
 			// trailing locked slot is added when the whole world is unlocked.
 			if (lastLevel <= 0) {
-				lastLevel = numLevels + 1;
+				lastLevel = numLevels;
 			}
 			int steaksToAdd = 0;
 			for (int i=0; i<worldData.Count; i++) {			// First, unlock all previously existing levels and count steaks
