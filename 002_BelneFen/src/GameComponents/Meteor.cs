@@ -65,17 +65,17 @@ namespace BelneFen.GameComponents
             if( _CreationData.Contains( "speed" ) )
             {
                 // JSON numbers come back as double; the cast turns them into a float.
-                _Speed = (float)(float)_CreationData[ "speed" ];
+                _Speed = (float)_CreationData[ "speed" ];
             }
 
             if( _CreationData.Contains( "damage" ) )
             {
-                _Damage = (float)(float)_CreationData[ "damage" ];
+                _Damage = (float)_CreationData[ "damage" ];
             }
 
             if( _CreationData.Contains( "range" ) )
             {
-                _Range = (float)(float)_CreationData[ "range" ];
+                _Range = (float)_CreationData[ "range" ];
             }
         }
 

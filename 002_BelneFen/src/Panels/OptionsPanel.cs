@@ -262,7 +262,7 @@ namespace BelneFen.Panels
                 {
                     // Slider values are held only in local fields and are never written to
                     // OptionsData or persisted.
-                    OnSliderUpdated( (string)msg.Data[ "slider_name" ], (float)(float)msg.Data[ "slider_amount" ] );
+                    OnSliderUpdated( (string)msg.Data[ "slider_name" ], (float)msg.Data[ "slider_amount" ] );
                 }
                 break;
             }

@@ -316,7 +316,7 @@ namespace BelneFen.Panels.Challenges
             {
                 case "slider_update":
                 {
-                    float percent = (float)(float)msg.Data[ "slider_amount" ];
+                    float percent = (float)msg.Data[ "slider_amount" ];
                     UpdateScrollPosition( percent );
                 }
                 break;
