@@ -209,11 +209,7 @@ namespace BelneFen
             {
                 Logger.Log("Already have challenge!");
                 AddNewChallenge(_PassedInChallenge);
-                _bWaitForInitialChallengeData = false;
-                JsonData doneData = new JsonData();
-                doneData["challenge_id"] = _PassedInChallenge;
-                Switchboard.QueueMessage(new Message("processInitialChallenge_success", doneData));
-                _PassedInChallenge = null;
+                FinishInitialChallengeRequest();
                 return;
             }
             
@@ -259,6 +255,14 @@ namespace BelneFen
                 _PassedInChallenge = null;
             }
 
+            FinishInitialChallengeRequest();
+        }
+
+        /// <summary>
+        /// Clears the wait and queues "processInitialChallenge_success" with the passed-in ID.
+        /// </summary>
+        private void FinishInitialChallengeRequest()
+        {
             _bWaitForInitialChallengeData = false;
 
             JsonData data = new JsonData();
