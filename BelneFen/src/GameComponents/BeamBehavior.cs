@@ -120,13 +120,7 @@ namespace BelneFen.GameComponents
             }
             if (_isLoopPlaying)
             {
-                _isLoopPlaying = false;
-                --loopCounter;
-                if (loopCounter == 0)
-                {
-                    Interop.StopSound(_beamLoop);
-                    Interop.PlaySoundCue("beam_release");
-                }
+                ReleaseLoop();
             }
             
             // Game.Instance can be gone during shutdown, and then the particle is not destroyed.
@@ -329,15 +323,20 @@ namespace BelneFen.GameComponents
             // Stop playing the firing sound if we're not firing, and we've just started playing it
             if (!_IsFiring && _isLoopPlaying)
             {
-                _isLoopPlaying = false;
-                --loopCounter;
+                ReleaseLoop();
+            }
+        }
 
-                // Stop the loop if we're the last active beam
-                if (loopCounter == 0)
-                {
-                    Interop.StopSound(_beamLoop);
-                    Interop.PlaySoundCue("beam_release");
-                }
+        private void ReleaseLoop()
+        {
+            _isLoopPlaying = false;
+            --loopCounter;
+
+            // Stop the loop if we're the last active beam
+            if (loopCounter == 0)
+            {
+                Interop.StopSound(_beamLoop);
+                Interop.PlaySoundCue("beam_release");
             }
         }
 
