@@ -137,6 +137,23 @@ namespace BelneFen.Tests
         }
 
         [Fact]
+        public void J16_ADinoSpawnedOnDeathKeepsItsWaveGoing()
+        {
+            using (HostRun run = new HostRun())
+            {
+                // One gliding pterodactyl that leaves a raptor where it falls.
+                string pterodactyl = "entities/dinos/pterodactyl/BelneFen.GameComponents.DinoState/";
+                string output = run.Run(Commands.NewPlayerReady + ";click 30 30;wait 30", "pc",
+                    "levels/world_1/level_1/level_entity/BelneFen.GameComponents.FixedWaveDinoSpawner/waves="
+                    + "[{\"groups\": [[\"delay\", 1, 1.0], [\"dinos/pterodactyl\", 1, 1.0]]}]",
+                    pterodactyl + "starting_anim_state=glide", pterodactyl + "spawn_dinos_on_death={\"raptor\": 1}");
+
+                Assert.Single(Regex.Matches(output, "On Wave destroyed 0"));
+                Assert.Equal(2, Regex.Matches(output.Substring(0, output.IndexOf("On Wave destroyed 0")), "Sound dino_death playing").Count);
+            }
+        }
+
+        [Fact]
         public void J17_EachMineCostsASteakAndTheBbqTheLast()
         {
             using (HostRun run = new HostRun())

@@ -1713,19 +1713,10 @@ namespace BelneFen.GameComponents
 				Logger.Assert(lDinoWave.DinosRemaining.ContainsKey(_DinoType), "Killing dino of type that the wave isn't tracking! " + _DinoType);
 				lDinoWave.DinosRemaining[_DinoType] -= 1;
 
-				// See if we're the last dino alive in the wave
-				if (lDinoWave.TotalDinosRemaining == 0)
-				{
-					// Wave killed "bonus", increments based on how many consecutive waves have been killed
-					CoinsToDrop = lDinoWave.GetBonusForLastInWave(CoinsToDrop);
-					CardAward = lDinoWave.GetCardForLastInWave();
-					LevelState.Instance.OnWaveDestroyed(WaveNum);
-				}
-
 				// dinos spawning stuff when they die
 				JsonData custom = null;
-				// Death spawns are created before the last-dino check, so they count as remaining
-				// dinos and prevent the treasure from appearing.
+				// Death spawns are created before the wave and last-dino checks, so they count as
+				// remaining dinos and keep the wave going and the treasure away.
 				if (_CreationData.SafeGet("spawn_dinos_on_death", ref custom))
 				{
 					foreach (string dinoType in ((IDictionary)custom).Keys)
@@ -1736,6 +1727,15 @@ namespace BelneFen.GameComponents
 							SpawnDinoFromMe("dinos/" + dinoType);
 						}
 					}
+				}
+
+				// See if we're the last dino alive in the wave
+				if (lDinoWave.TotalDinosRemaining == 0)
+				{
+					// Wave killed "bonus", increments based on how many consecutive waves have been killed
+					CoinsToDrop = lDinoWave.GetBonusForLastInWave(CoinsToDrop);
+					CardAward = lDinoWave.GetCardForLastInWave();
+					LevelState.Instance.OnWaveDestroyed(WaveNum);
 				}
 
 				// The dino is last only when spawning is over and the spawner reports none
