@@ -131,5 +131,20 @@ namespace BelneFen.Tests
                     "weapons/tower_teleporter at (5, 0, 4)");
             }
         }
+
+        [Fact]
+        public void J14_ATeleporterFiringAgainStillSendsBackTheDinoItTookBefore()
+        {
+            using (HostRun run = new HostRun())
+            {
+                SaveWithAllCards(run);
+                // Dinos come back 10 s after they go, longer than the teleporter takes to fire again.
+                string output = run.Run(StartLevelOne(0, 6, 7) + "click 587 654;click 50 30;wait 20", "pc",
+                    "entities/weapons/tower_teleporter/BelneFen.GameComponents.TeleporterBehavior/allow_dino_to_move_delay=10");
+
+                AssertInOrder(output, "raptor: Changing anim state from walk to teleport", "raptor: Changing anim state from walk to teleport",
+                    "raptor: Changing anim state from teleport to walk");
+            }
+        }
     }
 }

@@ -397,10 +397,6 @@ namespace BelneFen.GameComponents
             CurrentFireState = FireState.Firing;
             _FireTimer = 0.0f;
 
-            // Dinos still in flight from a previous firing lose their entry here and are never
-            // moved or released.
-            _TeleportingDinos.Clear();
-
             // play fire anim
             _OgreEnt.PlayAnim(_FireAnim, false);
 
