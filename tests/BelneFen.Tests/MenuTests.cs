@@ -1,5 +1,6 @@
 using System.IO;
 using Xunit;
+using static BelneFen.Tests.Output;
 
 namespace BelneFen.Tests
 {
@@ -114,10 +115,10 @@ namespace BelneFen.Tests
         {
             using (HostRun run = new HostRun())
             {
-                string output = run.Run("wait 1;press start;press credits;wait 11;screen;press link_http://www.game.example;press back_button;"
+                string output = run.Run("wait 1;press start;press credits;wait 1;screen;wait 10;screen;press link_http://www.game.example;press back_button;"
                     + "wait 1;press credits;click 1220 360;wait 11;screen");
 
-                Assert.Contains("    scroll_bar 100%", output);
+                AssertInOrder(output, "    scroll_bar 15%", "    scroll_bar 100%");
                 Assert.Contains("    credit_line_ 1 \"Game design and programming\"", output);
                 Assert.Contains("[log] Open link http://www.game.example", output);
                 Assert.Contains("> screen: title_screen", output);

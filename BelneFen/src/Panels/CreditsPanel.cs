@@ -54,9 +54,9 @@ namespace BelneFen.Panels
 
             if (_AutoScroll)
             {
-                // Speed is in slider fraction per second, so the default 50 reaches the end within
-                // one frame unless config lowers it; for example, 0.05 takes 20 seconds.
-                Single percent = _ScrollBar.Percent + (dt * _ScrollSpeed);
+                // Speed is in position units per second, turned into a slider fraction by the
+                // scroll range; the default 50 crosses -80 to 500 in 11.6 seconds.
+                Single percent = _ScrollBar.Percent + (dt * _ScrollSpeed) / (_MaxPos - _MinPos);
                 // Stopping auto scroll at the end leaves the slider at 1 for good until the panel
                 // is entered again.
                 if (percent >= 1.0f)
