@@ -1243,8 +1243,12 @@ namespace BelneFen.GameComponents
 			// Find the direction to the object we're supposed to be facing
 			Vector3 desiredFacing = (targetPos - _ParentTransform.Pos);
 			desiredFacing.Y = 0f;
-			// If the target is straight above or below, the vector is zero and normalising it
-			// gives NaN components.
+			// A target straight above or below (or the avatar's own spot) gives no direction, so
+			// the facing stays as it is.
+			if( desiredFacing == Vector3.Zero )
+			{
+				return true;
+			}
 			desiredFacing.Normalize();
 
 			// Just set it to face the right direction
