@@ -15,16 +15,14 @@ namespace BelneFen.Panels
         public LevelLoadingPanel(string asData)
             : base(asData)
         {
-            // A missing level config is only logged, so the Contains call below would then fail on
-            // null.
             JsonData level = Config.GetObjectFromPath(GameState.Instance.LevelConfigPath, null);
             if (level == null)
             {
                 Logger.Error("Can't find levelData");
             }
             // The scene and camera pair is picked from the panel data by whether the level defines
-            // a loading tip mesh.
-            if (level.Contains("loading_tip_mesh"))
+            // a loading tip mesh; a missing level config has none.
+            if (level != null && level.Contains("loading_tip_mesh"))
             {
                 _sTipMesh = (string)level["loading_tip_mesh"];
                 SetScene((string)_PanelData["tip_scene"]);
